@@ -276,7 +276,7 @@ namespace DraviDor
                     // flat faces on those two axes.
                     float cosA0 = Mathf.Cos(a0), sinA0 = Mathf.Sin(a0);
                     float cosA1 = Mathf.Cos(a1), sinA1 = Mathf.Sin(a1);
-                    var q0 = new Vector3[4], qn = new Vector3[2];
+                    Vector3[] q0 = new Vector3[4], qn = new Vector3[2];
                     for (int v = 0; v < 4; v++)
                     {
                         float cx = v < 2 ? cosA0 : cosA1, cy = v < 2 ? sinA0 : sinA1;

@@ -445,8 +445,7 @@ namespace DraviDor
 
             // Chips are seeded from the name, so a given stone name always gets the same chips.
             MeshChipper.ApplyToGameObject(go, chipCount: 1,
-                seed: name.GetHashCode(), chipSize: WEDGE_CHIP_SIZE,
-                noiseStrength: 0f, noiseFreq: 0.5f);
+                seed: name.GetHashCode(), chipScale: WEDGE_CHIP_SIZE);
 
             resolver.RegisterExternalObject(name, go);
             ApplyMaterialToStone(name, def, resolver, rng);
@@ -500,8 +499,7 @@ namespace DraviDor
             if (chips > 0)
             {
                 MeshChipper.ApplyToGameObject(go, chipCount: chips,
-                    seed: name.GetHashCode(), chipSize: chipSize,
-                    noiseStrength: 0f, noiseFreq: 0.5f);
+                    seed: name.GetHashCode(), chipScale: chipSize);
             }
 
             resolver.RegisterExternalObject(name, go);
@@ -715,8 +713,7 @@ namespace DraviDor
             if (chips > 0)
             {
                 MeshChipper.ApplyToGameObject(go, chipCount: chips,
-                    seed: name.GetHashCode(), chipSize: chipSize,
-                    noiseStrength: 0f, noiseFreq: 0.5f);
+                    seed: name.GetHashCode(), chipScale: chipSize);
             }
 
             resolver.RegisterExternalObject(name, go);
