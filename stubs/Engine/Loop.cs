@@ -120,7 +120,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and clears the queues, the clock and the frame rate (for tests).</summary>
+        /// <summary>Destroys every object and clears the queues, the clock, the frame rate and the log switch (for tests).</summary>
         public static void Reset()
         {
             foreach (GameObject root in GameObject.Roots()) Object.DestroyImmediate(root);
@@ -133,6 +133,7 @@ namespace UnityEngine
             s_Frame = 0;
             s_DeltaTime = -1f;
             Application.targetFrameRate = -1;
+            Debug.unityLogger.logEnabled = true;
             QuitRequested = false;
         }
 
