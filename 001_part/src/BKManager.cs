@@ -10,13 +10,15 @@ using UnityEngine.UI;
 /// </summary>
 public class BKResources {
 
-    public const string manifestURL = "https://dalmeto.example/bkm/updates/K9/manifest.xml";
-    public const string updateURL = "https://dalmeto.example/bkm/updates/K9/update-k9.xml";
-    public const string betaURL = "https://dalmeto.example/bkm/updates/K9/update-beta.xml";
-    public const string configURL = "https://dalmeto.example/bkm/updates/K9/config.bin";
-    public const string recoveryURL = "https://dalmeto.example/bkm/updates/K9/COBRAZ80_MIN.bin";
-    public const string binURL = "https://dalmeto.example/bkm/updates/K9/bin/";
-    public const string remixURL = "https://dalmeto.example/bkm/remix/";
+    // Every server URL is formed here from serverURL, which the app's start may set.
+    public static string serverURL = "https://dalmeto.example/";
+    public static string manifestURL { get { return serverURL + "bkm/updates/K9/manifest.xml"; } }
+    public static string updateURL { get { return serverURL + "bkm/updates/K9/update-k9.xml"; } }
+    public static string betaURL { get { return serverURL + "bkm/updates/K9/update-beta.xml"; } }
+    public static string configURL { get { return serverURL + "bkm/updates/K9/config.bin"; } }
+    public static string recoveryURL { get { return serverURL + "bkm/updates/K9/COBRAZ80_MIN.bin"; } }
+    public static string binURL { get { return serverURL + "bkm/updates/K9/bin/"; } }
+    public static string remixURL { get { return serverURL + "bkm/remix/"; } }
     public const string version = "BitKit2 Manager v10";
     public const string email = "support@dalmeto.example";
     public const float AppVersion = 10;
@@ -71,9 +73,9 @@ public class BKResources {
     public const string ComNetwork = "Internet connection not found.\n\nCheck settings and click OK";
 
     // WiFi
-    public const int WiFiPort = 80;
+    public static int WiFiPort = 80;                        // set by the app's start
     public const string WiFiDeviceName = "BitKit2 WiFi";
-    public const string WiFiAddress = "192.168.4.1";
+    public static string WiFiAddress = "192.168.4.1";       // set by the app's start
     public const string WiFiConnect1 = "Open your WiFi settings, and switch to the BitKit2 WiFi network.\n\nLook for the Wifi name ";
     public const string WiFiConnect2 = "that matches\nyour BitKit2 serial (e.g. BK-1200)\n\nClick OK when ready to Connect\n";
     public const string WiFiNoInternet1 = "Internet access is not available while\nconnected to BitKit2 WiFi.\n\n";

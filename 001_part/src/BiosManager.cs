@@ -1811,10 +1811,10 @@ public class BiosManager : MonoBehaviour
         // reloads reparse the cached copy, which discards the commands AssembleScript appended.
         if (isXMLDownloaded == false)
         {
-            string path = "https://dalmeto.com/bkm/updates/K9/update-k9.xml";
+            string path = BKResources.updateURL;
             if (isBetaUpdate)
             {
-                path = "https://dalmeto.com/bkm/updates/K9/update-beta.xml";
+                path = BKResources.betaURL;
             }
 
             try

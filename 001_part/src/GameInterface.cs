@@ -222,7 +222,7 @@ public class GameInterface : MonoBehaviour
                 downloaded = 0;
                 // The interface stays disabled until DownloadFiles finishes; only the branch with
                 // nothing to download enables it here.
-                StartCoroutine(DownloadFiles("https://downloads.example/bkm/updates/K9/bin/", filenames));
+                StartCoroutine(DownloadFiles(BKResources.binURL, filenames));
             }
             else
             {
@@ -952,7 +952,7 @@ public class GameInterface : MonoBehaviour
         if (FileBrowser.Success)
         {   
             Debug.Log(FileBrowser.Result[0]);
-            var uwr = new UnityWebRequest("https://downloads.example/bkm/remix/"+remixName, UnityWebRequest.kHttpVerbGET);
+            var uwr = new UnityWebRequest(BKResources.remixURL+remixName, UnityWebRequest.kHttpVerbGET);
             uwr.downloadHandler = new DownloadHandlerFile(FileBrowser.Result[0]);
             yield return uwr.SendWebRequest();
         }
