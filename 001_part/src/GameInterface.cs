@@ -761,7 +761,7 @@ public class GameInterface : MonoBehaviour
                     else
                     {
                         biosManager.GetComponent<BiosManager>().DoBiosRequest(cmd, false);
-                        UpdateProgressBar((float)cmdIndex / (float)removeIDS.Count, string.Empty);
+                        UpdateProgressBar((float)cmdIndex / (float)(commands.Count - targets.Count), string.Empty);
                     }
                 }
                 else if (cmdIndex == commands.Count && !biosRequesting && !updateRequesting)
@@ -988,7 +988,7 @@ public class GameInterface : MonoBehaviour
         }
 
         // Scroll to top of list  
-        romInfoList.GetComponent<ScrollRect>().verticalNormalizedPosition = 0f;
+        romInfoList.GetComponent<ScrollRect>().verticalNormalizedPosition = 1f;
 
         OpenDialog(romInfoPanel);
     }
