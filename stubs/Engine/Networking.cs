@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
@@ -27,10 +28,7 @@ namespace UnityEngine.Networking
         internal override void Receive(byte[] body) { File.WriteAllBytes(m_Path, body); }
     }
 
-    public partial class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public partial class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public partial class UnityWebRequest : IDisposable
     {
@@ -40,14 +38,14 @@ namespace UnityEngine.Networking
 
         static readonly Dictionary<int, HttpClient> s_Clients = new Dictionary<int, HttpClient>();
 
+        readonly string url, method;
+
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
             this.method = method;
         }
 
-        public string url { get; set; }
-        public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public int redirectLimit { get; set; } = 32;
         public Result result { get; private set; } = Result.InProgress;
@@ -56,7 +54,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            UnityWebRequestAsyncOperation op = new UnityWebRequestAsyncOperation { webRequest = this };
+            UnityWebRequestAsyncOperation op = new UnityWebRequestAsyncOperation();
             HttpClient client = Client(redirectLimit);
             HttpMethod verb = new HttpMethod(method);
             Task.Run(async () =>
@@ -86,6 +84,7 @@ namespace UnityEngine.Networking
                     error = (e is HttpRequestException || e is TaskCanceledException) ? "Cannot connect to destination host" : e.Message;
                 }
                 op.progress = 1f;
+                Thread.MemoryBarrier();
                 op.isDone = true;
             });
             return op;
@@ -101,7 +100,7 @@ namespace UnityEngine.Networking
                 {
                     HttpClientHandler h = new HttpClientHandler { AllowAutoRedirect = limit > 0 };
                     if (limit > 0) h.MaxAutomaticRedirections = limit;
-                    c = new HttpClient(h) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+                    c = new HttpClient(h) { Timeout = Timeout.InfiniteTimeSpan };
                     s_Clients[limit] = c;
                 }
                 return c;

@@ -52,7 +52,10 @@ namespace UnityEngine
                 if (lines.TryTake(out line))
                 {
                     if (echo) Console.WriteLine("> " + line);
-                    if (!Act(line.Trim())) break;
+                    bool go;
+                    try { go = Act(line.Trim()); }
+                    catch (Exception e) { Debug.LogException(e); go = true; }
+                    if (!go) break;
                     Wait(0.1f);
                 }
                 else if (lines.IsCompleted) break;

@@ -32,8 +32,8 @@ namespace SimpleFileBrowser
 
         public class Filter
         {
-            public readonly string name;
-            public readonly string[] extensions;
+            internal readonly string name;
+            internal readonly string[] extensions;
 
             public Filter(string name, params string[] extensions)
             {

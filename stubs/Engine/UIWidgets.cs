@@ -27,13 +27,11 @@ namespace UnityEngine.UI
         public virtual string text { get; set; } = "";
     }
 
-    /// <summary>Base of the clickable widgets. Its image is the Image on the same object unless one is set.</summary>
+    /// <summary>Base of the clickable widgets; its image is the Image on the same object.</summary>
     public partial class Selectable : Behaviour
     {
-        Image m_Image;
-
         public bool interactable { get; set; } = true;
-        public Image image { get { return m_Image != null ? m_Image : GetComponent<Image>(); } set { m_Image = value; } }
+        public Image image { get { return GetComponent<Image>(); } }
     }
 
     public partial class Button : Selectable
