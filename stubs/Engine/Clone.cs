@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
+// [Serializable]/[NonSerialized] are read here as the engine reads them, not for formatter serialization.
+#pragma warning disable SYSLIB0050
+
 namespace UnityEngine
 {
     internal static class SceneCloner

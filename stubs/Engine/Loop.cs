@@ -51,8 +51,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The host's loop. Components added before the first frame are queued and, on that frame, awoken in the order
-    /// they were added (each Awake followed by its OnEnable), then started. Later, adding, instantiating or activating
+    /// The host's loop. Components added before the first frame are queued; on that frame they are all awoken in the
+    /// order they were added, then all enabled (OnEnable), then started. Later, adding, instantiating or activating
     /// awakes and enables at once; Start runs on the next frame before the first Update. Each frame: Start for the
     /// new, Update, then the coroutines. Messages are found by reflection, public or private.
     /// </summary>
@@ -91,6 +91,7 @@ namespace UnityEngine
                 s_Started = true;
                 Behaviour[] queued = s_Pending.ToArray();
                 s_Pending.Clear();
+                foreach (Behaviour b in queued) Wake(b);
                 foreach (Behaviour b in queued) Refresh(b);
             }
             foreach (Behaviour b in s_Live.ToArray())
@@ -153,15 +154,9 @@ namespace UnityEngine
         internal static void Refresh(Behaviour b)
         {
             if (!s_Started || b.m_Destroyed) return;
-            GameObject go = b.gameObject;
-            if (go.activeInHierarchy && !b.m_Awoken)
-            {
-                b.m_Awoken = true;
-                s_Live.Add(b);
-                Send(b, "Awake");
-                if (b.m_Destroyed) return;
-            }
-            bool active = go.activeInHierarchy;
+            Wake(b);
+            if (b.m_Destroyed) return;
+            bool active = b.gameObject.activeInHierarchy;
             bool want = active && b.enabled && b.m_Awoken;
             if (want && !b.m_EnableCalled)
             {
@@ -174,6 +169,14 @@ namespace UnityEngine
                 Send(b, "OnDisable");
             }
             if (!active && b is MonoBehaviour) StopAllCoroutines((MonoBehaviour)b);
+        }
+
+        static void Wake(Behaviour b)
+        {
+            if (b.m_Destroyed || b.m_Awoken || !b.gameObject.activeInHierarchy) return;
+            b.m_Awoken = true;
+            s_Live.Add(b);
+            Send(b, "Awake");
         }
 
         internal static void OnDestroying(Behaviour b)

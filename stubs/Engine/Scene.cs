@@ -14,7 +14,7 @@ namespace UnityEngine
     public partial class Object
     {
         [NonSerialized] static int s_NextId;
-        [NonSerialized] readonly int m_InstanceID = --s_NextId;
+        [NonSerialized] int m_InstanceID = --s_NextId;
         [NonSerialized] internal bool m_Destroyed;
         [NonSerialized] string m_Name = "";
 
@@ -74,15 +74,8 @@ namespace UnityEngine
         internal virtual Object CloneAsset()
         {
             Object o = (Object)MemberwiseClone();
-            o.ResetIdentity();
+            o.m_InstanceID = --s_NextId;
             return o;
-        }
-
-        internal void ResetIdentity()
-        {
-            // readonly id: set through the field on a fresh copy
-            typeof(Object).GetField("m_InstanceID", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(this, --s_NextId);
         }
 
         public static T FindObjectOfType<T>() where T : Object
