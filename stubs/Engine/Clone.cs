@@ -17,7 +17,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
         static readonly Dictionary<Type, bool> s_Deep = new Dictionary<Type, bool>();
 
-        public static GameObject Clone(GameObject src, Transform parent, bool worldPositionStays, Dictionary<object, object> map)
+        public static GameObject Clone(GameObject src, Transform parent, Dictionary<object, object> map)
         {
             var pairs = new List<KeyValuePair<Component, Component>>();
             GameObject root = Structure(src, map, pairs);
@@ -26,7 +26,7 @@ namespace UnityEngine
 
             Transform t = root.transform;
             if (parent != null) t.SetParent(parent, false);
-            if (parent == null || worldPositionStays)
+            else
             {
                 t.position = src.transform.position;
                 t.rotation = src.transform.rotation;
@@ -38,8 +38,6 @@ namespace UnityEngine
         static GameObject Structure(GameObject src, Dictionary<object, object> map, List<KeyValuePair<Component, Component>> pairs)
         {
             var go = new GameObject(src.name);
-            go.layer = src.layer;
-            go.tag = src.tag;
             if (!src.activeSelf) go.SetActive(false);
             Type tt = src.transform.GetType();
             if (tt != typeof(Transform)) go.ReplaceTransform((Transform)Activator.CreateInstance(tt, true));

@@ -17,15 +17,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    /// <summary>Waits while keepWaiting is true, checked once a frame.</summary>
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public void Reset() { }
-    }
-
     public partial class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; protected internal set; }

@@ -26,7 +26,6 @@ namespace UnityEngine
         public Vector3[] vertices { get { return (Vector3[])m_Vertices.Clone(); } set { m_Vertices = Copy(value); } }
         public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } set { m_Normals = Copy(value); } }
         public Vector2[] uv { get { return (Vector2[])m_UV.Clone(); } set { m_UV = Copy(value); } }
-        public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { m_Colors = Copy(value); } }
 
         /// <summary>All submeshes' indices in order; setting makes a single submesh and recalculates the bounds.</summary>
         public int[] triangles
@@ -66,12 +65,9 @@ namespace UnityEngine
             if (channel == 0) m_UV = uvs.ToArray();
         }
         public void SetColors(Color[] c) { m_Colors = Copy(c); }
-        public void SetColors(List<Color> c) { m_Colors = c.ToArray(); }
 
-        public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh, true); }
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) { SetTriangles(tris.ToArray(), submesh, calculateBounds); }
-        public void SetTriangles(int[] tris, int submesh) { SetTriangles(tris, submesh, true); }
-        public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
+        public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh); }
+        public void SetTriangles(int[] tris, int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Count)
             {
@@ -79,7 +75,7 @@ namespace UnityEngine
                 return;
             }
             m_SubMeshes[submesh] = Copy(tris);
-            if (calculateBounds) RecalculateBounds();
+            RecalculateBounds();
         }
 
         public int[] GetTriangles(int submesh) { return (int[])m_SubMeshes[submesh].Clone(); }
@@ -166,8 +162,6 @@ namespace UnityEngine
             m_SubMeshes = subs;
             RecalculateBounds();
         }
-        public void CombineMeshes(CombineInstance[] combine) { CombineMeshes(combine, true, true); }
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) { CombineMeshes(combine, mergeSubMeshes, true); }
 
         internal override Object CloneAsset()
         {
@@ -192,12 +186,10 @@ namespace UnityEngine
     public sealed partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public partial class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
 
@@ -221,15 +213,8 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer { }
 
-    public partial class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-    public partial class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-    }
+    public partial class Collider : Component { }
+    public partial class BoxCollider : Collider { }
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
@@ -250,25 +235,23 @@ namespace UnityEngine
     {
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
 
-        public Material(Shader shader) { this.shader = shader; name = ""; }
+        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source.shader;
             color = source.color;
-            mainTexture = source.mainTexture;
             name = source.name;
         }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
     public partial class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; internal set; }
+        public int height { get; internal set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
@@ -276,26 +259,16 @@ namespace UnityEngine
     public sealed partial class Texture2D : Texture
     {
         internal Color32[] m_Pixels;
-        public TextureFormat format { get; private set; }
         public bool isReadable { get { return true; } }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            Resize(width, height, textureFormat);
-            name = "";
-        }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); }
 
-        internal void Resize(int w, int h, TextureFormat f)
+        internal void Resize(int w, int h)
         {
-            base.width = w;
-            base.height = h;
-            format = f;
+            width = w;
+            height = h;
             m_Pixels = new Color32[w * h];
         }
-
-        public override int width { get { return base.width; } set { } }
-        public override int height { get { return base.height; } set { } }
 
         public Color32[] GetPixels32() { return (Color32[])m_Pixels.Clone(); }
         public void SetPixels32(Color32[] colors)
@@ -303,8 +276,6 @@ namespace UnityEngine
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
             m_Pixels = (Color32[])colors.Clone();
         }
-        public Color GetPixel(int x, int y) { return m_Pixels[y * width + x]; }
-        public void SetPixel(int x, int y, Color c) { m_Pixels[y * width + x] = c; }
         public void Apply() { }
     }
 
@@ -318,7 +289,7 @@ namespace UnityEngine
             catch (Exception) { return false; }
             if (img == null) return false;
             int w = img.Width, h = img.Height;
-            tex.Resize(w, h, img.SourceComp == StbImageSharp.ColorComponents.RedGreenBlueAlpha ? TextureFormat.RGBA32 : TextureFormat.RGB24);
+            tex.Resize(w, h);
             byte[] p = img.Data;
             // decoded rows run top to bottom; the texture's run bottom to top
             for (int y = 0; y < h; y++)

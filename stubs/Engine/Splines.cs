@@ -2,7 +2,6 @@
 // The curve: a uniform Catmull-Rom curve through the knot positions (the end segments mirror their neighbours;
 // a closed spline wraps). Knot tangents and rotations are not used. The parameter t in [0, 1] runs by arc length.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -28,17 +27,15 @@ namespace UnityEngine.Splines
         public BezierKnot(float3 position) { Position = position; }
     }
 
-    public partial class Spline : IEnumerable<BezierKnot>
+    public partial class Spline
     {
         readonly List<BezierKnot> m_Knots = new List<BezierKnot>();
         const int Samples = 32; // arc-length samples per segment
 
         public int Count { get { return m_Knots.Count; } }
         public bool Closed { get; set; }
-        public BezierKnot this[int i] { get { return m_Knots[i]; } set { m_Knots[i] = value; } }
+        /// <summary>For tests and hosts: the code itself never builds a spline.</summary>
         public void Add(BezierKnot knot) { m_Knots.Add(knot); }
-        public IEnumerator<BezierKnot> GetEnumerator() { return m_Knots.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return m_Knots.GetEnumerator(); }
 
         int SegmentCount { get { return m_Knots.Count < 2 ? 0 : Closed ? m_Knots.Count : m_Knots.Count - 1; } }
 
@@ -122,6 +119,5 @@ namespace UnityEngine.Splines
     {
         /// <summary>Local-space tangent (derivative along the curve) at t in [0, 1].</summary>
         public static float3 EvaluateTangent(Spline spline, float t) { return spline.Evaluate(t, true); }
-        public static float3 EvaluatePosition(Spline spline, float t) { return spline.Evaluate(t, false); }
     }
 }
