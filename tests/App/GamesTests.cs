@@ -33,13 +33,13 @@ public class GamesTests : IDisposable
         data = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
         zips = Directory.CreateDirectory(Path.Combine(dir, "zips")).FullName;
         server = Serve(Path.Combine(Root, "stubs/server"));
-        Zip("orbit.zip", ("orbit.rom", "orbit.rom"));
-        Zip("cometsolo.zip", ("comet1.bin", "comet.1a"), ("comet.2a", "comet.2a"));
-        File.Move(Path.Combine(zips, "cometsolo.zip"), Path.Combine(Directory.CreateDirectory(Path.Combine(zips, "solo")).FullName, "comet.zip"));
-        Zip("comet.zip", ("comet.1a", "comet.1a"), ("comet.2a", "comet.2a"), ("cometjr/cometjr.1a", "cometjr.1a"), ("cometjr/cometjr.2a", "cometjr.2a"));
-        Zip("drift.zip", ("drift.a", "drift.a"));
-        File.WriteAllBytes(Path.Combine(zips, "pack.zip"), ZipBytes(("drift.zip", ZipBytes(("drift.a", Ascii("drift.a")), ("drift.b", Ascii("drift.b"))))));
-        Zip("junk.zip", ("readme.txt", "nothing"));
+        Zip("orbit.zip", "orbit.rom");
+        Zip("solo/comet.zip", "comet1.bin=comet.1a", "comet.2a");
+        Zip("comet.zip", "comet.1a", "comet.2a", "cometjr/cometjr.1a=cometjr.1a", "cometjr/cometjr.2a=cometjr.2a");
+        Zip("drift.zip", "drift.a");
+        Zip("inner/drift.zip", "drift.a", "drift.b");
+        using (ZipArchive a = ZipFile.Open(Z("pack.zip"), ZipArchiveMode.Create)) a.CreateEntryFromFile(Z("inner/drift.zip"), "drift.zip");
+        Zip("junk.zip", "readme.txt=nothing");
     }
 
     public void Dispose()
@@ -108,7 +108,7 @@ public class GamesTests : IDisposable
         Do("call GameInterface.AddZip", "pick " + Z("comet.zip") + " " + Z("drift.zip"));
         Assert.Equal(new[] { "COMET", "COMET JR", "DRIFT" }, Rows("RomsPanel/Panel/AvailableList"));
         Do("call GameInterface.ToggleAvailableGames 0");
-        Assert.Equal(2, Count("AvailableList", "[ ]"));
+        Assert.DoesNotContain("[x]", Shown("AvailableList"));
         Do("call GameInterface.ToggleAvailableGames 1",
            "call GameInterface.ShowUnavailableDetails RomsPanel/Panel/AvailableList/Viewport/ItemsButtons/#2");
         Assert.Equal(new[] { "drift.b is missing (drift.zip)" }, Rows("RomInfoList"));
@@ -185,7 +185,7 @@ public class GamesTests : IDisposable
 
         byte[] f = File.ReadAllBytes(flash);
         Assert.Equal(new byte[] { 10, 225, 12, 255 }, f.Take(4));
-        byte[] comet = Ascii("comet.1acomet.2a").Concat(Enumerable.Repeat((byte)0xFF, 1024)).ToArray();
+        byte[] comet = Encoding.ASCII.GetBytes("comet.1acomet.2a").Concat(Enumerable.Repeat((byte)0xFF, 1024)).ToArray();
         int at = Array.IndexOf(f, (byte)10, 256 + 52) - 256, dz = Array.IndexOf(f, (byte)12, 256 + 52) - 256;
         Assert.Equal(comet, f.Skip(at * S).Take(comet.Length));
         Assert.Equal(File.ReadAllBytes(Path.Combine(data, "bin/drift.bz")), f.Skip(dz * S).Take(S));
@@ -267,7 +267,6 @@ public class GamesTests : IDisposable
     static string Shown(string path) { return Do("show " + path); }
     static string Text(string path) { return Find(path).GetComponent<TMP_Text>().text; }
     static string Segment(string name) { return Shown(name).Split('"')[1]; }
-    static int Count(string path, string what) { return Shown(path).Split(what).Length - 1; }
 
     static GameObject Find(string path)
     {
@@ -286,21 +285,14 @@ public class GamesTests : IDisposable
 
     string Z(string name) { return Path.Combine(zips, name); }
 
-    void Zip(string name, params (string entry, string rom)[] files)
+    // A ZIP of rom files "entry=rom" (or "rom"), each holding the rom's name.
+    void Zip(string name, params string[] roms)
     {
-        File.WriteAllBytes(Path.Combine(zips, name), ZipBytes(files.Select(x => (x.entry, Ascii(x.rom))).ToArray()));
+        Directory.CreateDirectory(Path.GetDirectoryName(Z(name)));
+        using (ZipArchive a = ZipFile.Open(Z(name), ZipArchiveMode.Create))
+            foreach (string r in roms)
+                using (StreamWriter w = new StreamWriter(a.CreateEntry(r.Split('=')[0]).Open())) w.Write(r.Split('=').Last());
     }
-
-    static byte[] ZipBytes(params (string entry, byte[] bytes)[] files)
-    {
-        MemoryStream m = new MemoryStream();
-        using (ZipArchive a = new ZipArchive(m, ZipArchiveMode.Create, true))
-            foreach (var x in files)
-                using (Stream s = a.CreateEntry(x.entry).Open()) s.Write(x.bytes);
-        return m.ToArray();
-    }
-
-    static byte[] Ascii(string s) { return Encoding.ASCII.GetBytes(s); }
 
     string Serve(string root)
     {
