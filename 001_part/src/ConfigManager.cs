@@ -248,6 +248,7 @@ public class ConfigManager : MonoBehaviour
 
     public void AddBitkit(string val)
     {
+        val = val.Replace("-", string.Empty); // kit names are kept without '-', as loaded
         if (!bitkits.Contains(val))
         {
             bitkits.Add(val);

@@ -10,7 +10,7 @@ using System.Xml;
 /// A high-score record is one 256-byte page of the board's score area; its format is the
 /// plainest one: byte 0 is the game id, bytes 1-3 the player's initials (ASCII) and bytes 4-7 the
 /// score (unsigned, little-endian); the rest of the page is unused. An erased page, with 0xFF as
-/// its game id, holds no score.
+/// its game id, or a cleared one, with a zero score, holds no score.
 /// </remarks>
 public class HSSTable
 {
@@ -43,12 +43,13 @@ public class HSSTable
 
     public void ParseRecord(byte[] record)
     {
-        if (record[0] == 0xFF) return;
+        uint value = BitConverter.ToUInt32(new byte[] { record[4], record[5], record[6], record[7] }, 0);
+        if (record[0] == 0xFF || value == 0) return;
         scores.Add(new Score
         {
             game = record[0],
             initials = Encoding.ASCII.GetString(record, 1, 3),
-            value = BitConverter.ToUInt32(new byte[] { record[4], record[5], record[6], record[7] }, 0)
+            value = value
         });
     }
 

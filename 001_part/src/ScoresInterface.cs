@@ -4,12 +4,18 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// Shows the high scores last read from the board, one line per score.
+/// Shows the high scores last read from the board, one line per score. It sits on the uploader
+/// view, so the list is refreshed whenever that view is shown.
 /// </summary>
 public class ScoresInterface : MonoBehaviour
 {
     public GameObject apiManager;
     public GameObject scoresText;
+
+    void OnEnable()
+    {
+        RefreshScores();
+    }
 
     public void RefreshScores()
     {
