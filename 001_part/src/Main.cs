@@ -26,13 +26,14 @@ public static class Main
             {
                 case "--address": BKResources.WiFiAddress = v; break;
                 case "--port": BKResources.WiFiPort = int.Parse(v); break;
-                case "--server": BKResources.SetServer(v); break;
+                case "--server": BKResources.serverURL = v.TrimEnd('/') + "/"; break;
                 case "--data": Application.persistentDataPath = v; break;
                 default: throw new ArgumentException("unknown setting " + args[i]);
             }
         }
 
         canvas = Add("Canvas", null, typeof(Canvas), typeof(CanvasScaler));
+        // Rows and other templates the code finds by name: they must stay active.
         templates = Add("Templates", canvas);
 
         // The managers. Components wake in the order they are added: BiosManager (which adds BKStreamManager)
@@ -45,23 +46,29 @@ public static class Main
         BKManager bk = Add("BKManager", null, typeof(BKManager)).GetComponent<BKManager>();
         ConfigManager config = Add("ConfigManager", null, typeof(ConfigManager)).GetComponent<ConfigManager>();
         DebugManager debug = Add("DebugManager", null, typeof(DebugManager)).GetComponent<DebugManager>();
-        GameObject scores = Add("ScoresInterface", null, typeof(ScoresInterface));
-        GameObject profile = Add("ProfileInterface", null, typeof(ProfileInterface));
+        ScoresInterface scores = Add("ScoresInterface", null, typeof(ScoresInterface)).GetComponent<ScoresInterface>();
+        ProfileInterface profile = Add("ProfileInterface", null, typeof(ProfileInterface)).GetComponent<ProfileInterface>();
 
-        bk.bleInterface = ble; bk.serialInterface = serial; bk.tcpInterface = tcp;
-        bk.biosManager = bios.gameObject; bk.apiManager = api; bk.configManager = config.gameObject;
-        bk.scoresInterface = scores; bk.profileInterface = profile;
+        bk.bleInterface = ble; bk.serialInterface = serial; bk.tcpInterface = tcp; bk.biosManager = bios.gameObject;
+        bk.apiManager = api; bk.configManager = config.gameObject;
+        bk.scoresInterface = scores.gameObject; bk.profileInterface = profile.gameObject;
         bios.bkManager = bk.gameObject; bios.bleInterface = ble; bios.serialInterface = serial; bios.apiManager = api;
         bios.configManager = config.gameObject; bios.debugManager = debug.gameObject;
         config.bkManager = bk.gameObject;
+        scores.apiManager = api;
+        profile.biosManager = bios.gameObject;
 
         GameObject downloadPanel = Panel("DownloadPanel", canvas);
+        Text("Message", downloadPanel, "");
         Menu(bk, downloadPanel);
         Settings(config, downloadPanel);
         Updates(bios, bk);
+        scores.scoresText = Text("ScoresText", bios.scoresView, "");
+        GameObject profileView = Add("ProfileView", canvas);
+        profile.syncButton = Button("SyncButton", profileView, "SYNC");
         Debugging(debug);
         GameInterface games = Games(bk, bios, api, config);
-        Homebrew(bk, bios, api, config, games.gameObject, bk.menu);
+        Homebrew(bk, bios, api, config, games.gameObject);
     }
 
     // The main menu: connect button, menu buttons, the pair and WiFi dialogs, sounds and the startup "2".
@@ -71,37 +78,42 @@ public static class Main
         bk.uploader = Add("Uploader", canvas);
         bk.uploader.SetActive(false);
         bk.connectButton = Button("MainConnectButton", bk.menu, "CONNECT");
+        bk.connectButton.GetComponent<Button>().onClick.AddPersistentListener(bk.Connect);
         bk.buttons = Add("Buttons", bk.menu);
         bk.elements = new[] { Button("GamesButton", bk.buttons, "GAMES"), Button("UpdatesButton", bk.buttons, "UPDATES"),
             Button("SettingsButton", bk.buttons, "SETTINGS") };
         bk.adminButton = Add("AdminButton", bk.menu);
-        bk.debugButton = Add("DebugMenuButton", bk.menu);
+        bk.debugButton = Add("DebugButton", bk.menu);
         bk.electric = Add("Electric", bk.menu);
         bk.number2 = Add("Number2", bk.menu, typeof(CanvasGroup));
-        bk.number2.transform.localScale = new Vector3(167f, 167f, 1f);
+        bk.number2.transform.localScale = new Vector3(167f, 167f, 1f);   // shrinks by 2.75 a frame for 60 frames
         bk.number2.GetComponent<CanvasGroup>().alpha = 0f;
         bk.statusText = Add("StatusText", bk.menu, typeof(Text)).GetComponent<Text>();
         bk.downloadPanel = downloadPanel;
         bk.firmMsgPanel = Panel("FirmMsgPanel", canvas);
-        Text("Message", bk.firmMsgPanel, "");
+        Text("Message", bk.firmMsgPanel, "Firmware files could not be downloaded.");
 
         bk.pairPanel = Panel("PairPanel", canvas);
         GameObject pairText = Add("PairText", bk.pairPanel);
         Text("Discovered", pairText, "");
-        Text("NotFound", pairText, "");
-        Button("ConnectButton", bk.pairPanel, "CONNECT");
+        Text("NotFound", pairText, "No BitKit2 found.");
+        GameObject pair = Button("ConnectButton", bk.pairPanel, "CONNECT");
+        pair.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(bk.PairDevice, pair);
         GameObject devices = Add("DeviceButtons", bk.pairPanel);
-        GameObject device = Button("DevicePrefab", devices, "");
-        device.GetComponent<Button>().onClick.AddListener(() => bk.SelectDevice(device));  // TODO: retarget to clone
+        GameObject device = Button("DevicePrefab", templates, "");
+        device.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(bk.SelectDevice, device);
         bk.wifiPanel = Panel("WifiPanel", canvas);
         Text("Message", bk.wifiPanel, "");
-        Button("OKButton", bk.wifiPanel, "OK");
+        GameObject ok = Button("OKButton", bk.wifiPanel, "OK");
+        ok.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(bk.PairDevice, ok);
 
         foreach (string sound in new[] { "AudioConnected", "AudioError", "AudioDisconnected" })
             Add(sound, canvas, typeof(AudioSource));
     }
 
-    // The settings page: version, sound, debug console, link choice, the screen size (disabled by the code).
+    // The settings page: version, sound, debug console, link choice, screen size (the code disables it), and the
+    // kit aliases: kits are dragged from BitkitList onto AliasList (its Viewport adds, an alias item takes the name)
+    // or back onto BitkitList (removes).
     static void Settings(ConfigManager config, GameObject downloadPanel)
     {
         config.view = Add("SettingsView", canvas, typeof(CanvasGroup));
@@ -109,15 +121,24 @@ public static class Main
         config.downloadPanel = downloadPanel;
         config.elements = new[] { Button("BackButton", config.view, "BACK") };
         config.soundSetting = Add("SoundToggle", config.view, typeof(Toggle));
-        config.soundSetting.GetComponent<Toggle>().onValueChanged.AddListener(config.SetSound);
+        config.soundSetting.GetComponent<Toggle>().onValueChanged.AddPersistentListener(config.SetSound);
         config.debugSetting = Add("DebugToggle", config.view, typeof(Toggle));
-        config.debugSetting.GetComponent<Toggle>().onValueChanged.AddListener(config.EnableDebug);
+        config.debugSetting.GetComponent<Toggle>().onValueChanged.AddPersistentListener(config.EnableDebug);
         config.comSetting = Add("ComDropdown", config.view, typeof(TMP_Dropdown));
-        config.comSetting.GetComponent<TMP_Dropdown>().onValueChanged.AddListener(config.SetConnection);
+        config.comSetting.GetComponent<TMP_Dropdown>().onValueChanged.AddPersistentListener(config.SetConnection);
         config.screenSetting = Add("ScreenSlider", config.view, typeof(Slider));
         config.debugConsole = Add("DebugConsole", canvas);
         config.debugConsole.SetActive(false);
-        // TODO AliasPanel (kit names and aliases, DragDrop items)
+
+        GameObject panel = Add("AliasPanel", config.view, typeof(AliasPanel));
+        AliasPanel aliases = panel.GetComponent<AliasPanel>();
+        GameObject aliasView = Drag(List("AliasList", panel).transform.Find("Viewport").gameObject, panel);
+        aliases.aliasList = aliasView.transform.Find("ItemsButtons").gameObject;
+        aliases.aliasPrefab = Drag(Text("AliasPrefab", templates, ""), panel);
+        GameObject kitView = Drag(List("BitkitList", panel).transform.Find("Viewport").gameObject, panel);
+        // Nothing in the code lists the kits, so the saved ones are listed here, as the app starts.
+        foreach (string kit in PlayerPrefs.GetString("Bitkits", "").Split('|', StringSplitOptions.RemoveEmptyEntries))
+            Drag(Text("Kit", kitView.transform.Find("ItemsButtons").gameObject, kit), panel);
     }
 
     // The updates page: firmware and BIOS info, notes, cores (options), install filter and the dialogs.
@@ -132,7 +153,7 @@ public static class Main
         bios.infoText = Text("InfoText", bios.view, "");
         bios.firmButton = Button("FirmButton", bios.view, "DOWNLOAD").GetComponent<Button>();
         bios.biosButton = Button("BiosButton", bios.view, "DOWNLOAD").GetComponent<Button>();
-        bios.wizardButton = Button("WizardButton", bios.view, "").GetComponent<Button>();
+        bios.wizardButton = Button("WizardButton", bios.view, "WIZARD").GetComponent<Button>();
         bios.elements = new[] { bios.firmButton.gameObject, bios.biosButton.gameObject, bios.wizardButton.gameObject };
         bios.firmInfoList = List("FirmInfoList", bios.view);
         Text("UpdatePrefab", templates, "");
@@ -146,30 +167,28 @@ public static class Main
         bios.errorPanel = Panel("ErrorPanel", canvas);
         Text("Message", bios.errorPanel, "");
         bios.connMsgPanel = Panel("ConnMsgPanel", canvas);
-        Text("Message", bios.connMsgPanel, "");
+        Text("Message", bios.connMsgPanel, "Connection lost.");
         bios.biosPanel = Panel("BiosPanel", canvas);
         Text("Message", bios.biosPanel, "");
         bios.hssPanel = Panel("HSSPanel", canvas);
         Text("Percent", Add("ProgressBar_HSS", bios.hssPanel, typeof(Slider)), "");
 
-        // OptionsPanel / child 0 holds the core list (child 0 of it) and the CheckAll and UncheckAll buttons.
+        // OptionsPanel's first child holds the core list (its own first child) and CheckAll and UncheckAll.
         bios.optionsPanel = Panel("OptionsPanel", canvas);
         GameObject options = Add("Panel", bios.optionsPanel);
         List("Cores", options);
         Add("CheckAll", options, typeof(CanvasGroup));
         Add("UncheckAll", options, typeof(CanvasGroup));
-        GameObject option = Text("OptionsPrefab", templates, "");
-        Text("Id", option, "");
-        Add("Toggle", option, typeof(Toggle));
-        // TODO persistent listener ToggleOption(row)
+        GameObject option = Row("OptionsPrefab");
+        option.GetComponentInChildren<Toggle>().onValueChanged.AddPersistentListener<GameObject>(bios.ToggleOption, option);
     }
 
-    // Firmware or BIOS info box: texts [0] title, [1] version, [2] status (with its background image), [3] the
-    // button label; buttons [0] update, [1] options, [2] core repair.
+    // A firmware or BIOS box: texts [0] title, [1] version, [2] status (over its image), [3] the update button's
+    // label; buttons [0] update, [1] options, [2] core repair (the code enables [0] and [2]).
     static GameObject Info(string name, GameObject parent)
     {
         GameObject info = Add(name, parent);
-        Text("Title", info, name);
+        Text("Title", info, name == "FirmInfo" ? "FIRMWARE" : "BIOS");
         Text("Version", info, "");
         Add("Background", Text("Status", info, ""), typeof(Image));
         Button("UpdateButton", info, "UPDATE").GetComponent<Button>().interactable = false;
@@ -181,23 +200,24 @@ public static class Main
     // The debug panel: capture, trace (with the map button and status beside it), the dump list and its row.
     static void Debugging(DebugManager debug)
     {
-        GameObject panel = Add("DebugPanel", canvas);
-        debug.debugPanel = panel;
-        debug.debugButton = Button("CaptureButton", panel, "CAPTURE");
-        debug.traceButton = Button("TraceButton", panel, "TRACE");
-        Button("MapButton", panel, "MAP");
-        Text("MapStatusText", panel, "");
-        debug.traceAddrInput = Add("TraceAddress", panel, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
-        debug.pcText = Text("PCText", panel, "").GetComponent<TMP_Text>();
-        debug.debugList = List("DebugList", panel);
-        Text("Id", Text("DebugPrefab", templates, ""), "");
+        debug.debugPanel = Add("DebugPanel", canvas);
+        debug.debugButton = Button("CaptureButton", debug.debugPanel, "CAPTURE");
+        debug.debugButton.GetComponent<Button>().onClick.AddPersistentListener(debug.CaptureDebug);
+        debug.traceButton = Button("TraceButton", debug.debugPanel, "TRACE");
+        debug.traceButton.GetComponent<Button>().onClick.AddPersistentListener(debug.TraceDebug);
+        Button("MapButton", debug.debugPanel, "MAP");
+        Text("MapStatusText", debug.debugPanel, "");
+        debug.traceAddrInput = Add("TraceAddress", debug.debugPanel, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+        debug.pcText = Text("PCText", debug.debugPanel, "").GetComponent<TMP_Text>();
+        debug.debugList = List("DebugList", debug.debugPanel);
+        Text("Bytes", Text("DebugPrefab", templates, ""), "");
     }
 
     // The games page: installed and available lists, remixes, game info, free space, counters and dialogs.
     static GameInterface Games(BKManager bk, BiosManager bios, GameObject api, ConfigManager config)
     {
-        GameInterface games = Add("GameInterface", canvas, typeof(GameInterface)).GetComponent<GameInterface>();
-        GameObject page = games.gameObject;
+        GameObject page = Add("GameInterface", canvas, typeof(GameInterface));
+        GameInterface games = page.GetComponent<GameInterface>();
         games.bkManager = bk.gameObject; games.biosManager = bios.gameObject; games.apiManager = api;
         games.configManager = config.gameObject;
         games.installedView = Add("InstalledView", page, typeof(CanvasGroup));
@@ -213,9 +233,10 @@ public static class Main
         for (int i = 0; i < 4; i++) Add("Segment" + i, games.freeBar, typeof(Image));
         games.segmentRemove = Add("SegmentRemove", games.installedView, typeof(SegmentDisplay)).GetComponent<SegmentDisplay>();
         games.segmentAdd = Add("SegmentAdd", games.installedView, typeof(SegmentDisplay)).GetComponent<SegmentDisplay>();
+        games.syncButton = Button("SyncButton", page, "SYNC");
+        games.syncButton.GetComponent<Button>().onClick.AddPersistentListener(games.SyncGames);
         games.zipButton = Add("ZipButton", page, typeof(CanvasGroup));
         games.resetButton = Add("ResetButton", page, typeof(CanvasGroup));
-        games.syncButton = Button("SyncButton", page, "SYNC");
         games.remixButton = Button("RemixButton", page, "REMIX");
         games.gameList = List("GameList", page);
         games.remixList = List("RemixList", page);
@@ -227,6 +248,7 @@ public static class Main
         Add("UncheckAll", roms, typeof(CanvasGroup));
         games.availableList = List("AvailableList", roms);
         games.addButton = Button("AddButton", roms, "ADD");
+        games.addButton.GetComponent<Button>().onClick.AddPersistentListener(games.AddGames);
         games.progressPanel = Panel("ProgressPanel", canvas);
         Text("Title", games.progressPanel, "");
         Text("Percent", Add("ProgressBar_Games", games.progressPanel, typeof(Slider)), "");
@@ -238,28 +260,35 @@ public static class Main
         games.spaceErrorPanel = Panel("SpaceErrorPanel", canvas);
         Text("Message", games.spaceErrorPanel, "");
 
-        foreach (string row in new[] { "InstalledPrefab", "AddedPrefab", "AvailablePrefab", "UnavailablePrefab" })
+        // Rows: clicking one toggles (or selects) it; its toggle reports the change.
+        foreach (string name in new[] { "InstalledPrefab", "AddedPrefab", "AvailablePrefab", "UnavailablePrefab" })
         {
-            GameObject item = Text(row, templates, "");
-            Text("Id", item, "");
-            Add("Toggle", item, typeof(Toggle));
-            // TODO persistent: toggle → OnOptionChanged(row), button → ToggleOption(row)
+            GameObject row = Row(name);
+            row.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(
+                name == "UnavailablePrefab" ? games.ShowUnavailableDetails : games.ToggleOption, row);
+            row.GetComponentInChildren<Toggle>().onValueChanged.AddPersistentListener<GameObject>(games.OnOptionChanged, row);
+            if (name != "AddedPrefab") continue;
+            GameObject remove = Button("RemoveButton", row, "X"), up = Button("SortUpButton", row, "^"), down = Button("SortDownButton", row, "v");
+            remove.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.RemoveOption, row);
+            up.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.SortUpOption, row);
+            down.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.SortDownOption, row);
         }
-        GameObject added = GameObject.Find("AddedPrefab");
-        foreach (string b in new[] { "RemoveButton", "SortUpButton", "SortDownButton" }) Button(b, added, "");
-        foreach (string row in new[] { "RomInfoPrefab", "MamePrefab", "RemixPrefab" })
-            Text("Text", Text(row, templates, ""), "");
+        Text("Text", Text("RomInfoPrefab", templates, ""), "");
+        Text("Description", Text("MamePrefab", templates, ""), "");
+        GameObject remix = Row("RemixPrefab");
+        remix.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.DownloadRemix, remix);
         return games;
     }
 
-    // The homebrew page (shown by ShowHomebrew; it wakes then): slot list, dialogs, the name and picture panels.
-    static void Homebrew(BKManager bk, BiosManager bios, GameObject api, ConfigManager config, GameObject gamesPage, GameObject menuPage)
+    // The homebrew page, shown by ShowHomebrew (it wakes then): slot list, dialogs, the name and picture panels.
+    // Its rows are wired by the code.
+    static void Homebrew(BKManager bk, BiosManager bios, GameObject api, ConfigManager config, GameObject gamesPage)
     {
         GameObject page = Add("HomebrewInterface", canvas);
         page.SetActive(false);
         HomebrewInterface hb = page.AddComponent<HomebrewInterface>();
         hb.bkManager = bk.gameObject; hb.biosManager = bios.gameObject; hb.apiManager = api;
-        hb.configManager = config.gameObject; hb.gamesPage = gamesPage; hb.menuPage = menuPage;
+        hb.configManager = config.gameObject; hb.gamesPage = gamesPage; hb.menuPage = bk.menu;
         hb.installedList = List("HomebrewList", page);
         hb.installedText = Text("InstalledText", page, "");
         hb.emptyText = Text("EmptyText", page, "");
@@ -268,7 +297,8 @@ public static class Main
         hb.zipButton = Button("ZipButton", page, "ADD");
         hb.zipButton.AddComponent<CanvasGroup>();
         hb.syncButton = Button("SyncButton", page, "SYNC");
-        hb.elements = new[] { Add("ListView", page, typeof(CanvasGroup)) };
+        hb.elements = new[] { hb.installedList };
+        hb.installedList.AddComponent<CanvasGroup>();
         hb.progressPanel = GameObject.Find("ProgressPanel");
         hb.infoPanel = Panel("HomebrewInfoPanel", canvas);
         Text("Message", hb.infoPanel, "");
@@ -281,9 +311,7 @@ public static class Main
         hb.nameInput = Add("NameInput", hb.namePanel, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
         hb.nameError = Text("NameError", hb.namePanel, "");
 
-        GameObject row = Button("HomebrewPrefab", templates, "");
-        Text("Id", row, "");
-        Add("Toggle", row, typeof(Toggle));
+        GameObject row = Row("HomebrewPrefab");
         foreach (string b in new[] { "SortUpButton", "SortDownButton", "ScreenshotButton" }) Button(b, row, "");
     }
 
@@ -301,12 +329,21 @@ public static class Main
         return go;
     }
 
-    // A button with its image and a label child.
+    // A button: its image, and a label.
     static GameObject Button(string name, GameObject parent, string label)
     {
         GameObject go = Add(name, parent, typeof(Image), typeof(Button));
-        go.GetComponent<Button>().image = go.GetComponent<Image>();
         Text("Label", go, label);
+        return go;
+    }
+
+    // A list row template: a button showing texts [0] title and [1] id, with a toggle.
+    static GameObject Row(string name)
+    {
+        GameObject go = Add(name, templates, typeof(Image), typeof(Button));
+        Text("Title", go, "");
+        Text("Id", go, "");
+        Add("Toggle", go, typeof(Toggle));
         return go;
     }
 
@@ -318,11 +355,19 @@ public static class Main
         return go;
     }
 
-    // A scrolled list: rows go into Viewport/ItemsButtons.
+    // A scrolled list: its rows go into Viewport/ItemsButtons.
     static GameObject List(string name, GameObject parent)
     {
         GameObject go = Add(name, parent, typeof(ScrollRect));
         Add("ItemsButtons", Add("Viewport", go));
+        return go;
+    }
+
+    // A kit or alias item (or list area) that can be dragged and dropped on.
+    static GameObject Drag(GameObject go, GameObject aliasPanel)
+    {
+        go.AddComponent<CanvasGroup>();
+        go.AddComponent<DragDrop>().settingsPanel = aliasPanel;
         return go;
     }
 }
