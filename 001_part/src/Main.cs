@@ -65,7 +65,7 @@ public static class Main
         Updates(bios, bk);
         scores.scoresText = Text("ScoresText", bios.scoresView, "");
         GameObject profileView = Add("ProfileView", canvas);
-        profile.syncButton = Button("SyncButton", profileView, "SYNC");
+        profile.syncButton = Button("ProfileSyncButton", profileView, "SYNC");
         Debugging(debug);
         GameInterface games = Games(bk, bios, api, config);
         Homebrew(bk, bios, api, config, games.gameObject);
@@ -324,7 +324,7 @@ public static class Main
 
     static GameObject Text(string name, GameObject parent, string text)
     {
-        GameObject go = Add(name, parent, typeof(TMP_Text));
+        GameObject go = Add(name, parent, typeof(RectTransform), typeof(TMP_Text));
         go.GetComponent<TMP_Text>().text = text;
         return go;
     }
