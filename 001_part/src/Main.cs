@@ -68,7 +68,7 @@ public static class Main
         profile.syncButton = Button("ProfileSyncButton", profileView, "SYNC");
         Debugging(debug);
         GameInterface games = Games(bk, bios, api, config);
-        Homebrew(bk, bios, api, config, games.gameObject);
+        Homebrew(bk, bios, api, config, games);
     }
 
     // The main menu: connect button, menu buttons, the pair and WiFi dialogs, sounds and the startup "2".
@@ -282,13 +282,13 @@ public static class Main
 
     // The homebrew page, shown by ShowHomebrew (it wakes then): slot list, dialogs, the name and picture panels.
     // Its rows are wired by the code.
-    static void Homebrew(BKManager bk, BiosManager bios, GameObject api, ConfigManager config, GameObject gamesPage)
+    static void Homebrew(BKManager bk, BiosManager bios, GameObject api, ConfigManager config, GameInterface games)
     {
         GameObject page = Add("HomebrewInterface", canvas);
         page.SetActive(false);
         HomebrewInterface hb = page.AddComponent<HomebrewInterface>();
         hb.bkManager = bk.gameObject; hb.biosManager = bios.gameObject; hb.apiManager = api;
-        hb.configManager = config.gameObject; hb.gamesPage = gamesPage; hb.menuPage = bk.menu;
+        hb.configManager = config.gameObject; hb.gamesPage = games.gameObject; hb.menuPage = bk.menu;
         hb.installedList = List("HomebrewList", page);
         hb.installedText = Text("InstalledText", page, "");
         hb.emptyText = Text("EmptyText", page, "");
@@ -299,7 +299,7 @@ public static class Main
         hb.syncButton = Button("SyncButton", page, "SYNC");
         hb.elements = new[] { hb.installedList };
         hb.installedList.AddComponent<CanvasGroup>();
-        hb.progressPanel = GameObject.Find("ProgressPanel");
+        hb.progressPanel = games.progressPanel;   // one progress dialog for both pages
         hb.infoPanel = Panel("HomebrewInfoPanel", canvas);
         Text("Message", hb.infoPanel, "");
         hb.spaceErrorPanel = Panel("HomebrewSpacePanel", canvas);
