@@ -635,7 +635,6 @@ namespace DraviDor
 
         private ComponentResult BuildRepeatComponent(BlueprintComponent comp, string baseName, int compIndex = -1)
         {
-            // Every field not listed below is left at its default on the entries.
             int builtCount = 0;
 
             for (int i = 0; i < comp.Repeat.Count; i++)
@@ -686,6 +685,12 @@ namespace DraviDor
                     Spline = comp.Spline,
                     Align = comp.Align,
                     Closed = comp.Closed,
+                    Edge = comp.Edge,
+                    ProfilePoints = comp.ProfilePoints,
+                    SmoothProfile = comp.SmoothProfile,
+                    Thickness = comp.Thickness,
+                    Angle = comp.Angle,
+                    ArchShape = comp.ArchShape,
                     Repeat = null, // clear repeat for sub-component
 
                     // Apply per-entry offset (Repeat schema: [{name?, color?, offset?, texture?}]).
@@ -1044,8 +1049,8 @@ namespace DraviDor
                 float t = (float)i / targetSamples;
                 float3 pos = container.EvaluatePosition(t);
 
-                // Transform to world space (spline GameObject may be offset from origin)
-                Vector3 worldPos = go.transform.TransformPoint((Vector3)pos);
+                // EvaluatePosition already returns world space (the spline object's transform applied)
+                Vector3 worldPos = (Vector3)pos;
 
                 // Apply anchor as the origin
                 Vector3 offset = worldPos - anchorCenter;

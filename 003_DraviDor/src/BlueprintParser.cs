@@ -412,7 +412,8 @@ namespace DraviDor
                         var entry = new RepeatEntry
                         {
                             Name = ConversionHelpers.GetString(repDict, "name"),
-                            Color = ConversionHelpers.GetString(repDict, "color")
+                            Color = ConversionHelpers.GetString(repDict, "color"),
+                            Texture = ConversionHelpers.GetString(repDict, "texture")
                         };
                         if (repDict.TryGetValue("offset", out var rOffObj) && rOffObj is IList rOffList)
                         {

@@ -215,6 +215,21 @@ namespace DraviDor
                         }
                     }
 
+                    // Repeat entries, one inline line each
+                    if (comp.Repeat != null && comp.Repeat.Count > 0)
+                    {
+                        sb.AppendLine("    repeat:");
+                        foreach (var rep in comp.Repeat)
+                        {
+                            var parts = new List<string>();
+                            if (!string.IsNullOrEmpty(rep.Name)) parts.Add($"name: {rep.Name}");
+                            if (rep.Offset != null && rep.Offset.Length >= 3) parts.Add($"offset: [{F(rep.Offset[0])}, {F(rep.Offset[1])}, {F(rep.Offset[2])}]");
+                            if (!string.IsNullOrEmpty(rep.Color)) parts.Add($"color: {rep.Color}");
+                            if (!string.IsNullOrEmpty(rep.Texture)) parts.Add($"texture: {rep.Texture}");
+                            sb.AppendLine(parts.Count > 0 ? $"      - {string.Join(", ", parts)}" : "      - {}");
+                        }
+                    }
+
                     // Surface
                     if (comp.Surface != null)
                     {
@@ -574,6 +589,22 @@ namespace DraviDor
                     list.Add(cDict);
                 }
                 dict["cutouts"] = list;
+            }
+
+            // Repeat entries
+            if (comp.Repeat != null && comp.Repeat.Count > 0)
+            {
+                var list = new List<object>();
+                foreach (var rep in comp.Repeat)
+                {
+                    var rDict = new Dictionary<string, object>();
+                    if (!string.IsNullOrEmpty(rep.Name)) rDict["name"] = rep.Name;
+                    if (rep.Offset != null) rDict["offset"] = FloatArrayToList(rep.Offset);
+                    if (!string.IsNullOrEmpty(rep.Color)) rDict["color"] = rep.Color;
+                    if (!string.IsNullOrEmpty(rep.Texture)) rDict["texture"] = rep.Texture;
+                    list.Add(rDict);
+                }
+                dict["repeat"] = list;
             }
 
             // Surface

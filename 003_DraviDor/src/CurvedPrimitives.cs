@@ -1171,8 +1171,9 @@ namespace DraviDor
                 // Annulus UVs put v = 0 on the outer edge and v = 1 on the inner.
                 uvs.Add(new Vector2(u0, v0)); uvs.Add(new Vector2(u1, v0));
                 uvs.Add(new Vector2(u1, v1)); uvs.Add(new Vector2(u0, v1));
-                tris.Add(ti); tris.Add(ti + 1); tris.Add(ti + 2);
-                tris.Add(ti); tris.Add(ti + 2); tris.Add(ti + 3);
+                // Reverse winding so the top faces up.
+                tris.Add(ti); tris.Add(ti + 2); tris.Add(ti + 1);
+                tris.Add(ti); tris.Add(ti + 3); tris.Add(ti + 2);
 
                 // Bottom annulus — y=-0.5.
                 int bi = verts.Count;
@@ -1183,9 +1184,8 @@ namespace DraviDor
                 norms.Add(botnorm); norms.Add(botnorm); norms.Add(botnorm); norms.Add(botnorm);
                 uvs.Add(new Vector2(u0, v0)); uvs.Add(new Vector2(u1, v0));
                 uvs.Add(new Vector2(u1, v1)); uvs.Add(new Vector2(u0, v1));
-                // Reverse winding so outward normal faces down.
-                tris.Add(bi); tris.Add(bi + 2); tris.Add(bi + 1);
-                tris.Add(bi); tris.Add(bi + 3); tris.Add(bi + 2);
+                tris.Add(bi); tris.Add(bi + 1); tris.Add(bi + 2);
+                tris.Add(bi); tris.Add(bi + 2); tris.Add(bi + 3);
             }
 
             mesh.SetVertices(verts);

@@ -510,7 +510,7 @@ namespace DraviDor
             {
                 Name = "front_stairs", Type = "stairs", Anchor = "base", Relation = "on-top-of",
                 Width = 1.0f, Height = FoundationHeight, Depth = StairDepth,
-                Steps = 3, Direction = "forward",
+                Steps = 3, Direction = "backward",
                 Offset = new[] { 0f, 0f, frontWallZ + PorchDepth / 2f + StairDepth / 2f },
                 Color = "gray"
             });
@@ -626,7 +626,7 @@ namespace DraviDor
                 {
                     Name = "back_stairs", Type = "stairs", Anchor = "base", Relation = "on-top-of",
                     Width = StairWidth, Height = FoundationHeight, Depth = StairDepth,
-                    Steps = 3, Direction = "backward",
+                    Steps = 3, Direction = "forward",
                     Offset = new[] { 0f, 0f, stairWallZ },
                     Color = "gray"
                 });
@@ -691,18 +691,20 @@ namespace DraviDor
             }
             else
             {
-                // Split windows: half on left, half on right of center door
+                // Split windows: half on left, half on right of center door, each half spaced
+                // between the wall edge and the edge of the door clearance.
                 int leftCount = count / 2;
                 int rightCount = count - leftCount;
 
                 float halfW = wallWidth / 2f;
-                float leftSpacing = halfW / (leftCount + 1);
+                float clear = doorClearance / 2f;
+                float leftSpacing = (halfW - clear) / (leftCount + 1);
                 for (int i = 0; i < leftCount; i++)
                     positions[i] = -halfW + leftSpacing * (i + 1);
 
-                float rightSpacing = halfW / (rightCount + 1);
+                float rightSpacing = (halfW - clear) / (rightCount + 1);
                 for (int i = 0; i < rightCount; i++)
-                    positions[leftCount + i] = rightSpacing * (i + 1);
+                    positions[leftCount + i] = clear + rightSpacing * (i + 1);
             }
 
             return positions;

@@ -330,8 +330,10 @@ namespace DraviDor
                     var euler = delta.NewRotation.eulerAngles;
                     // Replace all rotation specs with the new Euler rotation
                     var newRotations = new List<RotationSpec>();
-                    if (Mathf.Abs(euler.x) > 0.1f) newRotations.Add(new RotationSpec { Axis = "X", Degrees = euler.x });
+                    // Unity Euler angles compose as Y, then X, then Z in local space, the order the
+                    // resolver applies the specs in.
                     if (Mathf.Abs(euler.y) > 0.1f) newRotations.Add(new RotationSpec { Axis = "Y", Degrees = euler.y });
+                    if (Mathf.Abs(euler.x) > 0.1f) newRotations.Add(new RotationSpec { Axis = "X", Degrees = euler.x });
                     if (Mathf.Abs(euler.z) > 0.1f) newRotations.Add(new RotationSpec { Axis = "Z", Degrees = euler.z });
                     // An identity rotation leaves no axes and clears Rotations to null.
                     comp.Rotations = newRotations.Count > 0 ? newRotations : null;

@@ -65,6 +65,14 @@ public static class StairsMeshBuilder {
             new Vector3(-halfW, -0.5f, 0.5f),
             Vector3.down);
 
+        // Back face (full-height wall behind the top step)
+        AddQuad(verts, norms, tris, uvs,
+            new Vector3(halfW, -0.5f, 0.5f),
+            new Vector3(halfW, 0.5f, 0.5f),
+            new Vector3(-halfW, 0.5f, 0.5f),
+            new Vector3(-halfW, -0.5f, 0.5f),
+            Vector3.forward);
+
         // Sides follow the staircase profile (zigzag cut)
         for (int i = 0; i < steps; i++) {
             // Each side quad is a column from the floor up to its tread, so the steps columns
@@ -110,9 +118,9 @@ public static class StairsMeshBuilder {
         // Copies must have negated normals so lighting/AO computes correctly for both sides.
         int baseVertCount = verts.Count;
         int baseTriCount = tris.Count;
-        // Each step adds 16 vertices and the floor adds 4, and the copy doubles the total. Under
-        // the default 16-bit index format, 2047 steps is the most that fits: (16 × 2047 + 4) × 2 =
-        // 65,512 vertices.
+        // Each step adds 16 vertices and the floor and back add 8, and the copy doubles the total.
+        // Under the default 16-bit index format, 2047 steps is the most that fits: (16 × 2047 + 8)
+        // × 2 = 65,520 vertices.
         for (int i = 0; i < baseVertCount; i++) {
             verts.Add(verts[i]);
             norms.Add(-norms[i]);
