@@ -9,9 +9,7 @@ static class Example
 {
     static T Load<T>(string file) where T : ScriptableObject
     {
-        var asset = ScriptableObject.CreateInstance<T>();
-        JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file)), asset);
-        return asset;
+        return JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file)));
     }
 
     static void Main()

@@ -691,20 +691,20 @@ namespace DraviDor
             }
             else
             {
-                // Split windows: half on left, half on right of center door, each half spaced
-                // between the wall edge and the edge of the door clearance.
+                // Split windows: half on left, half on right of center door. Each half spans from
+                // the wall edge to the edge of the door clearance, with equal gaps between windows.
                 int leftCount = count / 2;
                 int rightCount = count - leftCount;
 
                 float halfW = wallWidth / 2f;
                 float clear = doorClearance / 2f;
-                float leftSpacing = (halfW - clear) / (leftCount + 1);
+                float leftSpacing = (halfW - clear + WindowWidth) / (leftCount + 1);
                 for (int i = 0; i < leftCount; i++)
-                    positions[i] = -halfW + leftSpacing * (i + 1);
+                    positions[i] = -halfW - WindowWidth / 2f + leftSpacing * (i + 1);
 
-                float rightSpacing = (halfW - clear) / (rightCount + 1);
+                float rightSpacing = (halfW - clear + WindowWidth) / (rightCount + 1);
                 for (int i = 0; i < rightCount; i++)
-                    positions[leftCount + i] = clear + rightSpacing * (i + 1);
+                    positions[leftCount + i] = clear - WindowWidth / 2f + rightSpacing * (i + 1);
             }
 
             return positions;
