@@ -19,7 +19,7 @@ namespace DraviDorTests
 
         static SpatialResolver Build(Blueprint bp, out BlueprintBuilder.BuildResult result)
         {
-            var root = new GameObject("BuildRoot").transform;
+            var root = new GameObject("Root").transform;
             var res = new SpatialResolver(root, Load<ComponentLibrary>("default_library.json"), Sheet);
             result = new BlueprintBuilder(res, root).Build(bp);
             return res;
@@ -36,7 +36,7 @@ namespace DraviDorTests
         static void Near(Vector3 want, Vector3 got) => Assert.True((want - got).magnitude < 0.01f, $"{want} != {got}");
 
         [Fact]
-        public void BuildsPrimitivesCutoutsRepeatsAndSkipsUnknownType()
+        public void BuildsPrimitivesCutoutsRepeatsAndUnknownType()
         {
             var bp = Parse(@"{'name':'slab','anchor':'base','relation':'on-top-of','width':8,'height':0.2,'depth':6},
  {'name':'wall','anchor':'slab','relation':'on-top-of','width':6,'height':2.5,'depth':0.2,'offset':[0,0,2],'color':'cream',
@@ -58,11 +58,11 @@ namespace DraviDorTests
             var lamp = res.PlacedObjects["lamp"].Bounds;
             Near(2.1f, lamp.max.z);
             Near(3f, lamp.max.x);
-            // Plates around the openings; one carved mesh around the porthole.
+            // Plates around the openings, a carved mesh around the porthole.
             var plates = T(res, "wall").GetComponentsInChildren<Renderer>().Select(p => p.bounds).ToList();
             Assert.True(plates.Count > 4);
-            foreach (var hole in new[] { "door", "win_0", "win_1" })
-                Assert.DoesNotContain(plates, p => p.Contains(res.PlacedObjects[hole].Bounds.center));
+            foreach (var c in new[] { "door", "win_0", "win_1" }.Select(h => res.PlacedObjects[h].Bounds.center))
+                Assert.DoesNotContain(plates, p => Vector3.Max(p.min, Vector3.Min(p.max, c)) == c);
             var mf = T(res, "round_wall").GetComponentsInChildren<MeshFilter>().Single(f => f.sharedMesh != null);
             var v = mf.sharedMesh.vertices.Select(p => mf.transform.TransformPoint(p)).ToArray();
             var hub = res.PlacedObjects["porthole"].Bounds.center;
@@ -77,7 +77,7 @@ namespace DraviDorTests
         public void BuildsArraysPathWallSurfaceAndCompound()
         {
             // A spline on a moved object (its EvaluatePosition is in world space).
-            var pathGo = new GameObject("LanternPath");
+            var pathGo = new GameObject("Lanterns");
             pathGo.transform.position = new Vector3(10, 0, 0);
             var spline = pathGo.AddComponent<SplineContainer>().Spline;
             foreach (var x in new[] { 0f, 1.5f, 3f }) spline.Add(new BezierKnot(new Vector3(x, 0, 0)));
@@ -85,7 +85,7 @@ namespace DraviDorTests
  {'name':'shed','anchor':'slab','relation':'on-top-of','width':3,'height':2,'depth':0.2,'offset':[0,0,-2],'color':'cream'},
  {'name':'shutter','anchor':'shed','relation':'array-on-face','face':'front','count':3,'width':0.4,'height':0.9,'depth':0.05},
  {'name':'pot','anchor':'slab','relation':'array-on-path','count':4,'path':[[-3,0.3,-1],[0,0.3,0],[3,0.3,-1]],'width':0.3,'height':0.4,'depth':0.3},
- {'name':'lantern','relation':'array-on-path','count':2,'spline':'LanternPath','width':0.2,'height':0.2,'depth':0.2},
+ {'name':'lantern','relation':'array-on-path','count':2,'spline':'Lanterns','width':0.2,'height':0.2,'depth':0.2},
  {'name':'stones','anchor':'base','relation':'on-top-of','height':1.0,'path':[[-4,0,4],[0,0,5],[4,0,4]],'wall':{'seed':1},'color':'gray'},
  {'name':'siding','anchor':'slab','relation':'on-top-of','width':2,'height':1,'depth':0.2,'offset':[-3,0,0],'surface':{'tile_width':0.4,'tile_height':0.2,'seed':3,'color':'white'}},
  {'name':'frame','type':'window_frame','anchor':'shed','relation':'on-face','face':'front','width':0.88,'height':0.88}");
@@ -127,11 +127,11 @@ namespace DraviDorTests
             Assert.Equal(C("dark_gray"), Col(T(res, "back_door").GetChild(0)));
             foreach (var rail in new[] { "rail_fl", "rail_left" })
                 Assert.All(T(res, rail).GetComponentsInChildren<Renderer>(), p => Assert.Equal(C("light_gray"), p.sharedMaterial.color));
-            // Front windows keep clear of the door (at width 6 they used to overlap it).
+            // Front windows keep clear of the door (at width 6 they overlapped it).
             var cuts = bp.Components.Single(c => c.Name == "front_wall").Cutouts;
             foreach (var w in cuts.Skip(1))
                 Assert.True(Mathf.Abs(w.X - cuts[0].X) >= (w.Width + cuts[0].Width) / 2f, w.Name);
-            // Both stairs rise toward the deck or house they serve.
+            // Stairs rise toward the deck or house they serve.
             foreach (var name in new[] { "front_stairs", "back_stairs" })
             {
                 var t = T(res, name);
