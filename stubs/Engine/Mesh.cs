@@ -65,6 +65,7 @@ namespace UnityEngine
             if (channel == 0) m_UV = uvs.ToArray();
         }
         public void SetColors(Color[] c) { m_Colors = Copy(c); }
+        public Color[] colors { get { return Copy(m_Colors); } }
 
         public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh); }
         public void SetTriangles(int[] tris, int submesh)
