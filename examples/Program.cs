@@ -9,7 +9,9 @@ static class Example
 {
     static T Load<T>(string file) where T : ScriptableObject
     {
-        return JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file)));
+        T asset = ScriptableObject.CreateInstance<T>();
+        JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file)), asset);
+        return asset;
     }
 
     static void Main()

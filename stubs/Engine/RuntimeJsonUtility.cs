@@ -31,6 +31,13 @@ namespace UnityEngine
                 return (T)ReadValue(doc.RootElement, typeof(T));
         }
 
+        // The form for ScriptableObjects and MonoBehaviours, which are created by the engine, not by the text.
+        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        {
+            using (JsonDocument doc = JsonDocument.Parse(json))
+                Fill(doc.RootElement, objectToOverwrite);
+        }
+
         static IEnumerable<FieldInfo> Fields(Type t)
         {
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
@@ -110,13 +117,17 @@ namespace UnityEngine
             }
             // Fields missing from the text keep the values the class starts with.
             object obj = Activator.CreateInstance(t, true);
-            if (e.ValueKind != JsonValueKind.Object) return obj;
-            foreach (FieldInfo f in Fields(t))
+            if (e.ValueKind == JsonValueKind.Object) Fill(e, obj);
+            return obj;
+        }
+
+        static void Fill(JsonElement e, object obj)
+        {
+            foreach (FieldInfo f in Fields(obj.GetType()))
             {
                 if (e.TryGetProperty(f.Name, out JsonElement fe))
                     f.SetValue(obj, ReadValue(fe, f.FieldType));
             }
-            return obj;
         }
     }
 }

@@ -14,7 +14,12 @@ namespace DraviDorTests
     {
         public BuildTests() { Player.Reset(); }
 
-        static T Load<T>(string file) => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file)));
+        static T Load<T>(string file) where T : ScriptableObject
+        {
+            T asset = ScriptableObject.CreateInstance<T>();
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file)), asset);
+            return asset;
+        }
         static readonly Stylesheet Sheet = Load<Stylesheet>("spatial_atlas.json");
 
         static SpatialResolver Build(Blueprint bp, out BlueprintBuilder.BuildResult result)
