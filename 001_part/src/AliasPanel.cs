@@ -10,8 +10,24 @@ public class AliasPanel : MonoBehaviour
 {
     public GameObject aliasList;
     public GameObject aliasPrefab;
+    public GameObject configManager;
+    public GameObject kitList;
+    public GameObject kitPrefab;
 
     private List<GameObject> aliasItems = new List<GameObject>();
+
+    /// <summary>
+    /// Lists the saved kits (ConfigManager.GetBitkits), the names that can be dragged onto the aliases.
+    /// </summary>
+    void OnEnable()
+    {
+        foreach (string kit in configManager.GetComponent<ConfigManager>().GetBitkits())
+        {
+            GameObject item = Instantiate(kitPrefab);
+            item.transform.SetParent(kitList.transform, false);
+            item.GetComponentInChildren<TMP_Text>().text = kit;
+        }
+    }
 
     /// <summary>
     /// A kit dropped on the alias list becomes a new alias, unless it is one already.

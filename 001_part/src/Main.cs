@@ -136,9 +136,9 @@ public static class Main
         aliases.aliasList = aliasView.transform.Find("ItemsButtons").gameObject;
         aliases.aliasPrefab = Drag(Text("AliasPrefab", templates, ""), panel);
         GameObject kitView = Drag(List("BitkitList", panel).transform.Find("Viewport").gameObject, panel);
-        // Nothing in the code lists the kits, so the saved ones are listed here, as the app starts.
-        foreach (string kit in PlayerPrefs.GetString("Bitkits", "").Split('|', StringSplitOptions.RemoveEmptyEntries))
-            Drag(Text("Kit", kitView.transform.Find("ItemsButtons").gameObject, kit), panel);
+        aliases.configManager = config.gameObject;
+        aliases.kitList = kitView.transform.Find("ItemsButtons").gameObject;
+        aliases.kitPrefab = Drag(Text("KitPrefab", templates, ""), panel);
     }
 
     // The updates page: firmware and BIOS info, notes, cores (options), install filter and the dialogs.

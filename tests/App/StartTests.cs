@@ -144,11 +144,11 @@ public class StartTests : IDisposable
         PlayerPrefs.SetString("Bitkits", "BK-1200|BK-1300");
         Start(Server);
         const string second = "BitkitList/Viewport/ItemsButtons/#1";
-        Run("call AliasList/Viewport.OnDrop Kit");
+        Run("call AliasList/Viewport.OnDrop KitPrefab(Clone)");
         Assert.Equal("BK-1200", Texts("AliasList"));
         Run("call AliasPrefab(Clone).OnDrop " + second);
         Assert.Equal("BK-1300", Texts("AliasList"));
-        Run("call AliasList/Viewport.OnDrop Kit");
+        Run("call AliasList/Viewport.OnDrop KitPrefab(Clone)");
         Assert.Equal("BK-1300,BK-1200", Texts("AliasList"));
         Run("call BitkitList/Viewport.OnDrop " + second);
         Assert.Equal("BK-1200", Texts("AliasList"));
