@@ -46,16 +46,14 @@ public static class Main
         BKManager bk = Add("BKManager", null, typeof(BKManager)).GetComponent<BKManager>();
         ConfigManager config = Add("ConfigManager", null, typeof(ConfigManager)).GetComponent<ConfigManager>();
         DebugManager debug = Add("DebugManager", null, typeof(DebugManager)).GetComponent<DebugManager>();
-        ScoresInterface scores = Add("ScoresInterface", null, typeof(ScoresInterface)).GetComponent<ScoresInterface>();
         ProfileInterface profile = Add("ProfileInterface", null, typeof(ProfileInterface)).GetComponent<ProfileInterface>();
 
         bk.bleInterface = ble; bk.serialInterface = serial; bk.tcpInterface = tcp; bk.biosManager = bios.gameObject;
         bk.apiManager = api; bk.configManager = config.gameObject;
-        bk.scoresInterface = scores.gameObject; bk.profileInterface = profile.gameObject;
+        bk.profileInterface = profile.gameObject;
         bios.bkManager = bk.gameObject; bios.bleInterface = ble; bios.serialInterface = serial; bios.apiManager = api;
         bios.configManager = config.gameObject; bios.debugManager = debug.gameObject;
         config.bkManager = bk.gameObject;
-        scores.apiManager = api;
         profile.biosManager = bios.gameObject;
 
         GameObject downloadPanel = Panel("DownloadPanel", canvas);
@@ -63,7 +61,11 @@ public static class Main
         Menu(bk, downloadPanel);
         Settings(config, downloadPanel);
         Updates(bios, bk);
-        scores.scoresText = Text("ScoresText", bios.scoresView, "");
+        // The scores list is the uploader's: it refreshes when the uploader is shown.
+        ScoresInterface scores = bk.uploader.AddComponent<ScoresInterface>();
+        scores.apiManager = api;
+        scores.scoresText = Text("ScoresText", bk.uploader, "");
+        bk.scoresInterface = bk.uploader;
         GameObject profileView = Add("ProfileView", canvas);
         profile.syncButton = Button("ProfileSyncButton", profileView, "SYNC");
         Debugging(debug);

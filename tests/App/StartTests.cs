@@ -145,12 +145,12 @@ public class StartTests : IDisposable
         Start(Server);
         const string second = "BitkitList/Viewport/ItemsButtons/#1";
         Run("call AliasList/Viewport.OnDrop KitPrefab(Clone)");
-        Assert.Equal("BK-1200", Texts("AliasList"));
+        Assert.Equal("BK1200", Texts("AliasList"));
         Run("call AliasPrefab(Clone).OnDrop " + second);
-        Assert.Equal("BK-1300", Texts("AliasList"));
+        Assert.Equal("BK1300", Texts("AliasList"));
         Run("call AliasList/Viewport.OnDrop KitPrefab(Clone)");
-        Assert.Equal("BK-1300,BK-1200", Texts("AliasList"));
+        Assert.Equal("BK1300,BK1200", Texts("AliasList"));
         Run("call BitkitList/Viewport.OnDrop " + second);
-        Assert.Equal("BK-1200", Texts("AliasList"));
+        Assert.Equal("BK1200", Texts("AliasList"));
     }
 }
