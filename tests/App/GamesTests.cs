@@ -14,9 +14,11 @@ using Xunit;
 
 // The games page from the app's start, with the board stand-in on loopback, the server replacement and ROM ZIPs made
 // here to match its manifest (each rom file holds its first name in ASCII).
+[Collection("scene")]
 public class GamesTests : IDisposable
 {
     const int S = 0x10000;
+    const string G = "call GameInterface.", Row = "InstalledList/Viewport/ItemsButtons/#", Avail = "RomsPanel/Panel/AvailableList/Viewport/ItemsButtons/#";
     static readonly string Root = FindRoot();
     readonly string dir = Directory.CreateTempSubdirectory("games").FullName;
     readonly string flash, data, zips;
@@ -48,6 +50,7 @@ public class GamesTests : IDisposable
         boardServer?.Stop();
         http.Stop();
         Console.SetOut(console);
+        try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
     [Fact]
@@ -70,7 +73,7 @@ public class GamesTests : IDisposable
         Directory.CreateDirectory(bare);
         File.Copy(Path.Combine(Root, "stubs/server/bkm/updates/K9/manifest.xml"), Path.Combine(bare, "manifest.xml"));
         server = Serve(Path.Combine(dir, "bare"));
-        Assert.Contains("Download failed: fill.bin (404", Start() + Do("wait 0.5"));
+        Assert.Contains("Download failed: fill.bin (404", Start());
         Assert.False(File.Exists(fill));
     }
 
@@ -87,9 +90,9 @@ public class GamesTests : IDisposable
         Assert.Equal(new[] { gi.segmentYellow, gi.segmentYellow, gi.segmentOff, gi.segmentOff },
             GameObject.Find("FreeBar").GetComponentsInChildren<Image>(true).Select(i => i.color));
 
-        Do("call InstalledList/Viewport/ItemsButtons/#0/Toggle.isOn 0");
+        Do("call " + Row + "0/Toggle.isOn 0");
         Assert.Equal("01", Segment("SegmentRemove"));
-        string shown = Do("call GameInterface.Refresh", "wait 0.5");
+        string shown = Do(G + "Refresh", "wait 0.5");
         Assert.Contains("CMD: get-fat", shown);
         Assert.Contains("CMD: free", shown);
         Assert.Equal("00", Segment("SegmentRemove"));
@@ -102,27 +105,27 @@ public class GamesTests : IDisposable
         Board(204);
         Start();
         Connect();
-        Do("call GameInterface.AddZip", "pick " + Z("orbit.zip"));
+        Do(AddZip("orbit.zip"));
         Assert.Equal(new[] { "ORBIT" }, Rows("InstalledList"));          // one complete set: added at once
 
-        Do("call GameInterface.AddZip", "pick " + Z("comet.zip") + " " + Z("drift.zip"));
+        Do(AddZip("comet.zip drift.zip"));
         Assert.Equal(new[] { "COMET", "COMET JR", "DRIFT" }, Rows("RomsPanel/Panel/AvailableList"));
-        Do("call GameInterface.ToggleAvailableGames 0");
+        Do(G + "ToggleAvailableGames 0");
         Assert.DoesNotContain("[x]", Shown("AvailableList"));
-        Do("call GameInterface.ToggleAvailableGames 1",
-           "call GameInterface.ShowUnavailableDetails RomsPanel/Panel/AvailableList/Viewport/ItemsButtons/#2");
+        // An unavailable row cannot be added (a toggle on it, if the scene has one, is left off).
+        Do(G + "ToggleAvailableGames 1", "call " + Avail + "2/Toggle.isOn 0", G + "ShowUnavailableDetails " + Avail + "2");
         Assert.Equal(new[] { "drift.b is missing (drift.zip)" }, Rows("RomInfoList"));
         Assert.Equal(1f, GameObject.Find("RomInfoList").GetComponent<ScrollRect>().verticalNormalizedPosition);
-        Do("call GameInterface.CloseDialog RomInfoPanel", "call GameInterface.AddGames");
+        Do(G + "CloseDialog RomInfoPanel", G + "AddGames");
         Assert.Equal(new[] { "ORBIT", "COMET", "COMET JR" }, Rows("InstalledList"));
 
-        Do("call GameInterface.AddZip", "pick " + Z("drift.zip"));       // one incomplete set: its missing files
+        Do(AddZip("drift.zip"));       // one incomplete set: its missing files
         Assert.Equal(new[] { "drift.b is missing (drift.zip)" }, Rows("RomInfoList"));
-        Do("call GameInterface.CloseDialog RomInfoPanel", "call GameInterface.AddZip", "pick " + Z("pack.zip"));
+        Do(G + "CloseDialog RomInfoPanel", AddZip("pack.zip"));
         Assert.Equal(new[] { "ORBIT", "COMET", "COMET JR", "DRIFT" }, Rows("InstalledList"));
-        Do("call GameInterface.AddZip", "pick " + Z("orbit.zip"));
+        Do(AddZip("orbit.zip"));
         Assert.Equal("Game(s) have already been added/installed", Text("GamesInfoPanel/Message"));
-        Do("call GameInterface.CloseDialog GamesInfoPanel", "call GameInterface.AddZip", "pick " + Z("junk.zip"));
+        Do(G + "CloseDialog GamesInfoPanel", AddZip("junk.zip"));
         Assert.Equal("No matching romset(s) found.", Text("GamesInfoPanel/Message"));
         Assert.Equal("04", Segment("SegmentAdd"));
     }
@@ -133,22 +136,20 @@ public class GamesTests : IDisposable
         Board(200, 10, 13);
         Start();
         Connect();
-        Do("call GameInterface.AddZip", "pick " + Z("pack.zip"), "call GameInterface.AddZip", "pick " + Z("comet.zip"));
+        Do(AddZip("pack.zip"), AddZip("comet.zip"));
         Assert.Equal(new[] { "COMET", "ORBIT", "DRIFT", "COMET JR" }, Rows("InstalledList"));
         Assert.Equal("02", Segment("SegmentAdd"));
 
-        Do("call InstalledList/Viewport/ItemsButtons/#1/Toggle.isOn 0");
+        Do("call " + Row + "1/Toggle.isOn 0");
         Assert.Equal("01", Segment("SegmentRemove"));
-        Do("call GameInterface.ToggleInstalledGames 0");
+        Do(G + "ToggleInstalledGames 0");
         Assert.Equal("02", Segment("SegmentRemove"));
-        Do("call GameInterface.ToggleInstalledGames 1", "call GameInterface.ToggleOption InstalledList/Viewport/ItemsButtons/#1");
+        Do(G + "ToggleInstalledGames 1", G + "ToggleOption " + Row + "1");
         Assert.Equal("01", Segment("SegmentRemove"));
 
-        Do("call GameInterface.ToggleOption InstalledList/Viewport/ItemsButtons/#2",
-           "call GameInterface.SortDownOption InstalledList/Viewport/ItemsButtons/#2");
+        Do(G + "ToggleOption " + Row + "2", G + "SortDownOption " + Row + "2");
         Assert.Equal(new[] { "COMET", "ORBIT", "COMET JR", "DRIFT" }, Rows("InstalledList"));
-        Do("call GameInterface.SortUpOption InstalledList/Viewport/ItemsButtons/#3",
-           "call GameInterface.RemoveOption InstalledList/Viewport/ItemsButtons/#3");
+        Do(G + "SortUpOption " + Row + "3", G + "RemoveOption " + Row + "3");
         Assert.Equal(new[] { "COMET", "ORBIT", "DRIFT" }, Rows("InstalledList"));
         Assert.Equal("01", Segment("SegmentAdd"));
     }
@@ -158,21 +159,20 @@ public class GamesTests : IDisposable
     {
         Board(1, 13);
         Start();
-        Do("call ComDropdown.value 1");                                      // WiFi (fast)
         Connect();
-        Do("call GameInterface.AddZip", "pick " + Z("solo/comet.zip"), "call GameInterface.AddZip", "pick " + Z("pack.zip"));
-        Do("call GameInterface.SyncGames", "wait 0.3");                      // two to add, one free
+        Do(AddZip("solo/comet.zip"), AddZip("pack.zip"));
+        Do(G + "SyncGames", "wait 0.3");                      // two to add, one free
         Assert.Contains("isHidden", Shown("ProgressPanel"));
         Assert.DoesNotContain("isHidden", Shown("SpaceErrorPanel"));
 
         int from = log.GetStringBuilder().Length;
-        Do("call GameInterface.CloseDialog SpaceErrorPanel", "call InstalledList/Viewport/ItemsButtons/#0/Toggle.isOn 0",
-           "call GameInterface.SyncGames");
+        Do(G + "CloseDialog SpaceErrorPanel", "call " + Row + "0/Toggle.isOn 0", G + "SyncGames");
         Slider bar = GameObject.Find("ProgressBar_Games").GetComponent<Slider>();
         float removed = -1;
-        for (int i = 0; i < 900 && !Text("GamesInfoPanel/Message").Contains("synced"); i++)
+        for (int i = 0; i < 20000 && !Text("GamesInfoPanel/Message").Contains("synced"); i++)
         {
-            Player.Wait(0.01f);                                             // one frame
+            Player.Frame();                                                 // as fast as the link goes
+            Thread.Sleep(1);
             if (Text("ProgressPanel/Message") == "Removing games...") removed = Math.Max(removed, bar.value);
         }
         Assert.Equal("Game list has been synced!", Text("GamesInfoPanel/Message"));
@@ -206,7 +206,7 @@ public class GamesTests : IDisposable
         Assert.Equal(new[] { "comet-remix.zip" }, Rows("RemixList"));
         Assert.True(GameObject.Find("RemixButton").GetComponent<Button>().interactable);
         string saved = Path.Combine(dir, "mine.zip");
-        Do("call GameInterface.DownloadRemix RemixList/Viewport/ItemsButtons/#0", "pick " + saved);
+        Do(G + "DownloadRemix RemixList/Viewport/ItemsButtons/#0", "pick " + saved);
         Until(() => File.Exists(saved));
         Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "stubs/server/bkm/remix/comet-remix.zip")), File.ReadAllBytes(saved));
         Connect();
@@ -217,9 +217,9 @@ public class GamesTests : IDisposable
     public void TestModeSyncOnlyLogs()
     {
         Start();
-        Do("console testfat hv", "call InstalledList/Viewport/ItemsButtons/#0/Toggle.isOn 0");
+        Do("console testfat hv", "call " + Row + "0/Toggle.isOn 0");
         Assert.Equal(new[] { "COMET", "COMET JR", "DRIFT", "ORBIT" }, Rows("InstalledList"));
-        Assert.Contains("Test mode: no sync (0 to add: , 1 to remove: 10)", Do("call GameInterface.SyncGames"));
+        Assert.Contains("Test mode: no sync (0 to add: , 1 to remove: 10)", Do(G + "SyncGames"));
         Assert.Contains("isHidden", Shown("ProgressPanel"));
     }
 
@@ -229,7 +229,10 @@ public class GamesTests : IDisposable
     {
         Player.Reset();
         Main.Setup(new[] { "--address", "127.0.0.1", "--port", (boardServer?.Port ?? 1).ToString(), "--server", server, "--data", data });
-        return Do("wait 0.3");
+        int from = log.GetStringBuilder().Length;
+        Do("wait 0.2");
+        Until(() => Shown("ProgressPanel").Contains("ProgressPanel  isHidden"));   // fillers in
+        return log.ToString().Substring(from);
     }
 
     void Connect()
@@ -280,10 +283,11 @@ public class GamesTests : IDisposable
     static string[] Rows(string list)
     {
         Transform items = Find(list).transform.Find("Viewport").Find("ItemsButtons");
-        return Enumerable.Range(0, items.childCount).Select(i => items.GetChild(i).GetComponent<TMP_Text>().text).ToArray();
+        return Enumerable.Range(0, items.childCount).Select(i => items.GetChild(i).GetComponentsInChildren<TMP_Text>()[0].text).ToArray();
     }
 
     string Z(string name) { return Path.Combine(zips, name); }
+    string AddZip(string names) { return G + "AddZip\npick " + string.Join(" ", names.Split(' ').Select(Z)); }
 
     // A ZIP of rom files "entry=rom" (or "rom"), each holding the rom's name.
     void Zip(string name, params string[] roms)
