@@ -1,0 +1,251 @@
+extern alias board;
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The homebrew page from the app's start, with the board stand-in on loopback, the server replacement (StartTests')
+// and ZIPs and a PNG made here.
+[Collection("scene")]
+public class HomebrewTests : IDisposable
+{
+    const int S = 0x10000;
+    const string List = "HomebrewInterface/HomebrewList/Viewport/ItemsButtons/";
+    static readonly string Server = (string)typeof(StartTests).GetField("Server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    readonly string dir = Directory.CreateTempSubdirectory("homebrew").FullName;
+    readonly string flash, data;
+    board::Board.BoardServer boardServer;
+
+    public HomebrewTests()
+    {
+        flash = Path.Combine(dir, "flash.bin");
+        data = Application.persistentDataPath = Path.Combine(dir, "data");
+        Zip("My_Drift_Hack!.zip", "roms/drift.a", "roms/drift.b", "__MACOSX/roms/._drift.a", "readme.txt");
+        Zip("orbit_deluxe.zip", "orbit.rom");
+        using (ZipArchive a = ZipFile.Open(Path.Combine(dir, "huge.zip"), ZipArchiveMode.Create))
+            using (Stream s = a.CreateEntry("orbit.rom").Open()) s.Write(new byte[48 * S + 1]);
+        File.WriteAllBytes(Path.Combine(dir, "shot.png"), Png());
+    }
+
+    public void Dispose()
+    {
+        Player.Reset();
+        boardServer?.Stop();
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void PageShowsTheBoardsSlotsWithTheLocalCopyAndLeaves()
+    {
+        Homebrew.LocalCopy copy = Homebrew.LoadLocal("HB7");
+        copy.slots[0].title = "ALPHA";
+        copy.slots[0].baseId = 13;
+        copy.slots[1].title = "NOT ON BOARD";
+        Homebrew.SaveLocal("HB7", copy);
+        Board(100, 186, 188, 10);
+        Open();
+        Assert.Equal(new[] { "ALPHA  (ORBIT)|186", "HOMEBREW 3|188" }, Rows());
+        Assert.Equal("(2)", Text("HomebrewInterface/InstalledText"));
+        Assert.False(GameObject.Find("SyncButton").GetComponent<Button>().interactable);
+
+        Do("call HomebrewInterface.ShowGames");
+        Assert.NotNull(GameObject.Find("GameInterface"));
+        Assert.Null(GameObject.Find("HomebrewInterface"));
+        Do("call HomebrewInterface.ShowHomebrew", "call HomebrewInterface.ShowMenu");
+        Assert.NotNull(GameObject.Find("Menu"));
+        Assert.Null(GameObject.Find("HomebrewInterface"));
+    }
+
+    [Fact]
+    public void AddZipBuildsThePackedPackIntoAFreeSlotOrSaysItIsTooLarge()
+    {
+        Board(100, 186);
+        Open();
+        Do("call HomebrewInterface.AddZip", "pick " + Z("My_Drift_Hack!.zip"));
+        Assert.Equal("MY DRIFT HACK  (DRIFT)|187", Rows()[1]);
+        byte[] pack = File.ReadAllBytes(Directory.GetFiles(Path.Combine(data, "homebrew"), "pack*.bin").Single());
+        Assert.Equal(S, pack.Length);
+        byte[] raw = PackLZ.Decompress(pack);                                                        // =9999 pads to 64 KB
+        Assert.Equal("roms/drift.aroms/drift.b", Encoding.ASCII.GetString(raw, 0, 24));
+        Assert.Equal(S, raw.Length);
+
+        Do("call HomebrewInterface.AddZip", "pick " + Z("huge.zip"));
+        Assert.Equal("This game is larger than a game slot (48 sectors).", Text("HomebrewInfoPanel/Message"));
+        Assert.Equal(2, Rows().Length);
+    }
+
+    [Fact]
+    public void RenameKeepsOnlyTheCharactersTheNameFieldTakes()
+    {
+        Board(100);
+        Open();
+        Do("call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#0.onClick",
+           "call NameInput.text \"drift! pro_2 \u00fc+x\"", "call HomebrewInterface.SubmitName");
+        Assert.StartsWith("DRIFT PRO2 +X  ", Rows()[0]);
+
+        Do("call " + List + "#0.onClick", "call NameInput.text !!!", "call HomebrewInterface.SubmitName");
+        Assert.Equal("Letters, digits, space . - + only", Text("NamePanel/NameError"));
+        Do("call HomebrewInterface.CancelName");
+        Assert.StartsWith("DRIFT PRO2 +X  ", Rows()[0]);
+        Assert.Contains("isHidden", Do("show NamePanel"));
+    }
+
+    [Fact]
+    public void ScreenshotFromAPngIsConvertedAndPreviewed()
+    {
+        Board(100, 186);
+        Open();
+        Do("call " + List + "#0/ScreenshotButton.onClick", "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"));
+        Texture2D preview = (Texture2D)GameObject.Find("PreviewImage").GetComponent<RawImage>().texture;
+        Assert.Equal(144 * 3, preview.width);
+        Color32 centre = preview.GetPixels32()[56 * 3 * preview.width + 72 * 3];
+        Assert.True(centre.r > 150 && centre.g < 100 && centre.b < 100);
+        Do("call HomebrewInterface.CancelAdd");
+        Assert.False(GameObject.Find("SyncButton").GetComponent<Button>().interactable);
+
+        Do("call " + List + "#0/ScreenshotButton.onClick", "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"),
+           "call HomebrewInterface.ConfirmAdd");
+        Assert.Equal(Color.green, Label(0).color);
+        Assert.True(GameObject.Find("SyncButton").GetComponent<Button>().interactable);
+    }
+
+    [Fact]
+    public void ReorderNewSlotsAndSwitchSlotsOff()
+    {
+        Board(100, 186);
+        Open();
+        Do("call HomebrewInterface.AddZip", "pick " + Z("My_Drift_Hack!.zip"), "call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"));
+        Assert.Equal(new[] { "186", "187", "188" }, Rows().Select(r => r.Split('|')[1]));
+        Do("call " + List + "#2/SortUpButton.onClick");
+        Assert.Equal(new[] { "HOMEBREW 1|186", "ORBIT DELUXE  (ORBIT)|187", "MY DRIFT HACK  (DRIFT)|188" }, Rows());
+        Assert.False(Items().GetChild(1).Find("SortUpButton").GetComponent<Button>().interactable);   // not past a game on the cart
+
+        Do("call " + List + "#2/Toggle.isOn false", "call " + List + "#0/Toggle.isOn false");
+        Assert.Equal(2, Rows().Length);                                                              // a new one goes
+        Assert.Equal(Get<ConfigManager>("ConfigManager").redColor, Label(0).color);                  // an installed one is marked
+        Do("call " + List + "#0/Toggle.isOn true");
+        Assert.Equal(Color.white, Label(0).color);
+    }
+
+    [Fact]
+    public void SyncChecksSpaceWritesTheBoardAndARestartShowsTheSameSlots()
+    {
+        Board(0, 186);
+        Start();
+        Do("call ComDropdown.value 1");                                                              // WiFi (fast), kept
+        Open();
+        Do("call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#1/ScreenshotButton.onClick",
+           "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"), "call HomebrewInterface.ConfirmAdd", "call HomebrewInterface.Sync", "wait 1");
+        Assert.DoesNotContain("isHidden", Do("show HomebrewSpacePanel"));                            // no room: nothing written
+        Assert.Equal(new byte[] { 186, 225, 255 }, File.ReadAllBytes(flash).Take(3));
+
+        Do("call HomebrewInterface.CloseDialog HomebrewSpacePanel", "call " + List + "#0/Toggle.isOn false");
+        string log = Do("call HomebrewInterface.Sync");
+        for (int i = 0; i < 900 && !Text("HomebrewInfoPanel/Message").Contains("synced"); i++) log += Do("wait 0.1");
+        Assert.Equal("Homebrew list has been synced!", Text("HomebrewInfoPanel/Message"));
+        string[] cmds = { "free", "cat", "erase 186,1", "save 187,1", "set-pref kb1,0", "set-pref kb2,13-ORBIT DELUXE",
+                          "spi-init", "get-sector 47", "spi-close", "update-sector 47", "spi-close", "get-fat" };
+        Assert.Equal(cmds, log.Split('\n').Where(l => l.StartsWith("CMD: ")).Select(l => l.Substring(5).Trim()));
+
+        byte[] f = File.ReadAllBytes(flash);
+        Homebrew.LocalSlot slot = Homebrew.LoadLocal("HB7").slots[1];
+        Assert.Equal(new byte[] { 187, 225, 255 }, f.Take(3));
+        Assert.Contains("kb1=0\nkb2=13-ORBIT DELUXE\n", Encoding.ASCII.GetString(f, 1024, 200));
+        Assert.Equal(File.ReadAllBytes(Homebrew.PackPath("HB7", 1)), f.Skip(52 * S).Take(S));
+        Assert.Equal(Convert.FromBase64String(slot.grx), f.Skip(47 * S + 8192).Take(8192));
+        Assert.Equal(new[] { "ORBIT DELUXE", "13" }, new[] { slot.title, slot.baseId.ToString() });
+
+        Do("call BKManager.Connect", "wait 1.5");                                                    // disconnect, start again
+        Open();
+        Assert.Equal(new[] { "ORBIT DELUXE  (ORBIT)|187" }, Rows());
+    }
+
+    // --- the app, the board, the inputs
+
+    // Seeds the flash (cabinet HB7): the ids in the FAT, one sector each from 52, a core (225) on all but free sectors.
+    void Board(int free, params byte[] ids)
+    {
+        byte[] f = Enumerable.Repeat((byte)0xFF, 256 * S).ToArray();
+        ids.Concat(new byte[] { 225 }).ToArray().CopyTo(f, 0);
+        for (int s = 52; s < 256 - free; s++) f[256 + s] = s - 52 < ids.Length ? ids[s - 52] : (byte)225;
+        Encoding.ASCII.GetBytes("cex=HB7\n").CopyTo(f, 1024);
+        File.WriteAllBytes(flash, f);
+        boardServer = new board::Board.BoardServer(flash, "8.4");
+        boardServer.Start(0);
+    }
+
+    void Start()
+    {
+        Player.Reset();
+        Main.Setup(new[] { "--address", "127.0.0.1", "--port", boardServer.Port.ToString(), "--server", Server, "--data", data });
+    }
+
+    // Starts the app, connects and opens the homebrew page.
+    void Open()
+    {
+        Start();
+        Do("wait 0.3", "call BKManager.Connect", "call BKManager.PairDevice WifiPanel/OKButton");
+        for (int i = 0; i < 100 && !Get<BiosManager>("BiosManager").isBiosReady; i++) Player.Wait(0.1f);
+        Do("call HomebrewInterface.ShowHomebrew", "wait 0.3");
+    }
+
+    static string Do(params string[] lines)
+    {
+        return (string)typeof(StartTests).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { string.Join("\n", lines) });
+    }
+
+    static T Get<T>(string name) { return GameObject.Find(name).GetComponent<T>(); }
+    static string Text(string path) { return GameObject.Find(path.Split('/')[0]).transform.Find(path.Substring(path.IndexOf('/') + 1)).GetComponent<TMP_Text>().text; }
+    static Transform Items() { return GameObject.Find("HomebrewInterface").transform.Find("HomebrewList").Find("Viewport").Find("ItemsButtons"); }
+    static TMP_Text Label(int row) { return Items().GetChild(row).GetComponentsInChildren<TMP_Text>()[0]; }
+
+    // Each row as "title (base game)|slot id", the markup dropped.
+    static string[] Rows()
+    {
+        return Enumerable.Range(0, Items().childCount).Select(i => Items().GetChild(i).GetComponentsInChildren<TMP_Text>())
+            .Select(t => Regex.Replace(t[0].text, "<[^>]*>", "") + "|" + t[1].text).ToArray();
+    }
+
+    string Z(string name) { return Path.Combine(dir, name); }
+
+    // A ZIP whose files each hold their own name.
+    void Zip(string name, params string[] files)
+    {
+        using (ZipArchive a = ZipFile.Open(Z(name), ZipArchiveMode.Create))
+            foreach (string file in files)
+                using (StreamWriter w = new StreamWriter(a.CreateEntry(file).Open())) w.Write(file);
+    }
+
+    // A 144 x 112 RGBA PNG: a red disc on transparent black.
+    static byte[] Png()
+    {
+        MemoryStream raw = new MemoryStream();
+        using (ZLibStream z = new ZLibStream(raw, CompressionLevel.Fastest, true))
+            for (int y = 0; y < 112; y++)
+            {
+                z.WriteByte(0);
+                for (int x = 0; x < 144; x++)
+                    z.Write((x - 72) * (x - 72) + (y - 56) * (y - 56) < 1296 ? new byte[] { 220, 30, 30, 255 } : new byte[4]);
+            }
+        MemoryStream png = new MemoryStream();
+        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        void Chunk(string type, byte[] body)
+        {
+            byte[] t = Encoding.ASCII.GetBytes(type).Concat(body).ToArray();
+            png.Write(BitConverter.GetBytes(body.Length).Reverse().ToArray());
+            png.Write(t);
+            png.Write(BitConverter.GetBytes(RomSetMatch.Crc32(t)).Reverse().ToArray());
+        }
+        Chunk("IHDR", new byte[] { 0, 0, 0, 144, 0, 0, 0, 112, 8, 6, 0, 0, 0 });
+        Chunk("IDAT", raw.ToArray());
+        Chunk("IEND", new byte[0]);
+        return png.ToArray();
+    }
+}
