@@ -678,6 +678,7 @@ public class BKManager : MonoBehaviour
         }
         // Cleared after choosing the message so the next attempt starts fresh.
         biosManager.GetComponent<BiosManager>().isACKRequest = false;
+        biosManager.GetComponent<BiosManager>().isBiosReady = false;
         ack = false;
     }
 
@@ -722,7 +723,7 @@ public class BKManager : MonoBehaviour
         // show select pairing message
         GameObject pair = GameObject.Find("PairText");
         pair.GetComponentsInChildren<TMP_Text>()[0].color = new Color32(255, 220, 80, 255);
-        pair.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.ComWinDiscovered.Replace('N', (char)(deviceCount + 48));
+        pair.GetComponentsInChildren<TMP_Text>()[0].text = (helper is SerialInterface ? BKResources.ComWinDiscovered : BKResources.ComBleDiscovered).Replace("N", deviceCount.ToString());
         // Full colors here also restore the alpha ShowSearchDialog may have zeroed: opaque on the
         // first text, transparent on the second.
         GameObject.Find("PairText").GetComponentsInChildren<TMP_Text>()[1].color = new Color32(0, 0, 0, 0);

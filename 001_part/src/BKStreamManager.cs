@@ -33,6 +33,8 @@ public class BKStreamManager : MonoBehaviour
     public void StartReceive()
     {
         receiveComplete = false;
+        pageIdx = 0;
+        rxCnt = 0;
     }
 
 	// Use this for initialization
@@ -86,7 +88,7 @@ public class BKStreamManager : MonoBehaviour
         }
         // A 'C' only counts as a transfer start before the first packet is sent; later only ACK
         // and NAK move the transfer on.
-        if ((Xmodem.packet_number == 0 && response[0] == Xmodem.C)
+        if ((Xmodem.packet_number == 0 && fs != null && fs.Position == 0 && response[0] == Xmodem.C)
             || response[0] == Xmodem.ACK
             || response[0] == Xmodem.NAK)
         {

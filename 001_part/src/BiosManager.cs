@@ -1186,7 +1186,7 @@ public class BiosManager : MonoBehaviour
                     }
                     Debug.Log(cmd.OuterXml);
                 }
-                else if (cmdIndex == commands.Count && !isCMDRequest && !isUpdateRequest && !isDownloadRequest)
+                else if (cmdIndex == commands.Count && !isCMDRequest && !isUpdateRequest && !isDownloadRequest && !stream.isSendError)
                 {
                     scriptState = 3;
                     CloseDialog(updatePanel);
@@ -2265,9 +2265,10 @@ public class BiosManager : MonoBehaviour
             isPageDump = true;
             binary = true;
         }
-        else if (cmd.Contains("get") && !cmd.Contains("pref"))
+        else if (cmd.Contains("get") && !cmd.Contains("pref") && !cmd.Equals("get-debug") && !cmd.Equals("get-reg"))
         {
-            // Other get commands, except pref reads, download into a chosen file.
+            // Other get commands, except pref reads and the binary get-debug and get-reg, download
+            // into a chosen file.
             StartCoroutine(ShowSaveDialogCoroutine(cmd));
             return;
         }
