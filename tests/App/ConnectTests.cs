@@ -18,6 +18,7 @@ namespace Tests.App
 {
     // The app as Main starts it, with the board stand-in on loopback and stubs/server served here (the XMLs'
     // 127.0.0.1:8000 rewritten). Frames run back to back, so game-time timeouts pass quickly.
+    [Collection("scene")]
     public class ConnectTests : IDisposable
     {
         static readonly string Root = Up(AppContext.BaseDirectory), K9 = Root + "/stubs/server/bkm/updates/K9/";
