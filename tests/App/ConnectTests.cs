@@ -185,8 +185,7 @@ namespace Tests.App
             GameObject options = Find("OptionsPanel");
             Bios.OpenDialog(options);
             GameObject core226 = options.transform.GetChild(0).GetChild(0).Find("Viewport").Find("ItemsButtons").GetChild(1).gameObject;
-            core226.GetComponentInChildren<Toggle>().isOn = false;
-            Bios.ToggleOption(core226);
+            core226.GetComponentInChildren<Toggle>().isOn = false; // its listener calls ToggleOption
             Bios.CloseDialog(options);
             Bios.ToggleWizardMode(); // off: every file is sent
             Bios.DoUpdateScript(false);
