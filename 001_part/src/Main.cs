@@ -46,16 +46,14 @@ public static class Main
         BKManager bk = Add("BKManager", null, typeof(BKManager)).GetComponent<BKManager>();
         ConfigManager config = Add("ConfigManager", null, typeof(ConfigManager)).GetComponent<ConfigManager>();
         DebugManager debug = Add("DebugManager", null, typeof(DebugManager)).GetComponent<DebugManager>();
-        ScoresInterface scores = Add("ScoresInterface", null, typeof(ScoresInterface)).GetComponent<ScoresInterface>();
         ProfileInterface profile = Add("ProfileInterface", null, typeof(ProfileInterface)).GetComponent<ProfileInterface>();
 
         bk.bleInterface = ble; bk.serialInterface = serial; bk.tcpInterface = tcp; bk.biosManager = bios.gameObject;
         bk.apiManager = api; bk.configManager = config.gameObject;
-        bk.scoresInterface = scores.gameObject; bk.profileInterface = profile.gameObject;
+        bk.profileInterface = profile.gameObject;
         bios.bkManager = bk.gameObject; bios.bleInterface = ble; bios.serialInterface = serial; bios.apiManager = api;
         bios.configManager = config.gameObject; bios.debugManager = debug.gameObject;
         config.bkManager = bk.gameObject;
-        scores.apiManager = api;
         profile.biosManager = bios.gameObject;
 
         GameObject downloadPanel = Panel("DownloadPanel", canvas);
@@ -63,7 +61,11 @@ public static class Main
         Menu(bk, downloadPanel);
         Settings(config, downloadPanel);
         Updates(bios, bk);
-        scores.scoresText = Text("ScoresText", bios.scoresView, "");
+        // The scores list is the uploader's: it refreshes when the uploader is shown.
+        ScoresInterface scores = bk.uploader.AddComponent<ScoresInterface>();
+        scores.apiManager = api;
+        scores.scoresText = Text("ScoresText", bk.uploader, "");
+        bk.scoresInterface = bk.uploader;
         GameObject profileView = Add("ProfileView", canvas);
         profile.syncButton = Button("ProfileSyncButton", profileView, "SYNC");
         Debugging(debug);
@@ -136,9 +138,9 @@ public static class Main
         aliases.aliasList = aliasView.transform.Find("ItemsButtons").gameObject;
         aliases.aliasPrefab = Drag(Text("AliasPrefab", templates, ""), panel);
         GameObject kitView = Drag(List("BitkitList", panel).transform.Find("Viewport").gameObject, panel);
-        // Nothing in the code lists the kits, so the saved ones are listed here, as the app starts.
-        foreach (string kit in PlayerPrefs.GetString("Bitkits", "").Split('|', StringSplitOptions.RemoveEmptyEntries))
-            Drag(Text("Kit", kitView.transform.Find("ItemsButtons").gameObject, kit), panel);
+        aliases.configManager = config.gameObject;
+        aliases.kitList = kitView.transform.Find("ItemsButtons").gameObject;
+        aliases.kitPrefab = Drag(Text("KitPrefab", templates, ""), panel);
     }
 
     // The updates page: firmware and BIOS info, notes, cores (options), install filter and the dialogs.
