@@ -190,8 +190,8 @@ public class GamesTests : IDisposable
         Assert.Equal(comet, f.Skip(at * S).Take(comet.Length));
         Assert.Equal(File.ReadAllBytes(Path.Combine(data, "bin/drift.bz")), f.Skip(dz * S).Take(S));
 
-        Do("call BKManager.Connect", "wait 1.5");                            // disconnect, then a new start connects
-        Start();
+        Do("call BKManager.Connect", "wait 1.5");                            // disconnect and connect again
+        Assert.Empty(Rows("InstalledList"));
         Connect();
         Assert.Equal(new[] { "COMET", "DRIFT" }, Rows("InstalledList"));
     }
