@@ -265,10 +265,13 @@ public static class Main
         // Rows: clicking one toggles (or selects) it; its toggle reports the change.
         foreach (string name in new[] { "InstalledPrefab", "AddedPrefab", "AvailablePrefab", "UnavailablePrefab" })
         {
-            GameObject row = Row(name);
+            // An unavailable row opens its details and has no toggle: it cannot be added.
+            bool unavailable = name == "UnavailablePrefab";
+            GameObject row = Row(name, !unavailable);
             row.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(
-                name == "UnavailablePrefab" ? games.ShowUnavailableDetails : games.ToggleOption, row);
-            row.GetComponentInChildren<Toggle>().onValueChanged.AddPersistentListener<GameObject>(games.OnOptionChanged, row);
+                unavailable ? games.ShowUnavailableDetails : games.ToggleOption, row);
+            if (!unavailable)
+                row.GetComponentInChildren<Toggle>().onValueChanged.AddPersistentListener<GameObject>(games.OnOptionChanged, row);
             if (name != "AddedPrefab") continue;
             GameObject remove = Button("RemoveButton", row, "X"), up = Button("SortUpButton", row, "^"), down = Button("SortDownButton", row, "v");
             remove.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.RemoveOption, row);
@@ -340,12 +343,12 @@ public static class Main
     }
 
     // A list row template: a button showing texts [0] title and [1] id, with a toggle.
-    static GameObject Row(string name)
+    static GameObject Row(string name, bool toggle = true)
     {
         GameObject go = Add(name, templates, typeof(Image), typeof(Button));
         Text("Title", go, "");
         Text("Id", go, "");
-        Add("Toggle", go, typeof(Toggle));
+        if (toggle) Add("Toggle", go, typeof(Toggle));
         return go;
     }
 

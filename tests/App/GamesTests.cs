@@ -112,8 +112,8 @@ public class GamesTests : IDisposable
         Assert.Equal(new[] { "COMET", "COMET JR", "DRIFT" }, Rows("RomsPanel/Panel/AvailableList"));
         Do(G + "ToggleAvailableGames 0");
         Assert.DoesNotContain("[x]", Shown("AvailableList"));
-        // An unavailable row cannot be added (a toggle on it, if the scene has one, is left off).
-        Do(G + "ToggleAvailableGames 1", "call " + Avail + "2/Toggle.isOn 0", G + "ShowUnavailableDetails " + Avail + "2");
+        // An unavailable row cannot be added.
+        Do(G + "ToggleAvailableGames 1", G + "ShowUnavailableDetails " + Avail + "2");
         Assert.Equal(new[] { "drift.b is missing (drift.zip)" }, Rows("RomInfoList"));
         Assert.Equal(1f, GameObject.Find("RomInfoList").GetComponent<ScrollRect>().verticalNormalizedPosition);
         Do(G + "CloseDialog RomInfoPanel", G + "AddGames");
