@@ -1,52 +1,34 @@
-extern alias board;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using BoardServer = board::Board.BoardServer;
 
 namespace Tests.App
 {
     // The app as Main starts it, with the board stand-in on loopback and stubs/server served here (the XMLs'
     // 127.0.0.1:8000 rewritten). Frames run back to back, so game-time timeouts pass quickly.
     [Collection("scene")]
-    public class ConnectTests : IDisposable
+    public class ConnectTests : global::App
     {
-        static readonly string Root = Up(AppContext.BaseDirectory), K9 = Root + "/stubs/server/bkm/updates/K9/";
-        readonly string dir = Directory.CreateTempSubdirectory("conn").FullName + "/";
-        readonly TextWriter stdout = Console.Out, log;
-        readonly StringWriter text = new StringWriter();
-        readonly HttpListener http = new HttpListener();
-        BoardServer board;
+        static readonly string K9 = Root + "/stubs/server/bkm/updates/K9/";
         Process socat;
         bool badSys;
         int sysFetches;
 
-        public ConnectTests() { log = TextWriter.Synchronized(text); Console.SetOut(log); }
-
-        public void Dispose()
+        public override void Dispose()
         {
-            Player.Reset();
-            board?.Stop();
             socat?.Kill();
-            http.Close();
-            Console.SetOut(stdout);
+            base.Dispose();
         }
 
-        static string Up(string d) => File.Exists(d + "/Program.sln") ? d : Up(Path.GetDirectoryName(d.TrimEnd('/')));
-        string Log { get { lock (log) return text.ToString(); } }
         int Count(string s) => Log.Split(s).Length - 1;
-        static GameObject Find(string name) => GameObject.Find(name);
-        static T Get<T>(string name) => Find(name).GetComponent<T>();
         static string Shown(string name) => Find(name).GetComponentInChildren<TMP_Text>().text;
         static string Cell(Transform t, int row, int i) => t.GetChild(row).GetComponentsInChildren<TMP_Text>()[i].text;
         static bool Hidden(string name) => Get<Animator>(name).GetBool("isHidden");
@@ -62,49 +44,16 @@ namespace Tests.App
             return b;
         }
 
-        static void Until(Func<bool> done, int pace = 1)
+        protected override byte[] Reply(string file, byte[] b)
         {
-            for (Stopwatch sw = Stopwatch.StartNew(); !done(); Thread.Sleep(pace))
-            {
-                Assert.True(sw.Elapsed.TotalSeconds < 30, "timed out");
-                Player.Frame();
-            }
-        }
-
-        static void Do(string actions) => Player.Run(new StringReader(actions));
-
-        string Serve()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
-            l.Stop();
-            http.Prefixes.Add(url);
-            http.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    for (HttpListenerContext c; (c = http.GetContext()) != null; c.Response.Close())
-                    {
-                        string f = Root + "/stubs/server" + c.Request.Url.AbsolutePath;
-                        byte[] b = File.Exists(f) ? File.ReadAllBytes(f) : null;
-                        if (f.EndsWith(".xml") && b != null) b = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace("http://127.0.0.1:8000/", url));
-                        if (f.EndsWith("/sys.bin") && sysFetches++ >= 0 && badSys) b[100] ^= 1; // a wrong byte fails the crc
-                        c.Response.StatusCode = b == null ? 404 : 200;
-                        c.Response.OutputStream.Write(b ?? new byte[0]);
-                    }
-                }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
-            return url;
+            if (file.EndsWith("/sys.bin") && sysFetches++ >= 0 && badSys) b[100] ^= 1; // a wrong byte fails the crc
+            return b;
         }
 
         void Boot(bool files = true)
         {
-            board = new BoardServer(dir + "flash.bin", "8.4");
-            board.Start(0);
-            Main.Setup(new[] { "--address", "127.0.0.1", "--port", board.Port.ToString(), "--server", Serve(), "--data", dir });
+            Board();
+            Start();
             if (files) Until(() => Log.Contains("Firmware files downloaded."));
         }
 
@@ -126,8 +75,7 @@ namespace Tests.App
             Until(() => Label == "CONNECT");
             Assert.Equal("BITKIT CONNECTION FAILED", Get<Text>("StatusText").text);
 
-            board = new BoardServer(dir + "flash.bin", "8.4");
-            board.Start(port);
+            Board(null, port);
             Connect();
             Assert.Equal("BK2STANDIN000001", Get<ConfigManager>("ConfigManager").cex);
         }
@@ -220,7 +168,7 @@ namespace Tests.App
         {
             Boot();
             Connect();
-            File.Delete(dir + "bios.bin");
+            File.Delete(data + "/bios.bin");
             Bios.DoUpdateScript(true);
             Until(() => Log.Contains("Update aborted.") || Log.Contains("Update finished."));
             Assert.False(Hidden("ErrorPanel"));
@@ -278,7 +226,7 @@ namespace Tests.App
             Boot();
             Connect();
             DebugManager debug = Get<DebugManager>("DebugManager");
-            Transform rows = Find("DebugList").transform.Find("Viewport").Find("ItemsButtons");
+            Transform rows = Items("DebugList");
             debug.CaptureDebug();
             Until(() => !debug.doDebug);
             Assert.Equal(16, rows.childCount);

@@ -1,13 +1,8 @@
-extern alias board;
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -15,26 +10,14 @@ using Xunit;
 // The games page from the app's start, with the board stand-in on loopback, the server replacement and ROM ZIPs made
 // here to match its manifest (each rom file holds its first name in ASCII).
 [Collection("scene")]
-public class GamesTests : IDisposable
+public class GamesTests : App
 {
-    const int S = 0x10000;
     const string G = "call GameInterface.", Row = "InstalledList/Viewport/ItemsButtons/#", Avail = "RomsPanel/Panel/AvailableList/Viewport/ItemsButtons/#";
-    static readonly string Root = FindRoot();
-    readonly string dir = Directory.CreateTempSubdirectory("games").FullName;
-    readonly string flash, data, zips;
-    board::Board.BoardServer boardServer;
-    HttpListener http;
-    string server;
-    static readonly StringWriter log = new StringWriter();
-    readonly TextWriter console = Console.Out;
+    readonly string zips;
 
     public GamesTests()
     {
-        Console.SetOut(log);
-        flash = Path.Combine(dir, "flash.bin");
-        data = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
         zips = Directory.CreateDirectory(Path.Combine(dir, "zips")).FullName;
-        server = Serve(Path.Combine(Root, "stubs/server"));
         Zip("orbit.zip", "orbit.rom");
         Zip("solo/comet.zip", "comet1.bin=comet.1a", "comet.2a");
         Zip("comet.zip", "comet.1a", "comet.2a", "cometjr/cometjr.1a=cometjr.1a", "cometjr/cometjr.2a=cometjr.2a");
@@ -44,44 +27,34 @@ public class GamesTests : IDisposable
         Zip("junk.zip", "readme.txt=nothing");
     }
 
-    public void Dispose()
-    {
-        Player.Reset();
-        boardServer?.Stop();
-        http.Stop();
-        Console.SetOut(console);
-        try { Directory.Delete(dir, true); } catch (IOException) { }
-    }
-
     [Fact]
     public void FillersAreFetchedAtStartWhenMissingOrInvalidAndKept()
     {
         string fill = Path.Combine(data, "fill.bin");
-        Start();
-        Until(() => File.Exists(fill));
+        Boot();
+        Until(() => File.Exists(fill), Clock);
         Assert.Equal(0xb83afff4u, RomSetMatch.Crc32(File.ReadAllBytes(fill)));
         Assert.Contains("Preparing game database", Text("ProgressPanel/Title"));
 
-        Start();                                   // valid: kept, no download dialog
+        Boot();                                    // valid: kept, no download dialog
         Assert.Equal("", Text("ProgressPanel/Title"));
         File.WriteAllBytes(fill, new byte[] { 1 });
-        Start();                                   // invalid: fetched again
-        Until(() => new FileInfo(fill).Length == 1024);
+        Boot();                                    // invalid: fetched again
+        Until(() => new FileInfo(fill).Length == 1024, Clock);
 
         File.Delete(fill);
         string bare = Path.Combine(dir, "bare/bkm/updates/K9");
         Directory.CreateDirectory(bare);
         File.Copy(Path.Combine(Root, "stubs/server/bkm/updates/K9/manifest.xml"), Path.Combine(bare, "manifest.xml"));
-        server = Serve(Path.Combine(dir, "bare"));
-        Assert.Contains("Download failed: fill.bin (404", Start());
+        Assert.Contains("Download failed: fill.bin (404", Boot(Serve(Path.Combine(dir, "bare"))));
         Assert.False(File.Exists(fill));
     }
 
     [Fact]
     public void InstalledGamesAndFreeSpaceAndRefresh()
     {
-        Board(102, 10, 13);
-        Start();
+        Board(Seed(102, 10, 13));
+        Boot();
         Connect();
         Assert.Equal("(2)", Text("InstalledText"));
         Assert.Equal(new[] { "COMET", "ORBIT" }, Rows("InstalledList"));
@@ -102,8 +75,8 @@ public class GamesTests : IDisposable
     [Fact]
     public void AddGamesFromZipFiles()
     {
-        Board(204);
-        Start();
+        Board(Seed(204));
+        Boot();
         Connect();
         Do(AddZip("orbit.zip"));
         Assert.Equal(new[] { "ORBIT" }, Rows("InstalledList"));          // one complete set: added at once
@@ -133,8 +106,8 @@ public class GamesTests : IDisposable
     [Fact]
     public void MarkRemovalsAndOrderAdditions()
     {
-        Board(200, 10, 13);
-        Start();
+        Board(Seed(200, 10, 13));
+        Boot();
         Connect();
         Do(AddZip("pack.zip"), AddZip("comet.zip"));
         Assert.Equal(new[] { "COMET", "ORBIT", "DRIFT", "COMET JR" }, Rows("InstalledList"));
@@ -157,33 +130,32 @@ public class GamesTests : IDisposable
     [Fact]
     public void SyncBundlesChecksSpaceFormatsUploadsAndTheBoardHoldsTheGames()
     {
-        Board(1, 13);
-        Start();
+        Board(Seed(1, 13));
+        Boot();
         Connect();
         Do(AddZip("solo/comet.zip"), AddZip("pack.zip"));
         Do(G + "SyncGames", "wait 0.3");                      // two to add, one free
         Assert.Contains("isHidden", Shown("ProgressPanel"));
         Assert.DoesNotContain("isHidden", Shown("SpaceErrorPanel"));
 
-        int from = log.GetStringBuilder().Length;
+        int from = Log.Length;
         Do(G + "CloseDialog SpaceErrorPanel", "call " + Row + "0/Toggle.isOn 0", G + "SyncGames");
-        Slider bar = GameObject.Find("ProgressBar_Games").GetComponent<Slider>();
+        Slider bar = Get<Slider>("ProgressBar_Games");
         float removed = -1;
-        for (int i = 0; i < 20000 && !Text("GamesInfoPanel/Message").Contains("synced"); i++)
+        Until(() =>                                                         // frames as fast as the link goes
         {
-            Player.Frame();                                                 // as fast as the link goes
-            Thread.Sleep(1);
             if (Text("ProgressPanel/Message") == "Removing games...") removed = Math.Max(removed, bar.value);
-        }
+            return Text("GamesInfoPanel/Message").Contains("synced");
+        });
         Assert.Equal("Game list has been synced!", Text("GamesInfoPanel/Message"));
         Assert.Equal(1f, removed);                                           // format 0 is the one removal command
         Do("wait 0.5");
-        string sync = log.ToString().Substring(from);
+        string sync = Log.Substring(from);
         foreach (string c in new[] { "CMD: cat", "CMD: format 0", "CMD: save 10,1", "CMD: save 12,1", "CMD: spi-close" })
             Assert.Contains(c, sync);
         Assert.Contains("PackLZ: drift 65536 ->", sync);
 
-        byte[] f = File.ReadAllBytes(flash);
+        byte[] f = File.ReadAllBytes(dir + "flash.bin");
         Assert.Equal(new byte[] { 10, 225, 12, 255 }, f.Take(4));
         byte[] comet = Encoding.ASCII.GetBytes("comet.1acomet.2a").Concat(Enumerable.Repeat((byte)0xFF, 1024)).ToArray();
         int at = Array.IndexOf(f, (byte)10, 256 + 52) - 256, dz = Array.IndexOf(f, (byte)12, 256 + 52) - 256;
@@ -199,15 +171,15 @@ public class GamesTests : IDisposable
     [Fact]
     public void DescriptionsAndRemixDownloadDisabledOnWiFi()
     {
-        Board(204);
-        Start();
+        Board(Seed(204));
+        Boot();
         Assert.Equal(new[] { "comet.zip", "cometjr.zip", "drift.zip", "orbit.zip" }, Rows("GameList"));
         Assert.Contains("\"Race through the drift.\"", Shown("GameList"));
         Assert.Equal(new[] { "comet-remix.zip" }, Rows("RemixList"));
         Assert.True(GameObject.Find("RemixButton").GetComponent<Button>().interactable);
         string saved = Path.Combine(dir, "mine.zip");
         Do(G + "DownloadRemix RemixList/Viewport/ItemsButtons/#0", "pick " + saved);
-        Until(() => File.Exists(saved));
+        Until(() => File.Exists(saved), Clock);
         Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "stubs/server/bkm/remix/comet-remix.zip")), File.ReadAllBytes(saved));
         Connect();
         Assert.False(GameObject.Find("RemixButton").GetComponent<Button>().interactable);
@@ -216,75 +188,33 @@ public class GamesTests : IDisposable
     [Fact]
     public void TestModeSyncOnlyLogs()
     {
-        Start();
+        Boot();
         Do("console testfat hv", "call " + Row + "0/Toggle.isOn 0");
         Assert.Equal(new[] { "COMET", "COMET JR", "DRIFT", "ORBIT" }, Rows("InstalledList"));
         Assert.Contains("Test mode: no sync (0 to add: , 1 to remove: 10)", Do(G + "SyncGames"));
         Assert.Contains("isHidden", Shown("ProgressPanel"));
     }
 
-    // --- the app, the board and the server
+    // --- the app and the inputs
 
-    string Start()
+    // Starts the app and waits for the fillers; returns what it printed meanwhile.
+    string Boot(string server = null)
     {
-        Player.Reset();
-        Main.Setup(new[] { "--address", "127.0.0.1", "--port", (boardServer?.Port ?? 1).ToString(), "--server", server, "--data", data });
-        int from = log.GetStringBuilder().Length;
+        Start(server);
+        int from = Log.Length;
         Do("wait 0.2");
-        Until(() => Shown("ProgressPanel").Contains("ProgressPanel  isHidden"));   // fillers in
-        return log.ToString().Substring(from);
+        Until(() => Shown("ProgressPanel").Contains("ProgressPanel  isHidden"), Clock);   // fillers in
+        return Log.Substring(from);
     }
 
     void Connect()
     {
         Do("call BKManager.Connect", "call BKManager.PairDevice WifiPanel/OKButton");
-        Until(() => Text("FreeText") != "");
+        Until(() => Text("FreeText") != "", Clock);
     }
 
-    // Seeds the flash: the games in the first FAT entries and sectors, a core (225) holding all but free sectors.
-    void Board(int free, params byte[] games)
-    {
-        byte[] f = Enumerable.Repeat((byte)0xFF, 256 * S).ToArray();
-        byte[] ids = games.Concat(new byte[] { 225 }).ToArray();
-        Array.Copy(ids, f, ids.Length);
-        for (int s = 52; s < 256 - free; s++) f[256 + s] = s - 52 < games.Length ? games[s - 52] : (byte)225;
-        File.WriteAllBytes(flash, f);
-        boardServer = new board::Board.BoardServer(flash, "8.4");
-        boardServer.Start(0);
-    }
-
-    // Runs the user's actions; returns what the app and the board printed meanwhile.
-    static string Do(params string[] lines)
-    {
-        int from = log.GetStringBuilder().Length;
-        Player.Run(new StringReader(string.Join("\n", lines)));
-        return log.ToString().Substring(from);
-    }
-
-    static void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++) Player.Wait(0.1f);
-        Assert.True(done());
-    }
-
-    static string Shown(string path) { return Do("show " + path); }
-    static string Text(string path) { return Find(path).GetComponent<TMP_Text>().text; }
-    static string Segment(string name) { return Shown(name).Split('"')[1]; }
-
-    static GameObject Find(string path)
-    {
-        string[] p = path.Split('/');
-        Transform t = GameObject.Find(p[0]).transform;
-        foreach (string c in p.Skip(1)) t = t.Find(c);
-        return t.gameObject;
-    }
-
-    // The titles (first texts) of a list's rows, in screen order.
-    static string[] Rows(string list)
-    {
-        Transform items = Find(list).transform.Find("Viewport").Find("ItemsButtons");
-        return Enumerable.Range(0, items.childCount).Select(i => items.GetChild(i).GetComponentsInChildren<TMP_Text>()[0].text).ToArray();
-    }
+    string Shown(string path) { return Do("show " + path); }
+    string Segment(string name) { return Shown(name).Split('"')[1]; }
 
     string Z(string name) { return Path.Combine(zips, name); }
     string AddZip(string names) { return G + "AddZip\npick " + string.Join(" ", names.Split(' ').Select(Z)); }
@@ -296,40 +226,5 @@ public class GamesTests : IDisposable
         using (ZipArchive a = ZipFile.Open(Z(name), ZipArchiveMode.Create))
             foreach (string r in roms)
                 using (StreamWriter w = new StreamWriter(a.CreateEntry(r.Split('=')[0]).Open())) w.Write(r.Split('=').Last());
-    }
-
-    string Serve(string root)
-    {
-        http?.Stop();
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        HttpListener h = http = new HttpListener();
-        h.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        h.Start();
-        new Thread(() =>
-        {
-            try
-            {
-                while (h.IsListening)
-                {
-                    HttpListenerContext c = h.GetContext();
-                    string file = Path.Combine(root, c.Request.Url.AbsolutePath.TrimStart('/'));
-                    c.Response.StatusCode = File.Exists(file) ? 200 : 404;
-                    if (File.Exists(file)) c.Response.OutputStream.Write(File.ReadAllBytes(file));
-                    c.Response.Close();
-                }
-            }
-            catch (Exception) { }
-        }) { IsBackground = true }.Start();
-        return "http://127.0.0.1:" + port + "/";
-    }
-
-    static string FindRoot()
-    {
-        string d = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(d, "Program.sln"))) d = Path.GetDirectoryName(d);
-        return d;
     }
 }

@@ -1,9 +1,7 @@
-extern alias board;
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -11,34 +9,20 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// The homebrew page from the app's start, with the board stand-in on loopback, the server replacement (StartTests')
-// and ZIPs and a PNG made here.
+// The homebrew page from the app's start, with the board stand-in on loopback, the server replacement and ZIPs and
+// a PNG made here.
 [Collection("scene")]
-public class HomebrewTests : IDisposable
+public class HomebrewTests : App
 {
-    const int S = 0x10000;
     const string List = "HomebrewInterface/HomebrewList/Viewport/ItemsButtons/";
-    static readonly string Server = (string)typeof(StartTests).GetField("Server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-    readonly string dir = Directory.CreateTempSubdirectory("homebrew").FullName;
-    readonly string flash, data;
-    board::Board.BoardServer boardServer;
 
     public HomebrewTests()
     {
-        flash = Path.Combine(dir, "flash.bin");
-        data = Application.persistentDataPath = Path.Combine(dir, "data");
         Zip("My_Drift_Hack!.zip", "roms/drift.a", "roms/drift.b", "__MACOSX/roms/._drift.a", "readme.txt");
         Zip("orbit_deluxe.zip", "orbit.rom");
         using (ZipArchive a = ZipFile.Open(Path.Combine(dir, "huge.zip"), ZipArchiveMode.Create))
             using (Stream s = a.CreateEntry("orbit.rom").Open()) s.Write(new byte[48 * S + 1]);
         File.WriteAllBytes(Path.Combine(dir, "shot.png"), Png());
-    }
-
-    public void Dispose()
-    {
-        Player.Reset();
-        boardServer?.Stop();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
     [Fact]
@@ -144,17 +128,19 @@ public class HomebrewTests : IDisposable
         Do("call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#1/ScreenshotButton.onClick",
            "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"), "call HomebrewInterface.ConfirmAdd", "call HomebrewInterface.Sync", "wait 1");
         Assert.DoesNotContain("isHidden", Do("show HomebrewSpacePanel"));                            // no room: nothing written
-        Assert.Equal(new byte[] { 186, 225, 255 }, File.ReadAllBytes(flash).Take(3));
+        Assert.Equal(new byte[] { 186, 225, 255 }, File.ReadAllBytes(dir + "flash.bin").Take(3));
 
         Do("call HomebrewInterface.CloseDialog HomebrewSpacePanel", "call " + List + "#0/Toggle.isOn false");
-        string log = Do("call HomebrewInterface.Sync");
-        for (int i = 0; i < 900 && !Text("HomebrewInfoPanel/Message").Contains("synced"); i++) log += Do("wait 0.1");
+        int from = Log.Length;
+        Do("call HomebrewInterface.Sync");
+        Until(() => Text("HomebrewInfoPanel/Message").Contains("synced"), Clock);
+        string log = Log.Substring(from);
         Assert.Equal("Homebrew list has been synced!", Text("HomebrewInfoPanel/Message"));
         string[] cmds = { "free", "cat", "erase 186,1", "save 187,1", "set-pref kb1,0", "set-pref kb2,13-ORBIT DELUXE",
                           "spi-init", "get-sector 47", "spi-close", "update-sector 47", "spi-close", "get-fat" };
         Assert.Equal(cmds, log.Split('\n').Where(l => l.StartsWith("CMD: ")).Select(l => l.Substring(5).Trim()));
 
-        byte[] f = File.ReadAllBytes(flash);
+        byte[] f = File.ReadAllBytes(dir + "flash.bin");
         Homebrew.LocalSlot slot = Homebrew.LoadLocal("HB7").slots[1];
         Assert.Equal(new byte[] { 187, 225, 255 }, f.Take(3));
         Assert.Contains("kb1=0\nkb2=13-ORBIT DELUXE\n", Encoding.ASCII.GetString(f, 1024, 200));
@@ -169,22 +155,12 @@ public class HomebrewTests : IDisposable
 
     // --- the app, the board, the inputs
 
-    // Seeds the flash (cabinet HB7): the ids in the FAT, one sector each from 52, a core (225) on all but free sectors.
+    // The board on a seeded flash of cabinet HB7.
     void Board(int free, params byte[] ids)
     {
-        byte[] f = Enumerable.Repeat((byte)0xFF, 256 * S).ToArray();
-        ids.Concat(new byte[] { 225 }).ToArray().CopyTo(f, 0);
-        for (int s = 52; s < 256 - free; s++) f[256 + s] = s - 52 < ids.Length ? ids[s - 52] : (byte)225;
+        byte[] f = Seed(free, ids);
         Encoding.ASCII.GetBytes("cex=HB7\n").CopyTo(f, 1024);
-        File.WriteAllBytes(flash, f);
-        boardServer = new board::Board.BoardServer(flash, "8.4");
-        boardServer.Start(0);
-    }
-
-    void Start()
-    {
-        Player.Reset();
-        Main.Setup(new[] { "--address", "127.0.0.1", "--port", boardServer.Port.ToString(), "--server", Server, "--data", data });
+        base.Board(f);
     }
 
     // Starts the app, connects and opens the homebrew page.
@@ -192,18 +168,11 @@ public class HomebrewTests : IDisposable
     {
         Start();
         Do("wait 0.3", "call BKManager.Connect", "call BKManager.PairDevice WifiPanel/OKButton");
-        for (int i = 0; i < 100 && !Get<BiosManager>("BiosManager").isBiosReady; i++) Player.Wait(0.1f);
+        Until(() => Get<BiosManager>("BiosManager").isBiosReady, Clock);
         Do("call HomebrewInterface.ShowHomebrew", "wait 0.3");
     }
 
-    static string Do(params string[] lines)
-    {
-        return (string)typeof(StartTests).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { string.Join("\n", lines) });
-    }
-
-    static T Get<T>(string name) { return GameObject.Find(name).GetComponent<T>(); }
-    static string Text(string path) { return GameObject.Find(path.Split('/')[0]).transform.Find(path.Substring(path.IndexOf('/') + 1)).GetComponent<TMP_Text>().text; }
-    static Transform Items() { return GameObject.Find("HomebrewInterface").transform.Find("HomebrewList").Find("Viewport").Find("ItemsButtons"); }
+    static Transform Items() { return Items("HomebrewInterface/HomebrewList"); }
     static TMP_Text Label(int row) { return Items().GetChild(row).GetComponentsInChildren<TMP_Text>()[0]; }
 
     // Each row as "title (base game)|slot id", the markup dropped.

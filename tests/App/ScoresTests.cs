@@ -1,20 +1,13 @@
-extern alias board;
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Text;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 /// <summary>High scores and profile from the app's start (Main), with the board stand-in on loopback.</summary>
 [Collection("scene")]
-public class ScoresTests : IDisposable
+public class ScoresTests : App
 {
-    readonly string data = Path.Combine(Path.GetTempPath(), "scores-tests-" + Guid.NewGuid().ToString("N"));
-    board::Board.BoardServer device;
-
     // A high-score record as HSSTable reads it: game id, initials, score (little-endian).
     static byte[] Record(byte game, string initials, uint score)
     {
@@ -29,61 +22,33 @@ public class ScoresTests : IDisposable
     // no board (null). No update server: the scores need none, so games show by id.
     BKManager Start(byte[][] records)
     {
-        device?.Stop();
-        string port = "1";
         if (records != null)
         {
-            byte[] flash = new byte[49 * 0x10000];
+            byte[] flash = new byte[49 * S];
             Array.Fill(flash, (byte)0xFF);
-            for (int i = 0; i < records.Length; i++) records[i].CopyTo(flash, 48 * 0x10000 + i * 256);
-            Directory.CreateDirectory(data);
-            File.WriteAllBytes(Path.Combine(data, "flash.bin"), flash);
-            device = new board::Board.BoardServer(Path.Combine(data, "flash.bin"), "8.4");
-            device.Start(0);
-            port = device.Port.ToString();
+            for (int i = 0; i < records.Length; i++) records[i].CopyTo(flash, 48 * S + i * 256);
+            Board(flash);
         }
-        Player.Reset();
-        Main.Setup(new[] { "--address", "127.0.0.1", "--port", port, "--server", "http://127.0.0.1:1/", "--data", data });
-        Run("wait 0.1");
-        return GameObject.Find("BKManager").GetComponent<BKManager>();
+        Start("http://127.0.0.1:1/");
+        Do("wait 0.1");
+        return Get<BKManager>("BKManager");
     }
 
-    static void Run(string actions) { Player.Run(new StringReader(actions)); }
-
-    // Frames until done: paced to the clock (the handshake's timeouts count game time), or as fast as the link goes.
-    static void Until(Func<bool> done, bool paced)
+    void Connect()
     {
-        Stopwatch sw = Stopwatch.StartNew();
-        while (!done() && sw.Elapsed.TotalSeconds < 30)
-        {
-            if (paced) Player.Wait(0.1f);
-            else { Player.Frame(); Thread.Sleep(1); }
-        }
-        Assert.True(done());
+        Do("call BKManager.Connect\ncall BKManager.PairDevice OKButton");
+        Until(() => Get<BiosManager>("BiosManager").isBiosReady, Clock);
     }
 
-    static void Connect()
+    void ReadScores(BKManager bk)
     {
-        Run("call BKManager.Connect\ncall BKManager.PairDevice OKButton");
-        Until(() => GameObject.Find("BiosManager").GetComponent<BiosManager>().isBiosReady, true);
-    }
-
-    static void ReadScores(BKManager bk)
-    {
-        Run("call BiosManager.DoHSSRequest");
-        Until(() => bk.uploader.activeSelf, false);
+        Do("call BiosManager.DoHSSRequest");
+        Until(() => bk.uploader.activeSelf);
     }
 
     static APIManager Api(BKManager bk) { return bk.apiManager.GetComponent<APIManager>(); }
 
     static string List(BKManager bk) { return bk.scoresInterface.GetComponent<ScoresInterface>().scoresText.GetComponent<TMPro.TMP_Text>().text; }
-
-    public void Dispose()
-    {
-        device?.Stop();
-        Player.Reset();
-        try { Directory.Delete(data, true); } catch (IOException) { }
-    }
 
     [Fact]
     public void ReadingTheBoardsScoresShowsThemInTheUploader()
@@ -110,7 +75,7 @@ public class ScoresTests : IDisposable
     {
         BKManager bk = Start(null);
         Api(bk).hssTable.ParseRecord(Record(13, "XYZ", 900));
-        Run("call BKManager.testScores");
+        Do("call BKManager.testScores");
         Assert.Equal("<scores test=\"1\"><score game=\"13\" initials=\"XYZ\" value=\"900\" /></scores>", Api(bk).XmlScores.OuterXml);
         Assert.False(bk.menu.activeSelf);
         Assert.True(bk.uploader.activeSelf);
@@ -127,7 +92,7 @@ public class ScoresTests : IDisposable
         Assert.False(sync.interactable);
 
         Connect();
-        Run("call " + profile.name + ".OnEnable");
+        Do("call " + profile.name + ".OnEnable");
         Assert.True(sync.interactable);
     }
 
@@ -135,9 +100,9 @@ public class ScoresTests : IDisposable
     public void AKitAddedAgainAfterARestartIsKeptOnce()
     {
         Start(null);
-        Run("call ConfigManager.SetNickname BK-1200");
+        Do("call ConfigManager.SetNickname BK-1200");
         BKManager bk = Start(null);
-        Run("call ConfigManager.SetNickname BK-1200");
+        Do("call ConfigManager.SetNickname BK-1200");
         Assert.Equal(new[] { "BK1200" }, bk.configManager.GetComponent<ConfigManager>().GetBitkits());
     }
 }
