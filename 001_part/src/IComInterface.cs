@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// The link to the BitKit2: Bluetooth LE, USB serial or WiFi. Received bytes are buffered until
+/// The link to the board: Bluetooth LE, USB serial or WiFi. Received bytes are buffered until
 /// Read or ReadString drains them, and the data callback runs on the main thread.
 /// </summary>
 public interface IComInterface

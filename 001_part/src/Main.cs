@@ -98,7 +98,7 @@ public static class Main
         bk.pairPanel = Panel("PairPanel", canvas);
         GameObject pairText = Add("PairText", bk.pairPanel);
         Text("Discovered", pairText, "");
-        Text("NotFound", pairText, "No BitKit2 found.");
+        Text("NotFound", pairText, "No board found.");
         GameObject pair = Button("ConnectButton", bk.pairPanel, "CONNECT");
         pair.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(bk.PairDevice, pair);
         GameObject devices = Add("DeviceButtons", bk.pairPanel);

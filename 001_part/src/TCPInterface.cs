@@ -6,7 +6,7 @@ using System.Threading;
 using UnityEngine;
 
 /// <summary>
-/// The WiFi link: a socket to the BitKit2 at BKResources.WiFiAddress and WiFiPort. A background
+/// The WiFi link: a socket to the board at BKResources.WiFiAddress and WiFiPort. A background
 /// thread connects and reads; Update hands what it read to the app on the main thread.
 /// </summary>
 public class TCPInterface : MonoBehaviour, IComInterface
@@ -32,7 +32,7 @@ public class TCPInterface : MonoBehaviour, IComInterface
     }
 
     /// <summary>
-    /// WiFi never scans: the user joins the BitKit2 network and the app connects by fixed name.
+    /// WiFi never scans: the user joins the board's network and the app connects by fixed name.
     /// </summary>
     public void ScanDevices()
     {
