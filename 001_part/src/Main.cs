@@ -160,10 +160,7 @@ public static class Main
         bios.firmInfoList = List("FirmInfoList", bios.view);
         Text("UpdatePrefab", templates, "");
 
-        bios.updatePanel = Panel("UpdatePanel", canvas);
-        Text("Title", bios.updatePanel, "");
-        Text("Percent", Add("ProgressBar_Update", bios.updatePanel, typeof(Slider)), "");
-        Text("Message", bios.updatePanel, "");
+        bios.updatePanel = ProgressPanel("UpdatePanel", "ProgressBar_Update");
         bios.infoPanel = Panel("InfoPanel", canvas);
         Text("Message", bios.infoPanel, "");
         bios.errorPanel = Panel("ErrorPanel", canvas);
@@ -251,10 +248,7 @@ public static class Main
         games.availableList = List("AvailableList", roms);
         games.addButton = Button("AddButton", roms, "ADD");
         games.addButton.GetComponent<Button>().onClick.AddPersistentListener(games.AddGames);
-        games.progressPanel = Panel("ProgressPanel", canvas);
-        Text("Title", games.progressPanel, "");
-        Text("Percent", Add("ProgressBar_Games", games.progressPanel, typeof(Slider)), "");
-        Text("Message", games.progressPanel, "");
+        games.progressPanel = ProgressPanel("ProgressPanel", "ProgressBar_Games");
         games.infoPanel = Panel("GamesInfoPanel", canvas);
         Text("Message", games.infoPanel, "");
         games.romInfoPanel = Panel("RomInfoPanel", canvas);
@@ -357,6 +351,16 @@ public static class Main
     {
         GameObject go = Add(name, parent, typeof(Animator));
         go.GetComponent<Animator>().SetBool("isHidden", true);
+        return go;
+    }
+
+    // A progress dialog: title, a bar with its percent text, and a message.
+    static GameObject ProgressPanel(string name, string bar)
+    {
+        GameObject go = Panel(name, canvas);
+        Text("Title", go, "");
+        Text("Percent", Add(bar, go, typeof(Slider)), "");
+        Text("Message", go, "");
         return go;
     }
 
