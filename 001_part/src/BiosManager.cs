@@ -1060,10 +1060,11 @@ public class BiosManager : MonoBehaviour
                         isFetchFirmware = false;
                         isFirmwareDownloaded = false;
                         retryDownload = false;
+
+                        // After CloseDialog, which enables every element again.
+                        CloseDialog(updatePanel);
                         firmButton.interactable = false;
                         biosButton.interactable = false;
-
-                        CloseDialog(updatePanel);
                         bkManager.GetComponent<BKManager>().ShowDownloadError();
                         Debug.Log("Firmware download failed for " + failed.Count + " files.");
                     }

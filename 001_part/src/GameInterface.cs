@@ -1513,6 +1513,9 @@ public class GameInterface : MonoBehaviour
         // romCount is set here to the number of installed rows.
         installedText.GetComponent<TMP_Text>().text = "(" + (romCount = romIDS.Count) + ")";
         ToggleGames(installedButtons, true);
+        // Rows still marked for removal are unchecked again; OnOptionChanged puts them back in removeIDS.
+        foreach (GameObject option in installedButtons)
+            if (removeIDS.Remove(GetOptionID(option))) option.GetComponentInChildren<Toggle>().isOn = false;
         ToggleViewActions();
     }
 

@@ -7,6 +7,7 @@ using System;
 using Leguar.SegmentDisplay;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 Main.Setup(args);
@@ -150,12 +151,12 @@ public static class Main
         Add("InstallFilter", bios.view, typeof(TMP_Dropdown));
         bios.scoresView = Add("ScoresView", canvas);
         bios.uploaderView = bk.uploader;
-        bios.firmInfo = Info("FirmInfo", bios.view);
-        bios.biosInfo = Info("BiosInfo", bios.view);
+        bios.firmInfo = Info("FirmInfo", bios);
+        bios.biosInfo = Info("BiosInfo", bios);
         bios.infoText = Text("InfoText", bios.view, "");
         bios.firmButton = Button("FirmButton", bios.view, "DOWNLOAD").GetComponent<Button>();
         bios.biosButton = Button("BiosButton", bios.view, "DOWNLOAD").GetComponent<Button>();
-        bios.wizardButton = Button("WizardButton", bios.view, "WIZARD").GetComponent<Button>();
+        bios.wizardButton = Button("WizardButton", bios.view, "WIZARD", bios.ToggleWizardMode).GetComponent<Button>();
         bios.elements = new[] { bios.firmButton.gameObject, bios.biosButton.gameObject, bios.wizardButton.gameObject };
         bios.firmInfoList = List("FirmInfoList", bios.view);
         Text("UpdatePrefab", templates, "");
@@ -172,26 +173,31 @@ public static class Main
         bios.hssPanel = Panel("HSSPanel", canvas);
         Text("Percent", Add("ProgressBar_HSS", bios.hssPanel, typeof(Slider)), "");
 
-        // OptionsPanel's first child holds the core list (its own first child) and CheckAll and UncheckAll.
+        // OptionsPanel's first child holds the core list (its own first child) and CheckAll and UncheckAll. OK keeps
+        // the choice, cancel restores it.
         bios.optionsPanel = Panel("OptionsPanel", canvas);
         GameObject options = Add("Panel", bios.optionsPanel);
         List("Cores", options);
-        Add("CheckAll", options, typeof(CanvasGroup));
-        Add("UncheckAll", options, typeof(CanvasGroup));
+        Button("CheckAll", options, "ALL", () => bios.ToggleOptions(true)).AddComponent<CanvasGroup>();
+        Button("UncheckAll", options, "NONE", () => bios.ToggleOptions(false)).AddComponent<CanvasGroup>();
+        Button("OKButton", bios.optionsPanel, "OK", () => bios.CloseDialog(bios.optionsPanel));
+        Button("CancelButton", bios.optionsPanel, "CANCEL", () => bios.CancelDialog(bios.optionsPanel));
         GameObject option = Row("OptionsPrefab");
         option.GetComponentInChildren<Toggle>().onValueChanged.AddPersistentListener<GameObject>(bios.ToggleOption, option);
     }
 
     // A firmware or BIOS box: texts [0] title, [1] version, [2] status (over its image), [3] the update button's
-    // label; buttons [0] update, [1] options, [2] core repair (the code enables [0] and [2]).
-    static GameObject Info(string name, GameObject parent)
+    // label; buttons [0] update, [1] options (the firmware's cores), [2] core repair (the code enables the
+    // firmware's [0] and [2]).
+    static GameObject Info(string name, BiosManager bios)
     {
-        GameObject info = Add(name, parent);
-        Text("Title", info, name == "FirmInfo" ? "FIRMWARE" : "BIOS");
+        bool firm = name == "FirmInfo";
+        GameObject info = Add(name, bios.view);
+        Text("Title", info, firm ? "FIRMWARE" : "BIOS");
         Text("Version", info, "");
         Add("Background", Text("Status", info, ""), typeof(Image));
-        Button("UpdateButton", info, "UPDATE").GetComponent<Button>().interactable = false;
-        Button("OptionsButton", info, "OPTIONS");
+        Button("UpdateButton", info, "UPDATE", () => bios.DoUpdateScript(!firm)).GetComponent<Button>().interactable = !firm;
+        Button("OptionsButton", info, "OPTIONS", firm ? () => bios.OpenDialog(bios.optionsPanel) : (UnityAction)null);
         Button("RepairButton", info, "REPAIR").GetComponent<Button>().interactable = false;
         return info;
     }
@@ -221,8 +227,8 @@ public static class Main
         games.configManager = config.gameObject;
         games.installedView = Add("InstalledView", page, typeof(CanvasGroup));
         GameObject view = Add("ViewPanel", games.installedView);
-        Add("CheckAll", view, typeof(CanvasGroup));
-        Add("UncheckAll", view, typeof(CanvasGroup));
+        Button("CheckAll", view, "ALL", () => games.ToggleInstalledGames(true)).AddComponent<CanvasGroup>();
+        Button("UncheckAll", view, "NONE", () => games.ToggleInstalledGames(false)).AddComponent<CanvasGroup>();
         games.installedList = List("InstalledList", games.installedView);
         games.installedText = Text("InstalledText", games.installedView, "");
         games.emptyText = Text("EmptyText", games.installedView, "");
@@ -234,7 +240,8 @@ public static class Main
         games.segmentAdd = Add("SegmentAdd", games.installedView, typeof(SegmentDisplay)).GetComponent<SegmentDisplay>();
         games.syncButton = Button("SyncButton", page, "SYNC");
         games.syncButton.GetComponent<Button>().onClick.AddPersistentListener(games.SyncGames);
-        games.zipButton = Add("ZipButton", page, typeof(CanvasGroup));
+        games.zipButton = Button("ZipButton", page, "ZIP", games.AddZip);
+        games.zipButton.AddComponent<CanvasGroup>();
         games.resetButton = Add("ResetButton", page, typeof(CanvasGroup));
         games.remixButton = Button("RemixButton", page, "REMIX");
         games.gameList = List("GameList", page);
@@ -243,34 +250,38 @@ public static class Main
 
         games.romsPanel = Panel("RomsPanel", canvas);
         GameObject roms = Add("Panel", games.romsPanel);
-        Add("CheckAll", roms, typeof(CanvasGroup));
-        Add("UncheckAll", roms, typeof(CanvasGroup));
+        Button("CheckAll", roms, "ALL", () => games.ToggleAvailableGames(true)).AddComponent<CanvasGroup>();
+        Button("UncheckAll", roms, "NONE", () => games.ToggleAvailableGames(false)).AddComponent<CanvasGroup>();
         games.availableList = List("AvailableList", roms);
         games.addButton = Button("AddButton", roms, "ADD");
         games.addButton.GetComponent<Button>().onClick.AddPersistentListener(games.AddGames);
+        Button("CloseButton", games.romsPanel, "CLOSE", () => games.CloseDialog(games.romsPanel));
         games.progressPanel = ProgressPanel("ProgressPanel", "ProgressBar_Games");
         games.infoPanel = Panel("GamesInfoPanel", canvas);
         Text("Message", games.infoPanel, "");
         games.romInfoPanel = Panel("RomInfoPanel", canvas);
         games.romInfoList = List("RomInfoList", games.romInfoPanel);
+        Button("CloseButton", games.romInfoPanel, "CLOSE", () => games.CloseDialog(games.romInfoPanel));
         games.spaceErrorPanel = Panel("SpaceErrorPanel", canvas);
-        Text("Message", games.spaceErrorPanel, "");
+        Text("Message", games.spaceErrorPanel, "The board does not have enough free space for these games.");
 
         // Rows: clicking one toggles (or selects) it; its toggle reports the change.
         foreach (string name in new[] { "InstalledPrefab", "AddedPrefab", "AvailablePrefab", "UnavailablePrefab" })
         {
-            // An unavailable row opens its details and has no toggle: it cannot be added.
-            bool unavailable = name == "UnavailablePrefab";
-            GameObject row = Row(name, !unavailable);
+            // An unavailable row opens its details and has no toggle: it cannot be added. An added row has none
+            // either: clicking selects it and shows its buttons.
+            bool unavailable = name == "UnavailablePrefab", toggle = !unavailable && name != "AddedPrefab";
+            GameObject row = Row(name, toggle);
             row.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(
                 unavailable ? games.ShowUnavailableDetails : games.ToggleOption, row);
-            if (!unavailable)
+            if (toggle)
                 row.GetComponentInChildren<Toggle>().onValueChanged.AddPersistentListener<GameObject>(games.OnOptionChanged, row);
             if (name != "AddedPrefab") continue;
             GameObject remove = Button("RemoveButton", row, "X"), up = Button("SortUpButton", row, "^"), down = Button("SortDownButton", row, "v");
             remove.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.RemoveOption, row);
             up.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.SortUpOption, row);
             down.GetComponent<Button>().onClick.AddPersistentListener<GameObject>(games.SortDownOption, row);
+            foreach (GameObject b in new[] { remove, up, down }) b.SetActive(false);
         }
         Text("Text", Text("RomInfoPrefab", templates, ""), "");
         Text("Description", Text("MamePrefab", templates, ""), "");
@@ -279,8 +290,8 @@ public static class Main
         return games;
     }
 
-    // The homebrew page, shown by ShowHomebrew (it wakes then): slot list, dialogs, the name and picture panels.
-    // Its rows are wired by the code.
+    // The homebrew page, shown by ShowHomebrew (it wakes then): slot list, the ways back, dialogs, the name and
+    // picture panels. Its rows are wired by the code.
     static void Homebrew(BKManager bk, BiosManager bios, GameObject api, ConfigManager config, GameInterface games)
     {
         GameObject page = Add("HomebrewInterface", canvas);
@@ -293,22 +304,29 @@ public static class Main
         hb.emptyText = Text("EmptyText", page, "");
         hb.emptyText.AddComponent<CanvasGroup>();
         hb.helpText = Add("HelpText", page, typeof(CanvasGroup));
-        hb.zipButton = Button("ZipButton", page, "ADD");
+        hb.zipButton = Button("ZipButton", page, "ADD", hb.AddZip);
         hb.zipButton.AddComponent<CanvasGroup>();
-        hb.syncButton = Button("SyncButton", page, "SYNC");
+        hb.syncButton = Button("SyncButton", page, "SYNC", hb.Sync);
+        Button("GamesButton", page, "GAMES", hb.ShowGames);
+        Button("MenuButton", page, "MENU", hb.ShowMenu);
         hb.elements = new[] { hb.installedList };
         hb.installedList.AddComponent<CanvasGroup>();
         hb.progressPanel = games.progressPanel;   // one progress dialog for both pages
         hb.infoPanel = Panel("HomebrewInfoPanel", canvas);
         Text("Message", hb.infoPanel, "");
         hb.spaceErrorPanel = Panel("HomebrewSpacePanel", canvas);
-        Text("Message", hb.spaceErrorPanel, "");
+        Text("Message", hb.spaceErrorPanel, "The board does not have enough free space for these homebrew games.");
         hb.addPanel = Panel("AddPanel", canvas);
         hb.previewImage = Add("PreviewImage", hb.addPanel, typeof(RectTransform), typeof(RawImage));
         hb.addNote = Text("AddNote", hb.addPanel, "");
+        Button("PictureButton", hb.addPanel, "PICTURE", hb.ChoosePicture);
+        Button("OKButton", hb.addPanel, "OK", hb.ConfirmAdd);
+        Button("CancelButton", hb.addPanel, "CANCEL", hb.CancelAdd);
         hb.namePanel = Panel("NamePanel", canvas);
         hb.nameInput = Add("NameInput", hb.namePanel, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
         hb.nameError = Text("NameError", hb.namePanel, "");
+        Button("OKButton", hb.namePanel, "OK", hb.SubmitName);
+        Button("CancelButton", hb.namePanel, "CANCEL", hb.CancelName);
 
         GameObject row = Row("HomebrewPrefab");
         foreach (string b in new[] { "SortUpButton", "SortDownButton", "ScreenshotButton" }) Button(b, row, "");
@@ -328,11 +346,12 @@ public static class Main
         return go;
     }
 
-    // A button: its image, and a label.
-    static GameObject Button(string name, GameObject parent, string label)
+    // A button: its image, and a label; a click calls the handler, if one is given.
+    static GameObject Button(string name, GameObject parent, string label, UnityAction click = null)
     {
         GameObject go = Add(name, parent, typeof(Image), typeof(Button));
         Text("Label", go, label);
+        if (click != null) go.GetComponent<Button>().onClick.AddPersistentListener(click);
         return go;
     }
 

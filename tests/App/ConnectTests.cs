@@ -118,6 +118,7 @@ namespace Tests.App
             Boot(false);
             Until(() => !Hidden("FirmMsgPanel"));
             Assert.Equal(2, sysFetches);
+            Assert.False(Get<Button>("FirmButton").interactable || Get<Button>("BiosButton").interactable);
             Assert.Equal("", PlayerPrefs.GetString("PKGCache", ""));
             badSys = false;
             Bios.Refresh();
@@ -131,12 +132,11 @@ namespace Tests.App
             Boot();
             Connect();
             GameObject options = Find("OptionsPanel");
-            Bios.OpenDialog(options);
+            Do("call FirmInfo/OptionsButton.onClick");
             GameObject core226 = options.transform.GetChild(0).GetChild(0).Find("Viewport").Find("ItemsButtons").GetChild(1).gameObject;
             core226.GetComponentInChildren<Toggle>().isOn = false; // its listener calls ToggleOption
-            Bios.CloseDialog(options);
-            Bios.ToggleWizardMode(); // off: every file is sent
-            Bios.DoUpdateScript(false);
+            Do("call OptionsPanel/OKButton.onClick", "call WizardButton.onClick", // wizard off: every file is sent
+               "call FirmInfo/UpdateButton.onClick");
             Until(() => !Hidden("InfoPanel"));
             Assert.Equal("Firmware update installed.", Shown("InfoPanel"));
             Assert.Contains("sys=60:233\nfpga=85:227\nc225=238:66", Prefs);
@@ -144,9 +144,8 @@ namespace Tests.App
             Assert.Equal(Served("sys.bin"), Flash(23 << 16, 8192));
 
             Bios.CloseDialog(Find("InfoPanel"));
-            Bios.ToggleWizardMode(); // on: files whose crc the board holds are skipped
             Get<TMP_Dropdown>("InstallFilter").value = 2; // horizontal: core 225 left out
-            Bios.DoUpdateScript(false);
+            Do("call WizardButton.onClick", "call FirmInfo/UpdateButton.onClick"); // wizard on: files whose crc the board holds are skipped
             Until(() => !Hidden("InfoPanel"));
             Assert.Equal(2, Count("Skipping file - CRC Match"));
             Assert.Contains("Install filter Horizontal: skipping core 225", Log);
@@ -157,7 +156,7 @@ namespace Tests.App
         {
             Boot();
             Connect();
-            Bios.DoUpdateScript(true);
+            Do("call BiosInfo/UpdateButton.onClick");
             Until(() => !Hidden("InfoPanel") && Label == "CONNECT" && Log.Contains("board: received"));
             Assert.StartsWith("Bios update installed.", Shown("InfoPanel"));
             Assert.Equal(Served("bios.bin"), Flash(1 << 16, 8192));
@@ -169,7 +168,7 @@ namespace Tests.App
             Boot();
             Connect();
             File.Delete(data + "/bios.bin");
-            Bios.DoUpdateScript(true);
+            Do("call BiosInfo/UpdateButton.onClick");
             Until(() => Log.Contains("Update aborted.") || Log.Contains("Update finished."));
             Assert.False(Hidden("ErrorPanel"));
             Assert.True(Hidden("InfoPanel"));

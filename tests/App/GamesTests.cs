@@ -83,18 +83,19 @@ public class GamesTests : App
 
         Do(AddZip("comet.zip drift.zip"));
         Assert.Equal(new[] { "COMET", "COMET JR", "DRIFT" }, Rows("RomsPanel/Panel/AvailableList"));
-        Do(G + "ToggleAvailableGames 0");
+        Do("call RomsPanel/Panel/UncheckAll.onClick");
         Assert.DoesNotContain("[x]", Shown("AvailableList"));
+        Assert.False(Get<Button>("AddButton").interactable);             // the added ORBIT row is not an available one
         // An unavailable row cannot be added.
-        Do(G + "ToggleAvailableGames 1", G + "ShowUnavailableDetails " + Avail + "2");
+        Do("call RomsPanel/Panel/CheckAll.onClick", G + "ShowUnavailableDetails " + Avail + "2");
         Assert.Equal(new[] { "drift.b is missing (drift.zip)" }, Rows("RomInfoList"));
         Assert.Equal(1f, GameObject.Find("RomInfoList").GetComponent<ScrollRect>().verticalNormalizedPosition);
-        Do(G + "CloseDialog RomInfoPanel", G + "AddGames");
+        Do("call RomInfoPanel/CloseButton.onClick", G + "AddGames");
         Assert.Equal(new[] { "ORBIT", "COMET", "COMET JR" }, Rows("InstalledList"));
 
         Do(AddZip("drift.zip"));       // one incomplete set: its missing files
         Assert.Equal(new[] { "drift.b is missing (drift.zip)" }, Rows("RomInfoList"));
-        Do(G + "CloseDialog RomInfoPanel", AddZip("pack.zip"));
+        Do("call RomInfoPanel/CloseButton.onClick", AddZip("pack.zip"));
         Assert.Equal(new[] { "ORBIT", "COMET", "COMET JR", "DRIFT" }, Rows("InstalledList"));
         Do(AddZip("orbit.zip"));
         Assert.Equal("Game(s) have already been added/installed", Text("GamesInfoPanel/Message"));
@@ -112,19 +113,27 @@ public class GamesTests : App
         Do(AddZip("pack.zip"), AddZip("comet.zip"));
         Assert.Equal(new[] { "COMET", "ORBIT", "DRIFT", "COMET JR" }, Rows("InstalledList"));
         Assert.Equal("02", Segment("SegmentAdd"));
+        Assert.Equal(Color.green, Title(2).color);                       // added rows: green, buttons when selected
+        Assert.DoesNotContain("RemoveButton", Shown(Row + "2"));
 
         Do("call " + Row + "1/Toggle.isOn 0");
         Assert.Equal("01", Segment("SegmentRemove"));
-        Do(G + "ToggleInstalledGames 0");
+        Do("call InstalledView/ViewPanel/UncheckAll.onClick");
         Assert.Equal("02", Segment("SegmentRemove"));
-        Do(G + "ToggleInstalledGames 1", G + "ToggleOption " + Row + "1");
+        Do("call InstalledView/ViewPanel/CheckAll.onClick", G + "ToggleOption " + Row + "1");
         Assert.Equal("01", Segment("SegmentRemove"));
 
-        Do(G + "ToggleOption " + Row + "2", G + "SortDownOption " + Row + "2");
+        Do("call " + Row + "2.onClick", "call " + Row + "2/SortDownButton.onClick");
         Assert.Equal(new[] { "COMET", "ORBIT", "COMET JR", "DRIFT" }, Rows("InstalledList"));
-        Do(G + "SortUpOption " + Row + "3", G + "RemoveOption " + Row + "3");
+        Assert.Contains("RemoveButton  button", Shown(Row + "3"));        // the selected DRIFT, moved down
+        Do("call " + Row + "3/SortUpButton.onClick", "call " + Row + "3.onClick", "call " + Row + "3/RemoveButton.onClick");
         Assert.Equal(new[] { "COMET", "ORBIT", "DRIFT" }, Rows("InstalledList"));
         Assert.Equal("01", Segment("SegmentAdd"));
+
+        Do(AddZip("comet.zip"));                                         // ORBIT stays marked when the list is redrawn
+        Assert.Equal(new[] { "COMET", "ORBIT", "DRIFT", "COMET JR" }, Rows("InstalledList"));
+        Assert.False(Items("InstalledList").GetChild(1).GetComponentInChildren<Toggle>().isOn);
+        Assert.Equal("01", Segment("SegmentRemove"));
     }
 
     [Fact]
@@ -137,6 +146,7 @@ public class GamesTests : App
         Do(G + "SyncGames", "wait 0.3");                      // two to add, one free
         Assert.Contains("isHidden", Shown("ProgressPanel"));
         Assert.DoesNotContain("isHidden", Shown("SpaceErrorPanel"));
+        Assert.Contains("not have enough free space", Shown("SpaceErrorPanel"));
 
         int from = Log.Length;
         Do(G + "CloseDialog SpaceErrorPanel", "call " + Row + "0/Toggle.isOn 0", G + "SyncGames");
@@ -215,9 +225,10 @@ public class GamesTests : App
 
     string Shown(string path) { return Do("show " + path); }
     string Segment(string name) { return Shown(name).Split('"')[1]; }
+    static TMPro.TMP_Text Title(int row) { return Items("InstalledList").GetChild(row).GetComponentsInChildren<TMPro.TMP_Text>()[0]; }
 
     string Z(string name) { return Path.Combine(zips, name); }
-    string AddZip(string names) { return G + "AddZip\npick " + string.Join(" ", names.Split(' ').Select(Z)); }
+    string AddZip(string names) { return "call GameInterface/ZipButton.onClick\npick " + string.Join(" ", names.Split(' ').Select(Z)); }
 
     // A ZIP of rom files "entry=rom" (or "rom"), each holding the rom's name.
     void Zip(string name, params string[] roms)

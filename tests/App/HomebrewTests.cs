@@ -39,10 +39,10 @@ public class HomebrewTests : App
         Assert.Equal("(2)", Text("HomebrewInterface/InstalledText"));
         Assert.False(GameObject.Find("SyncButton").GetComponent<Button>().interactable);
 
-        Do("call HomebrewInterface.ShowGames");
+        Do("call HomebrewInterface/GamesButton.onClick");
         Assert.NotNull(GameObject.Find("GameInterface"));
         Assert.Null(GameObject.Find("HomebrewInterface"));
-        Do("call HomebrewInterface.ShowHomebrew", "call HomebrewInterface.ShowMenu");
+        Do("call HomebrewInterface.ShowHomebrew", "call HomebrewInterface/MenuButton.onClick");
         Assert.NotNull(GameObject.Find("Menu"));
         Assert.Null(GameObject.Find("HomebrewInterface"));
     }
@@ -52,7 +52,7 @@ public class HomebrewTests : App
     {
         Board(100, 186);
         Open();
-        Do("call HomebrewInterface.AddZip", "pick " + Z("My_Drift_Hack!.zip"));
+        Do("call HomebrewInterface/ZipButton.onClick", "pick " + Z("My_Drift_Hack!.zip"));
         Assert.Equal("MY DRIFT HACK  (DRIFT)|187", Rows()[1]);
         byte[] pack = File.ReadAllBytes(Directory.GetFiles(Path.Combine(data, "homebrew"), "pack*.bin").Single());
         Assert.Equal(S, pack.Length);
@@ -60,7 +60,7 @@ public class HomebrewTests : App
         Assert.Equal("roms/drift.aroms/drift.b", Encoding.ASCII.GetString(raw, 0, 24));
         Assert.Equal(S, raw.Length);
 
-        Do("call HomebrewInterface.AddZip", "pick " + Z("huge.zip"));
+        Do("call HomebrewInterface/ZipButton.onClick", "pick " + Z("huge.zip"));
         Assert.Equal("This game is larger than a game slot (48 sectors).", Text("HomebrewInfoPanel/Message"));
         Assert.Equal(2, Rows().Length);
     }
@@ -70,13 +70,13 @@ public class HomebrewTests : App
     {
         Board(100);
         Open();
-        Do("call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#0.onClick",
-           "call NameInput.text \"drift! pro_2 \u00fc+x\"", "call HomebrewInterface.SubmitName");
+        Do("call HomebrewInterface/ZipButton.onClick", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#0.onClick",
+           "call NameInput.text \"drift! pro_2 \u00fc+x\"", "call NamePanel/OKButton.onClick");
         Assert.StartsWith("DRIFT PRO2 +X  ", Rows()[0]);
 
-        Do("call " + List + "#0.onClick", "call NameInput.text !!!", "call HomebrewInterface.SubmitName");
+        Do("call " + List + "#0.onClick", "call NameInput.text !!!", "call NamePanel/OKButton.onClick");
         Assert.Equal("Letters, digits, space . - + only", Text("NamePanel/NameError"));
-        Do("call HomebrewInterface.CancelName");
+        Do("call NamePanel/CancelButton.onClick");
         Assert.StartsWith("DRIFT PRO2 +X  ", Rows()[0]);
         Assert.Contains("isHidden", Do("show NamePanel"));
     }
@@ -86,16 +86,16 @@ public class HomebrewTests : App
     {
         Board(100, 186);
         Open();
-        Do("call " + List + "#0/ScreenshotButton.onClick", "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"));
+        Do("call " + List + "#0/ScreenshotButton.onClick", "call AddPanel/PictureButton.onClick", "pick " + Z("shot.png"));
         Texture2D preview = (Texture2D)GameObject.Find("PreviewImage").GetComponent<RawImage>().texture;
         Assert.Equal(144 * 3, preview.width);
         Color32 centre = preview.GetPixels32()[56 * 3 * preview.width + 72 * 3];
         Assert.True(centre.r > 150 && centre.g < 100 && centre.b < 100);
-        Do("call HomebrewInterface.CancelAdd");
+        Do("call AddPanel/CancelButton.onClick");
         Assert.False(GameObject.Find("SyncButton").GetComponent<Button>().interactable);
 
-        Do("call " + List + "#0/ScreenshotButton.onClick", "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"),
-           "call HomebrewInterface.ConfirmAdd");
+        Do("call " + List + "#0/ScreenshotButton.onClick", "call AddPanel/PictureButton.onClick", "pick " + Z("shot.png"),
+           "call AddPanel/OKButton.onClick");
         Assert.Equal(Color.green, Label(0).color);
         Assert.True(GameObject.Find("SyncButton").GetComponent<Button>().interactable);
     }
@@ -105,7 +105,7 @@ public class HomebrewTests : App
     {
         Board(100, 186);
         Open();
-        Do("call HomebrewInterface.AddZip", "pick " + Z("My_Drift_Hack!.zip"), "call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"));
+        Do("call HomebrewInterface/ZipButton.onClick", "pick " + Z("My_Drift_Hack!.zip"), "call HomebrewInterface/ZipButton.onClick", "pick " + Z("orbit_deluxe.zip"));
         Assert.Equal(new[] { "186", "187", "188" }, Rows().Select(r => r.Split('|')[1]));
         Do("call " + List + "#2/SortUpButton.onClick");
         Assert.Equal(new[] { "HOMEBREW 1|186", "ORBIT DELUXE  (ORBIT)|187", "MY DRIFT HACK  (DRIFT)|188" }, Rows());
@@ -125,14 +125,16 @@ public class HomebrewTests : App
         Start();
         Do("call ComDropdown.value 1");                                                              // WiFi (fast), kept
         Open();
-        Do("call HomebrewInterface.AddZip", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#1/ScreenshotButton.onClick",
-           "call HomebrewInterface.ChoosePicture", "pick " + Z("shot.png"), "call HomebrewInterface.ConfirmAdd", "call HomebrewInterface.Sync", "wait 1");
-        Assert.DoesNotContain("isHidden", Do("show HomebrewSpacePanel"));                            // no room: nothing written
+        Do("call HomebrewInterface/ZipButton.onClick", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#1/ScreenshotButton.onClick",
+           "call AddPanel/PictureButton.onClick", "pick " + Z("shot.png"), "call AddPanel/OKButton.onClick", "call HomebrewInterface/SyncButton.onClick", "wait 1");
+        string space = Do("show HomebrewSpacePanel");                                                // no room: nothing written
+        Assert.DoesNotContain("isHidden", space);
+        Assert.Contains("not have enough free space", space);
         Assert.Equal(new byte[] { 186, 225, 255 }, File.ReadAllBytes(dir + "flash.bin").Take(3));
 
         Do("call HomebrewInterface.CloseDialog HomebrewSpacePanel", "call " + List + "#0/Toggle.isOn false");
         int from = Log.Length;
-        Do("call HomebrewInterface.Sync");
+        Do("call HomebrewInterface/SyncButton.onClick");
         Until(() => Text("HomebrewInfoPanel/Message").Contains("synced"), Clock);
         string log = Log.Substring(from);
         Assert.Equal("Homebrew list has been synced!", Text("HomebrewInfoPanel/Message"));
