@@ -261,7 +261,7 @@ namespace DraviDor
                         // This uses the same removal rule as MergeComponents, so the counts match
                         // what the merge does.
                         bool isRemove = d.TryGetValue(REMOVE_KEY, out var r) &&
-                                        ((r is bool rb && rb) || (r is double rd && rd != 0));
+                                        ((r is bool rb && rb) || (r is double rd && rd != 0) || (r is long rl && rl != 0));
 
                         if (isRemove) removed++;
                         else if (isNew) added++;
@@ -381,7 +381,7 @@ namespace DraviDor
                 // Removal is flagged by _remove set to true or to any non-zero number. Removing a
                 // name that is not in the result does nothing.
                 if (diffComp.TryGetValue(REMOVE_KEY, out var removeVal) &&
-                    ((removeVal is bool b && b) || (removeVal is double d && d != 0)))
+                    ((removeVal is bool b && b) || (removeVal is double d && d != 0) || (removeVal is long l && l != 0)))
                 {
                     if (matchIdx >= 0)
                         result.RemoveAt(matchIdx);

@@ -39,7 +39,7 @@ namespace DraviDorTests
    ""components"":[{""name"":""front_wall"",""type"":""cube"",""anchor"":""base"",""relation"":""centered-on"",""width"":8,""height"":3,""depth"":0.25,""color"":""cream""},
                   {""name"":""chimney"",""type"":""cube"",""anchor"":""top"",""relation"":""on-top-of"",""width"":0.6,""height"":1.5,""depth"":0.6}]},
  ""variations"":{""wide"":{""envelope"":{""size"":[12,3.6,9]},""components"":[{""name"":""front_wall"",""width"":12}]},
-   ""no_chimney"":{""components"":[{""name"":""chimney"",""_remove"":true},
+   ""no_chimney"":{""components"":[{""name"":""chimney"",""_remove"":1},
      {""name"":""shed"",""type"":""cube"",""anchor"":""base"",""relation"":""on-top-of"",""width"":2,""height"":2,""depth"":2}]}},
  ""variation_descriptions"":{""wide"":""Wide front""}}";
 
