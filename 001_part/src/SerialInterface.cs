@@ -2,15 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
 using UnityEngine;
 
 /// <summary>
-/// The USB link: a serial port chosen from the scanned list. A background thread reads; Update
-/// hands what it read to the app on the main thread.
+/// The USB link: a serial port chosen from the scanned list. A background thread reads.
 /// </summary>
-public class SerialInterface : MonoBehaviour, IComInterface
+public class SerialInterface : StreamInterface, IComInterface
 {
     public int BaudRate = 115200;
     /// <summary>
@@ -19,22 +17,14 @@ public class SerialInterface : MonoBehaviour, IComInterface
     public string PortPath = string.Empty;
 
     private SerialPort port;
-    private List<byte> incoming = new List<byte>(); // filled by the reader thread, under lock
-    private List<byte> buffer = new List<byte>();   // read by the app on the main thread
     private List<string> deviceNames = new List<string>();
+
+    protected override string LinkName { get { return "USB link"; } }
+    protected override Stream Output { get { SerialPort p = port; return p != null ? p.BaseStream : null; } }
 
     public SerialInterface GetInstance()
     {
         return this;
-    }
-
-    System.Action OnDataCallback;
-    /// <summary>
-    /// The link has one listener: a new method replaces the last one, and null clears it.
-    /// </summary>
-    public void SetOnDataCallback(System.Action method)
-    {
-        OnDataCallback = method;
     }
 
     /// <summary>
@@ -70,8 +60,7 @@ public class SerialInterface : MonoBehaviour, IComInterface
     public void ConnectDevice(string name)
     {
         Disconnect();
-        lock (incoming) incoming.Clear();
-        buffer.Clear();
+        ClearReceived();
         try
         {
             SerialPort p = new SerialPort(name, BaudRate);
@@ -84,46 +73,25 @@ public class SerialInterface : MonoBehaviour, IComInterface
         catch (Exception e)
         {
             // The port stays closed and BKManager reports the failure after its timeout.
-            Debug.Log("USB link: " + e.Message);
+            Debug.Log(LinkName + ": " + e.Message);
         }
     }
 
     private void Run(SerialPort p)
     {
-        byte[] chunk = new byte[4096];
         try
         {
-            int n;
-            while ((n = p.BaseStream.Read(chunk, 0, chunk.Length)) > 0)
-            {
-                lock (incoming) incoming.AddRange(new ArraySegment<byte>(chunk, 0, n));
-            }
+            ReadAll(p.BaseStream);
         }
         catch (Exception e)
         {
-            if (port == p) Debug.Log("USB link: " + e.Message);
+            if (port == p) Debug.Log(LinkName + ": " + e.Message);
         }
         // A port that can no longer be read is closed, so a dropped link is noticed.
         if (port == p) Disconnect();
     }
 
-    void Update()
-    {
-        bool received = false;
-        lock (incoming)
-        {
-            if (incoming.Count > 0)
-            {
-                buffer.AddRange(incoming);
-                incoming.Clear();
-                received = true;
-            }
-        }
-        if (received && OnDataCallback != null)
-            OnDataCallback.Invoke();
-    }
-
-    public void Disconnect()
+    public override void Disconnect()
     {
         SerialPort p = port;
         port = null;
@@ -134,49 +102,5 @@ public class SerialInterface : MonoBehaviour, IComInterface
     {
         SerialPort p = port;
         return p != null && p.IsOpen;
-    }
-
-    public bool Available()
-    {
-        return buffer.Count != 0;
-    }
-
-    public byte[] Read()
-    {
-        byte[] response = buffer.ToArray();
-        buffer.Clear();
-        return response;
-    }
-
-    public string ReadString()
-    {
-        string response = Encoding.UTF8.GetString(buffer.ToArray());
-        buffer.Clear();
-        return response;
-    }
-
-    public void SendData(byte[] data)
-    {
-        SerialPort p = port;
-        if (p == null) return;
-        try
-        {
-            p.Write(data, 0, data.Length);
-        }
-        catch (Exception e)
-        {
-            Debug.Log("USB link: " + e.Message);
-            Disconnect();
-        }
-    }
-
-    public void SendString(string value)
-    {
-        SendData(Encoding.UTF8.GetBytes(value));
-    }
-
-    public void SendByte(byte value)
-    {
-        SendData(new byte[] { value });
     }
 }

@@ -1,34 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using UnityEngine;
 
 /// <summary>
 /// The WiFi link: a socket to the board at BKResources.WiFiAddress and WiFiPort. A background
-/// thread connects and reads; Update hands what it read to the app on the main thread.
+/// thread connects and reads.
 /// </summary>
-public class TCPInterface : MonoBehaviour, IComInterface
+public class TCPInterface : StreamInterface, IComInterface
 {
     private TcpClient client;
     private NetworkStream stream;
     private volatile bool _connected;
-    private List<byte> incoming = new List<byte>(); // filled by the reader thread, under lock
-    private List<byte> buffer = new List<byte>();   // read by the app on the main thread
+
+    protected override string LinkName { get { return "WiFi link"; } }
+    protected override Stream Output { get { return stream; } }
 
     public TCPInterface GetInstance()
     {
         return this;
-    }
-
-    System.Action OnDataCallback;
-    /// <summary>
-    /// The link has one listener: a new method replaces the last one, and null clears it.
-    /// </summary>
-    public void SetOnDataCallback(System.Action method)
-    {
-        OnDataCallback = method;
     }
 
     /// <summary>
@@ -55,8 +47,7 @@ public class TCPInterface : MonoBehaviour, IComInterface
     public void ConnectDevice(string name)
     {
         Disconnect();
-        lock (incoming) incoming.Clear();
-        buffer.Clear();
+        ClearReceived();
         TcpClient c = new TcpClient();
         client = c;
         Thread reader = new Thread(() => Run(c));
@@ -77,17 +68,11 @@ public class TCPInterface : MonoBehaviour, IComInterface
                 stream = s;
                 _connected = true;
             }
-            byte[] chunk = new byte[4096];
-            int n;
-            // Read returns 0 once the board closes its end.
-            while ((n = s.Read(chunk, 0, chunk.Length)) > 0)
-            {
-                lock (incoming) incoming.AddRange(new ArraySegment<byte>(chunk, 0, n));
-            }
+            ReadAll(s);
         }
         catch (Exception e)
         {
-            if (client == c) Debug.Log("WiFi link: " + e.Message);
+            if (client == c) Debug.Log(LinkName + ": " + e.Message);
         }
         finally
         {
@@ -97,23 +82,7 @@ public class TCPInterface : MonoBehaviour, IComInterface
         }
     }
 
-    void Update()
-    {
-        bool received = false;
-        lock (incoming)
-        {
-            if (incoming.Count > 0)
-            {
-                buffer.AddRange(incoming);
-                incoming.Clear();
-                received = true;
-            }
-        }
-        if (received && OnDataCallback != null)
-            OnDataCallback.Invoke();
-    }
-
-    public void Disconnect()
+    public override void Disconnect()
     {
         TcpClient c = client;
         lock (incoming)
@@ -128,50 +97,5 @@ public class TCPInterface : MonoBehaviour, IComInterface
     public bool IsDeviceConnected()
     {
         return _connected;
-    }
-
-    public bool Available()
-    {
-        return buffer.Count != 0;
-    }
-
-    public byte[] Read()
-    {
-        byte[] response = buffer.ToArray();
-        buffer.Clear();
-        return response;
-    }
-
-    public string ReadString()
-    {
-        string response = Encoding.UTF8.GetString(buffer.ToArray());
-        buffer.Clear();
-        return response;
-    }
-
-    public void SendData(byte[] data)
-    {
-        NetworkStream s = stream;
-        if (s == null) return;
-        try
-        {
-            s.Write(data, 0, data.Length);
-        }
-        catch (Exception e)
-        {
-            // A write that fails means the link is gone.
-            Debug.Log("WiFi link: " + e.Message);
-            Disconnect();
-        }
-    }
-
-    public void SendString(string value)
-    {
-        SendData(Encoding.UTF8.GetBytes(value));
-    }
-
-    public void SendByte(byte value)
-    {
-        SendData(new byte[] { value });
     }
 }
