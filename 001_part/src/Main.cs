@@ -80,8 +80,7 @@ public static class Main
         bk.menu = Add("Menu", canvas, typeof(CanvasGroup));
         bk.uploader = Add("Uploader", canvas);
         bk.uploader.SetActive(false);
-        bk.connectButton = Button("MainConnectButton", bk.menu, "CONNECT");
-        bk.connectButton.GetComponent<Button>().onClick.AddPersistentListener(bk.Connect);
+        bk.connectButton = Button("MainConnectButton", bk.menu, "CONNECT", bk.Connect);
         bk.buttons = Add("Buttons", bk.menu);
         bk.elements = new[] { Button("GamesButton", bk.buttons, "GAMES"), Button("UpdatesButton", bk.buttons, "UPDATES"),
             Button("SettingsButton", bk.buttons, "SETTINGS") };
@@ -206,10 +205,8 @@ public static class Main
     static void Debugging(DebugManager debug)
     {
         debug.debugPanel = Add("DebugPanel", canvas);
-        debug.debugButton = Button("CaptureButton", debug.debugPanel, "CAPTURE");
-        debug.debugButton.GetComponent<Button>().onClick.AddPersistentListener(debug.CaptureDebug);
-        debug.traceButton = Button("TraceButton", debug.debugPanel, "TRACE");
-        debug.traceButton.GetComponent<Button>().onClick.AddPersistentListener(debug.TraceDebug);
+        debug.debugButton = Button("CaptureButton", debug.debugPanel, "CAPTURE", debug.CaptureDebug);
+        debug.traceButton = Button("TraceButton", debug.debugPanel, "TRACE", debug.TraceDebug);
         Button("MapButton", debug.debugPanel, "MAP");
         Text("MapStatusText", debug.debugPanel, "");
         debug.traceAddrInput = Add("TraceAddress", debug.debugPanel, typeof(TMP_InputField)).GetComponent<TMP_InputField>();
@@ -238,8 +235,7 @@ public static class Main
         for (int i = 0; i < 4; i++) Add("Segment" + i, games.freeBar, typeof(Image));
         games.segmentRemove = Add("SegmentRemove", games.installedView, typeof(SegmentDisplay)).GetComponent<SegmentDisplay>();
         games.segmentAdd = Add("SegmentAdd", games.installedView, typeof(SegmentDisplay)).GetComponent<SegmentDisplay>();
-        games.syncButton = Button("SyncButton", page, "SYNC");
-        games.syncButton.GetComponent<Button>().onClick.AddPersistentListener(games.SyncGames);
+        games.syncButton = Button("SyncButton", page, "SYNC", games.SyncGames);
         games.zipButton = Button("ZipButton", page, "ZIP", games.AddZip);
         games.zipButton.AddComponent<CanvasGroup>();
         games.resetButton = Add("ResetButton", page, typeof(CanvasGroup));
@@ -253,8 +249,7 @@ public static class Main
         Button("CheckAll", roms, "ALL", () => games.ToggleAvailableGames(true)).AddComponent<CanvasGroup>();
         Button("UncheckAll", roms, "NONE", () => games.ToggleAvailableGames(false)).AddComponent<CanvasGroup>();
         games.availableList = List("AvailableList", roms);
-        games.addButton = Button("AddButton", roms, "ADD");
-        games.addButton.GetComponent<Button>().onClick.AddPersistentListener(games.AddGames);
+        games.addButton = Button("AddButton", roms, "ADD", games.AddGames);
         Button("CloseButton", games.romsPanel, "CLOSE", () => games.CloseDialog(games.romsPanel));
         games.progressPanel = ProgressPanel("ProgressPanel", "ProgressBar_Games");
         games.infoPanel = Panel("GamesInfoPanel", canvas);
