@@ -285,8 +285,8 @@ public static class Main
         return games;
     }
 
-    // The homebrew page, shown by ShowHomebrew (it wakes then): slot list, the ways back, dialogs, the name and
-    // picture panels. Its rows are wired by the code.
+    // The homebrew page, shown by the games page's HOMEBREW button (it wakes then): slot list, the ways back, dialogs,
+    // the name and picture panels; the menu's GAMES button shows the games page. Its rows are wired by the code.
     static void Homebrew(BKManager bk, BiosManager bios, GameObject api, ConfigManager config, GameInterface games)
     {
         GameObject page = Add("HomebrewInterface", canvas);
@@ -304,6 +304,8 @@ public static class Main
         hb.syncButton = Button("SyncButton", page, "SYNC", hb.Sync);
         Button("GamesButton", page, "GAMES", hb.ShowGames);
         Button("MenuButton", page, "MENU", hb.ShowMenu);
+        Button("HomebrewButton", games.gameObject, "HOMEBREW", hb.ShowHomebrew);   // the page's way in, from the games page
+        bk.elements[0].GetComponent<Button>().onClick.AddPersistentListener(hb.ShowGames);
         hb.elements = new[] { hb.installedList };
         hb.installedList.AddComponent<CanvasGroup>();
         hb.progressPanel = games.progressPanel;   // one progress dialog for both pages

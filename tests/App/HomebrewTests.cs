@@ -42,9 +42,12 @@ public class HomebrewTests : App
         Do("call HomebrewInterface/GamesButton.onClick");
         Assert.NotNull(GameObject.Find("GameInterface"));
         Assert.Null(GameObject.Find("HomebrewInterface"));
-        Do("call HomebrewInterface.ShowHomebrew", "call HomebrewInterface/MenuButton.onClick");
+        Do("call GameInterface/HomebrewButton.onClick", "call HomebrewInterface/MenuButton.onClick");
         Assert.NotNull(GameObject.Find("Menu"));
         Assert.Null(GameObject.Find("HomebrewInterface"));
+        Assert.Null(GameObject.Find("GameInterface"));
+        Do("call Menu/Buttons/GamesButton.onClick");
+        Assert.NotNull(GameObject.Find("GameInterface"));
     }
 
     [Fact]
@@ -171,7 +174,7 @@ public class HomebrewTests : App
         Start();
         Do("wait 0.3", "call BKManager.Connect", "call BKManager.PairDevice WifiPanel/OKButton");
         Until(() => Get<BiosManager>("BiosManager").isBiosReady, Clock);
-        Do("call HomebrewInterface.ShowHomebrew", "wait 0.3");
+        Do("call GameInterface/HomebrewButton.onClick", "wait 0.3");
     }
 
     static Transform Items() { return Items("HomebrewInterface/HomebrewList"); }
