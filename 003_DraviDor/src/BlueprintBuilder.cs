@@ -394,7 +394,7 @@ namespace DraviDor
                 else
                     count = ApplyCutouts(comp, name);
             }
-            else if (comp.Wall != null && comp.Type == "cube")
+            else if (comp.Wall != null && string.Equals(comp.Type, "cube", StringComparison.OrdinalIgnoreCase))
             {
                 // Procedural stone wall path (level + path forms; mortar gap layout).
                 count = ApplyStoneWall(comp, name);
@@ -1878,7 +1878,7 @@ namespace DraviDor
             AddQuad(pO_BR, pI_BR, pI_TR, pO_TR);          // right side
 
             var mesh = new Mesh();
-            mesh.name = "MiteredFacet";
+            mesh.name = "MiteredFacet_chipped";
             mesh.SetVertices(v);
             mesh.SetNormals(n);
             mesh.SetUVs(0, uv);

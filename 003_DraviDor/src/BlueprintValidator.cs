@@ -195,7 +195,8 @@ namespace DraviDor
                 }
 
                 // on-face requires face
-                if (c.Relation == "on-face" || c.Relation == "array-on-face")
+                if (string.Equals(c.Relation, "on-face", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(c.Relation, "array-on-face", StringComparison.OrdinalIgnoreCase))
                 {
                     if (string.IsNullOrEmpty(c.Face))
                         issues.Add(Error(i, "face", $"Relation '{c.Relation}' requires a face", "Specify face: front, back, left, right, top, or bottom"));
@@ -209,7 +210,7 @@ namespace DraviDor
                 }
 
                 // array-on-face requires count > 0
-                if (c.Relation == "array-on-face" && c.Count <= 0)
+                if (string.Equals(c.Relation, "array-on-face", StringComparison.OrdinalIgnoreCase) && c.Count <= 0)
                     issues.Add(Error(i, "count", "array-on-face requires count > 0", "Specify count: N"));
 
                 // Spline/path validation
@@ -518,7 +519,7 @@ namespace DraviDor
                 // Wall block validation
                 if (c.Wall != null)
                 {
-                    if (c.Type != "cube")
+                    if (!string.Equals(c.Type, "cube", StringComparison.OrdinalIgnoreCase))
                         issues.Add(Error(i, "wall", $"Wall block only supported on 'cube' type, got '{c.Type}'",
                             "Use type: cube for stone walls"));
 

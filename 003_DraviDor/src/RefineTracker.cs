@@ -127,20 +127,22 @@ namespace DraviDor
 
             // Apply to the live GameObject
             var t = obj.GameObject.transform;
+            var before = t.position;
             t.position = GridSnap.Snap(t.position + movement, resolver.GridSize);
+            var moved = t.position - before;
 
             // Track the delta for later blueprint application
             var existing = deltas.TryGetValue(objectName, out var d) ? d : new TransformDelta();
-            existing.PositionDelta += movement;
+            existing.PositionDelta += moved;
             existing.HasPosition = true;
             deltas[objectName] = existing;
 
-            // Moving the baseline to the refined position keeps DetectChanges from counting this
-            // move a second time.
+            // Shifting the baseline by the refine move keeps DetectChanges from counting this
+            // move a second time, while earlier moves it has not seen yet still count.
             if (baselines.ContainsKey(objectName))
             {
                 var bl = baselines[objectName];
-                bl.Position = t.position; // update baseline to reflect refined position
+                bl.Position += moved; // shift baseline by the refined move
                 baselines[objectName] = bl;
             }
 
@@ -184,8 +186,8 @@ namespace DraviDor
                     anyChange = true;
 
                     var ex = deltas.TryGetValue(name, out var ed) ? ed : new TransformDelta();
-                    // Adds to any delta recorded by Refine. Refine already moved the baseline, so
-                    // only moves made since then are added.
+                    // Adds to any delta recorded by Refine. Refine already shifted the baseline by
+                    // its own move, so only the other moves are added.
                     ex.PositionDelta += posigDelta;
                     ex.HasPosition = true;
                     deltas[name] = ex;

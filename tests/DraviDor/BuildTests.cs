@@ -179,6 +179,29 @@ namespace DraviDorTests
         }
 
         [Fact]
+        public void RefineOnAGridKeepsEarlierMovesAndTheSnappedMove()
+        {
+            var bp = Parse(@"{'name':'slab','anchor':'base','relation':'on-top-of','width':4,'height':0.2,'depth':4},
+ {'name':'box','anchor':'slab','relation':'on-top-of','width':0.5,'height':0.5,'depth':0.5}");
+            var res = Build(bp, out var r);
+            var tracker = new RefineTracker();
+            tracker.SetActiveBlueprint(bp, r.NameMapping);
+            tracker.CaptureBaselines(res);
+
+            var box = T(res, "box");
+            box.position += new Vector3(0.3f, 0, 0);
+            res.GridSize = 0.5f;
+            var moved = tracker.Refine("box", "up", 0.1f, res);
+            var pending = (D)((D)tracker.GetPendingDeltas()["box"])["position_delta"];
+            tracker.DetectChanges(res);
+            res = Build(tracker.Apply(), out _);
+
+            Near(new Vector3(0.5f, 0.5f, 0), moved);
+            Assert.Equal((0.2, 0.05), ((double)pending["x"], (double)pending["y"]));
+            Near(moved, T(res, "box").position);
+        }
+
+        [Fact]
         public void HollowPrismAndStairsAreClosedAndFaceOut()
         {
             var prism = new TypeResolver(null).Create("ngon_prism", "p", null, new TypeResolver.PrimitiveParams { Sides = 6, Thickness = 0.1f })
