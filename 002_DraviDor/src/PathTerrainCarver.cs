@@ -416,6 +416,9 @@ namespace DraviDor
             {
                 originalMesh = targetMesh.sharedMesh;
             }
+            // A carve applied earlier is a copy made here, so it is freed once replaced.
+            if (IsCarved && targetMesh.sharedMesh != carved)
+                DestroyImmediate(targetMesh.sharedMesh);
             targetMesh.sharedMesh = carved;
 
             var collider = targetMesh.GetComponent<MeshCollider>();
@@ -432,6 +435,8 @@ namespace DraviDor
         {
             if (originalMesh == null || targetMesh == null)
                 return;
+            if (IsCarved)
+                DestroyImmediate(targetMesh.sharedMesh);
             targetMesh.sharedMesh = originalMesh;
 
             var collider = targetMesh.GetComponent<MeshCollider>();

@@ -225,7 +225,7 @@ namespace DraviDor
                 return ErrorResult("Missing 'anchor' parameter");
             }
 
-            if (!placedObjects.TryGetValue(objName, out var po))
+            if (!placedObjects.TryGetValue(objName, out var po) || po.GameObject == null)
             {
                 return ErrorResult("Object not found: " + objName);
             }
@@ -285,9 +285,8 @@ namespace DraviDor
                     if (!string.IsNullOrEmpty(face))
                     {
                         var nextFace = FaceResolver.Resolve(anchorCenter, anchorSize, forward, FaceResolver.ParseFace(face));
-                        float normalSize = anchorSize.magnitude;
-                        float objNormalSize = objSize.magnitude;
-                        targetPos = nextFace.Center + nextFace.Normal * (normalSize * 0.5f + objNormalSize * 0.5f + gap);
+                        float objNormalSize = GetDepthAlongNormal(objSize, nextFace.Normal);
+                        targetPos = nextFace.Center + nextFace.Normal * (objNormalSize * 0.5f + gap);
                     }
                     else
                     {
@@ -387,7 +386,7 @@ namespace DraviDor
                 return ErrorResult("Missing 'anchor' parameter");
             }
 
-            if (!placedObjects.TryGetValue(objName, out var po))
+            if (!placedObjects.TryGetValue(objName, out var po) || po.GameObject == null)
             {
                 return ErrorResult("Object not found: " + objName);
             }
@@ -699,7 +698,7 @@ namespace DraviDor
                 return ErrorResult("Missing 'object' parameter");
             }
 
-            if (!placedObjects.TryGetValue(objName, out var po))
+            if (!placedObjects.TryGetValue(objName, out var po) || po.GameObject == null)
             {
                 return ErrorResult("Object not found: " + objName);
             }
@@ -769,7 +768,7 @@ namespace DraviDor
                 return ErrorResult("Missing 'object' parameter");
             }
 
-            if (!placedObjects.TryGetValue(objName, out var po))
+            if (!placedObjects.TryGetValue(objName, out var po) || po.GameObject == null)
             {
                 return ErrorResult("Object not found: " + objName);
             }
@@ -842,10 +841,11 @@ namespace DraviDor
             }
 
             // Apply color to renderer material
-            if (!string.IsNullOrEmpty(color))
+            if (!string.IsNullOrEmpty(color) && po.GameObject != null)
             {
                 var rend = po.GameObject.GetComponent<Renderer>();
-                // An object without its own Renderer, such as a group, only has the colour stored.
+                // An object without its own Renderer, such as a group, or without a GameObject, such
+                // as a virtual anchor, only has the colour stored.
                 // A stylesheet colour wins when it resolves; otherwise ParseColor is used.
                 if (rend != null)
                 {
@@ -854,10 +854,14 @@ namespace DraviDor
                         ? stylesheet.GetPreviewColor(color) ?? ParseColor(color)
                         : ParseColor(color);
                     // Copying the shared material gives this renderer its own material, so other
-                    // objects that share the original keep their colour.
-                    var mat = new Material(rend.sharedMaterial);
+                    // objects that share the original keep their colour. Later colours reuse that
+                    // copy while the renderer still shows it.
+                    var mat = po.ColorMaterial != null && rend.sharedMaterial == po.ColorMaterial
+                        ? po.ColorMaterial
+                        : new Material(rend.sharedMaterial);
                     mat.color = c;
                     rend.material = mat;
+                    po.ColorMaterial = mat;
                 }
             }
 
@@ -1295,6 +1299,8 @@ namespace DraviDor
             public string Texture;
             public float TextureScale;
             public string UvMode;
+            /// <summary>The material copy SetMaterial gave this object's renderer.</summary>
+            public Material ColorMaterial;
 
             // Original placement context — used to re-resolve this object's position
             // after an anchor moves.

@@ -202,11 +202,13 @@ public class SplineWallBuilder : MonoBehaviour {
         }
 
         var geoRoot = new GameObject(GEOMETRY_CHILD);
-        // The geometry root keeps an identity local transform, so its children are positioned
-        // relative to this builder.
+        // The geometry root sits at this builder and turns with it, but undoes its scale: stones
+        // are laid out from world-space samples in world metres.
         geoRoot.transform.SetParent(this.transform, false);
         geoRoot.transform.localPosition = Vector3.zero;
         geoRoot.transform.localRotation = Quaternion.identity;
+        var builderScale = this.transform.lossyScale;
+        geoRoot.transform.localScale = new Vector3(1f / builderScale.x, 1f / builderScale.y, 1f / builderScale.z);
 
         // --- Sample spline into waypoints ---
         float totalLength = container.CalculateLength();
@@ -283,6 +285,8 @@ public class SplineWallBuilder : MonoBehaviour {
         geoRoot.transform.SetParent(this.transform, false);
         geoRoot.transform.localPosition = Vector3.zero;
         geoRoot.transform.localRotation = Quaternion.identity;
+        var builderScale = this.transform.lossyScale;
+        geoRoot.transform.localScale = new Vector3(1f / builderScale.x, 1f / builderScale.y, 1f / builderScale.z);
 
         float totalLength = container.CalculateLength();
         int sampleCount = Mathf.Max(MIN_SPLINE_SAMPLES, Mathf.CeilToInt(totalLength / SPLINE_SAMPLE_STEP));

@@ -344,6 +344,16 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
 
+        /// <summary>World scale: the scale left in the world matrix once the world rotation is taken out.</summary>
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Matrix4x4 s = Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(rotation), Vector3.one) * localToWorldMatrix;
+                return new Vector3(s.m00, s.m11, s.m22);
+            }
+        }
+
         public Matrix4x4 localToWorldMatrix
         {
             get

@@ -83,6 +83,9 @@ namespace DraviDorTests
             Assert.True(res.PlacedObjects["box2"].Bounds.size == new Vector3(1, 1, 2));
             var scene = Parsed(res.GetSceneObjects());
             Assert.Equal((4L, 4L), ((long)scene["object_count"], (long)scene["anchor_count"]));
+            // Next to box's right face (x 1.5), a unit crate touches it: centre x 2.
+            res.CreatePrimitive(Args("type", "cube", "name", "crate"));
+            Assert.EndsWith("at (2.00, 3.50, 0.00)", Text(res.PlaceRelative(Args("object", "crate", "anchor", "box", "relation", "next-to", "face", "right"))));
 
             var missing = res.MoveRelative(Args("object", "ghost", "x", 1.0));
             Assert.True((bool)missing["isError"]);
@@ -123,6 +126,15 @@ namespace DraviDorTests
             geo = go.transform.Find("_WallGeometry");
             Assert.True(capped > n && capped == geo.childCount);
             Assert.InRange(RenderBounds(geo).max.y, 1.05f, 1.15f);
+
+            // Scaled 2×, the spline doubles to (10,0,0) → (10,0,−6) → (16,0,−6); the stones keep their size.
+            go.transform.localScale = new Vector3(2, 2, 2);
+            wall.GenerateWall(null, null);
+            b = RenderBounds(go.transform.Find("_WallGeometry"));
+            Assert.Equal(1f, b.max.y, 2);
+            Assert.InRange(b.max.x, 16f, 16.1f);
+            wall.GenerateWall(null, null, def, 1f);
+            Assert.InRange(RenderBounds(go.transform.Find("_WallGeometry")).max.y, 1.05f, 1.15f);
 
             Assert.True(wall.HasGeometry());
             wall.ClearGeometry();
