@@ -54,6 +54,7 @@ public class BKStreamManager : MonoBehaviour
 
     public void SetFilePath(string path)
     {
+        fs?.Dispose();
         fs = null;
         eotSent = false;
 
@@ -94,7 +95,7 @@ public class BKStreamManager : MonoBehaviour
         {
             // Step scales the payload by mode: 1 sends 128 bytes, 2 sends 256 and 3 sends 512.
             // Packet_number counts 128-byte blocks, so mode 2 with blocks = 8 sends EOT after four
-            // ACKs.
+            // ACKs, and with blocks = 7 also after four.
             int step = 1;
             if (mode == 2) step = 2;
             else if (mode == 3) step = 4;
@@ -113,7 +114,7 @@ public class BKStreamManager : MonoBehaviour
                 if (fs == null) return;
 
                 Xmodem.packet_number += step;
-                if (Xmodem.packet_number == blocks)
+                if (Xmodem.packet_number >= blocks)
                 {
                     SendEOT();
                     return;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -1754,7 +1755,7 @@ public class BiosManager : MonoBehaviour
 
                     // write downloaded data to file
                     string file = Path.GetFileName(downloadPath);
-                    FileBrowserHelpers.CreateFileInDirectory(downloadPath.Replace(file, string.Empty), file);
+                    FileBrowserHelpers.CreateFileInDirectory(downloadPath.Substring(0, downloadPath.Length - file.Length), file);
                     FileBrowserHelpers.AppendBytesToFile(downloadPath, BKStreamManager.sector, stream.receivedBytes);
 
                     requestState = 2;
@@ -1836,7 +1837,8 @@ public class BiosManager : MonoBehaviour
             {
                 Debug.Log("Error loading update xml: " + e);
                 // On failure everything below is skipped, so targets and the core list keep their
-                // previous content and isUpdateValid is left unchanged.
+                // previous content; the document is empty now, so isUpdateValid is cleared.
+                isUpdateValid = false;
                 return;
             }
         }
@@ -1848,7 +1850,7 @@ public class BiosManager : MonoBehaviour
         // grab default attributes and select script node
         int.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["id"].Value, out this.updateID);
         float fid;
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bios"].Value, out fid);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bios"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out fid);
         // The bios version is truncated; for example, bios="8.4" gives 8. GetBiosVersion truncates
         // the board's version the same way, so CheckBiosVersion compares whole numbers.
         biosID = (int)fid;
@@ -1859,13 +1861,14 @@ public class BiosManager : MonoBehaviour
             isBiosUpdated = CheckBiosVersion(biosVersion);
         }
 
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["app"].Value, out appID);
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bundle"].Value, out bundleID);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["app"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out appID);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bundle"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out bundleID);
 
         _script = xmlUpdate.SelectSingleNode("//script[@id=" + updateID + "]");
 
         // build out the targets hashtable, key == id
         targets.Clear();
+        crcs.Clear();
         foreach (XmlNode target in _script.SelectNodes("target"))
         {
             string id = string.Empty;
@@ -2136,6 +2139,7 @@ public class BiosManager : MonoBehaviour
             targets[key] = path;
             failed.Remove(key);
         }
+        uwr.Dispose();
 
         downloaded++;
 
@@ -2171,7 +2175,7 @@ public class BiosManager : MonoBehaviour
             {
                 c = fs.Read(buffer, 0, 8192);
                 length += c;
-                if (c != 0) crc = CalcCRC(buffer, crc);
+                if (c != 0) crc = CalcCRC(buffer, c, crc);
             }
             fs.Close();
             
@@ -2193,12 +2197,12 @@ public class BiosManager : MonoBehaviour
     }
 
     /// <summary>
-    /// CRC-16 with polynomial 0x1021, most significant bit first, carried in crc from buffer to
-    /// buffer. The caller starts it at 0.
+    /// CRC-16 with polynomial 0x1021, most significant bit first, over the first n bytes of
+    /// buffer, carried in crc from buffer to buffer. The caller starts it at 0.
     /// </summary>
-    private int CalcCRC(byte[] buffer, int crc)
+    private int CalcCRC(byte[] buffer, int n, int crc)
     {
-        int i, j = 0, n = buffer.Length;
+        int i, j = 0;
 
         while (--n >= 0)
         {
@@ -2519,7 +2523,7 @@ public class BiosManager : MonoBehaviour
         // 7 is returned. Unparsable text gives 0.
         string[] first = version.Split('-');
         float f;
-        float.TryParse(first[0].Replace("BitKit Bios", "").Trim(), out f);
+        float.TryParse(first[0].Replace("BitKit Bios", "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out f);
         if (f > 7.5f)
         {
             isBios76 = true;

@@ -17,7 +17,8 @@ public static class PackLZ
         {
             data = data,
             n = data.Length,
-            maxOff = (1 << windowLog) - 1
+            // Offsets are written in 16 bits, so a larger window is held to 65535.
+            maxOff = (1 << Math.Min(windowLog, 16)) - 1
         };
         c.matchEnd = c.n - LastLiterals;
         c.matchStart = c.n - MfLimit;
@@ -71,7 +72,7 @@ public static class PackLZ
     {
         if (stream.Length < HeaderSize || stream[0] != 'B' || stream[1] != 'Z' || stream[2] != 1)
             return null;
-        int maxOff = (1 << stream[3]) - 1;
+        int maxOff = (1 << Math.Min((int)stream[3], 16)) - 1;
         // The offset limit is rebuilt from windowLog, so it matches the one the compressor used.
         int rawLen = stream[4] | (stream[5] << 8) | (stream[6] << 16) | (stream[7] << 24);
         var output = new byte[rawLen];

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -19,7 +20,7 @@ namespace Tests.App
     {
         static readonly string K9 = Root + "/stubs/server/bkm/updates/K9/";
         Process socat;
-        bool badSys;
+        bool badSys, longSys, dotted;
         int sysFetches;
 
         public override void Dispose()
@@ -47,7 +48,27 @@ namespace Tests.App
         protected override byte[] Reply(string file, byte[] b)
         {
             if (file.EndsWith("/sys.bin") && sysFetches++ >= 0 && badSys) b[100] ^= 1; // a wrong byte fails the crc
+            if (file.EndsWith("/sys.bin") && longSys) b = LongSys;
+            if (file.EndsWith("/update-k9.xml") && longSys) b = Edit(b, "60,233", Crc(LongSys));
+            if (file.EndsWith("/update-k9.xml") && dotted) b = Edit(b, "app=\"10\"", "app=\"9.5\"");
             return b;
+        }
+
+        static byte[] Edit(byte[] b, string from, string to) => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace(from, to));
+
+        // sys.bin with its first 100 bytes again after it: not a whole number of 8192-byte reads
+        static byte[] LongSys => Served("sys.bin").Concat(Served("sys.bin").Take(100)).ToArray();
+
+        // The update list's crc text ("low,high" in decimal) of a file: CRC-16, polynomial 0x1021, from 0
+        static string Crc(byte[] d)
+        {
+            int c = 0;
+            foreach (byte x in d)
+            {
+                c ^= x << 8;
+                for (int i = 0; i < 8; i++) c = (c & 0x8000) != 0 ? c << 1 ^ 0x1021 : c << 1;
+            }
+            return (c & 0xFF) + "," + (c >> 8 & 0xFF);
         }
 
         void Boot(bool files = true)
@@ -124,6 +145,35 @@ namespace Tests.App
             Bios.Refresh();
             Until(() => Log.Contains("Firmware files downloaded."));
             Assert.Equal("12-3", PlayerPrefs.GetString("PKGCache", ""));
+        }
+
+        [Fact]
+        public void FirmwareFileOfAnyLengthPassesItsCrc()
+        {
+            longSys = true;
+            Boot(false);
+            Until(() => Log.Contains("Firmware files downloaded.") || Log.Contains("Failed CRC"));
+            Assert.DoesNotContain("Failed CRC", Log);
+            Assert.Equal(LongSys, File.ReadAllBytes(data + "/sys.bin"));
+        }
+
+        [Fact]
+        public void CommaDecimalLocaleReadsDottedVersions()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                dotted = true;
+                Boot();
+                Connect();
+                Assert.Equal(9.5f, Bios.appID);
+                Assert.Equal("8", Find("BiosInfo").GetComponentsInChildren<TMP_Text>()[1].text);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -293,6 +343,26 @@ namespace Tests.App
             s.ReceiveData(new[] { Xmodem.EOTRCV });
             Assert.Equal(256, s.receivedBytes);
             Assert.Equal(data, BKStreamManager.sector.Take(256));
+        }
+
+        [Fact]
+        public void StreamSendsEotWhenBlocksAreNotAWholeNumberOfFrames()
+        {
+            File.WriteAllBytes(dir + "f.bin", new byte[384]);
+            BKStreamManager s = new GameObject("S").AddComponent<BKStreamManager>();
+            Link link = new Link();
+            s.SetHelper(link);
+            s.SetFilePath(dir + "f.bin");
+            s.blocks = 3;
+            s.mode = 2; // 256-byte frames
+            Xmodem.packet_number = 0;
+            Xmodem.state = -1;
+            s.SendData(new[] { Xmodem.C });
+            s.SendData(new[] { Xmodem.ACK });
+            s.SendData(new[] { Xmodem.ACK });
+            Assert.Equal(3, link.sent.Count);
+            Assert.Equal(new[] { Xmodem.EOTSEND }, link.sent[2]);
+            Assert.Equal(2, Xmodem.state);
         }
     }
 }

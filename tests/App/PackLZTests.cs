@@ -43,6 +43,16 @@ namespace AppTests
         }
 
         [Fact]
+        public void LargeWindowKeepsOffsetsInSixteenBits()
+        {
+            // A block of noise repeated 70000 bytes later, farther than 16 bits reach.
+            var noise = new byte[70000];
+            new Random(2).NextBytes(noise);
+            var data = noise.Concat(noise.Take(1000)).ToArray();
+            Assert.Equal(data, PackLZ.Decompress(PackLZ.Compress(data, 17)));
+        }
+
+        [Fact]
         public void BadStreamsGiveNull()
         {
             var packed = PackLZ.Compress(Sample(), 16);
