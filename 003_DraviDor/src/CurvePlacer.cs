@@ -131,12 +131,14 @@ namespace DraviDor
                 if (hasFrames)
                 {
                     // Blending two frames that point in nearly opposite directions can cancel to
-                    // almost zero, so the checks below fall back to fixed axes.
+                    // almost zero, so the checks below fall back to fixed axes, and the binormal to
+                    // the cross of the other two.
                     placement.Tangent = Vector3.Lerp(tangents[seg], tangents[seg + 1], u).normalized;
                     placement.Normal = Vector3.Lerp(normals[seg], normals[seg + 1], u).normalized;
                     placement.Binormal = Vector3.Lerp(binormals[seg], binormals[seg + 1], u).normalized;
                     if (placement.Tangent.sqrMagnitude < 0.001f) placement.Tangent = Vector3.forward;
                     if (placement.Normal.sqrMagnitude < 0.001f) placement.Normal = Vector3.up;
+                    if (placement.Binormal.sqrMagnitude < 0.001f) placement.Binormal = Vector3.Cross(placement.Tangent, placement.Normal).normalized;
                 }
                 placements.Add(placement);
             }

@@ -842,7 +842,7 @@ namespace DraviDor
             {
                 int next = (i + 1) % segments;
                 float a0 = (i + 0.5f) / segments * Mathf.PI * 2f;
-                Vector3 normal = (new Vector3(Mathf.Cos(a0), 0, Mathf.Sin(a0)) * Mathf.Cos(Mathf.Atan2(1f, 0.5f)) + Vector3.up * Mathf.Sin(Mathf.Atan2(1f, 0.5f))).normalized;
+                Vector3 normal = (new Vector3(Mathf.Cos(a0), 0, Mathf.Sin(a0)) * Mathf.Cos(Mathf.Atan2(0.5f, 1f)) + Vector3.up * Mathf.Sin(Mathf.Atan2(0.5f, 1f))).normalized;
                 int q = verts.Count;
                 // Each lateral triangle has its own three vertices, so every segment is
                 // flat-shaded and the apex is repeated once per segment.

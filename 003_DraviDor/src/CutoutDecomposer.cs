@@ -41,10 +41,11 @@ namespace DraviDor
                 var co = cutouts[i];
                 float chw = co.Width * 0.5f;
                 float chh = co.Height * 0.5f;
-                AddEdge(xEdges, co.X - chw);
-                AddEdge(xEdges, co.X + chw);
-                AddEdge(yEdges, co.Y - chh);
-                AddEdge(yEdges, co.Y + chh);
+                // Edges beyond the wall are pulled onto its bounds, so no cell lies outside it.
+                AddEdge(xEdges, Clamp(co.X - chw, -hw, hw));
+                AddEdge(xEdges, Clamp(co.X + chw, -hw, hw));
+                AddEdge(yEdges, Clamp(co.Y - chh, -hh, hh));
+                AddEdge(yEdges, Clamp(co.Y + chh, -hh, hh));
             }
 
             xEdges.Sort();
@@ -132,5 +133,7 @@ namespace DraviDor
         }
 
         private static float Abs(float v) => v < 0 ? -v : v;
+
+        private static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     }
 }

@@ -316,17 +316,18 @@ namespace DraviDor
 
                 float aProj = Proj(a);
                 float bProj = Proj(b);
-                // On the starting rectangle only the bottom (increasing x) and right (increasing
-                // y) edges pass this check. Notches on the top or left edge therefore stay holes.
-                if (bProj <= aProj) continue; // only edges running in increasing direction
+                // The counter-clockwise ring runs the bottom and right edges in increasing
+                // direction and the top and left edges in decreasing direction; either can host
+                // the notch. Zero-length edges cannot.
+                if (bProj == aProj) continue;
 
                 // The chain's span along the edge must fit inside the host edge within
                 // BoundaryEps. In the door example -0.5..0.5 fits inside -2..2.
-                bool covers = aProj - BoundaryEps <= chainMin && chainMax <= bProj + BoundaryEps;
+                bool covers = Mathf.Min(aProj, bProj) - BoundaryEps <= chainMin && chainMax <= Mathf.Max(aProj, bProj) + BoundaryEps;
                 if (!covers) continue;
 
-                // Pick chain order so it runs increasing along the edge's axis.
-                List<Vector2> insertion = chainStart <= chainEnd ? chain : Reversed(chain);
+                // Pick chain order so it runs the same way as the host edge.
+                List<Vector2> insertion = (chainStart <= chainEnd) == (aProj < bProj) ? chain : Reversed(chain);
                 // In the door example the reversed chain BL, TL, TR, BR goes in after (-2,-1.5),
                 // which carves the notch while the ring stays counter-clockwise. When the host is
                 // the closing edge, appending puts the chain between the last and first vertex.

@@ -270,6 +270,7 @@ namespace DraviDor
                 // Window cutouts are 1.0 × 1.1 m, centred 0.2 m above the wall centre. Frames add
                 // 0.08 to each dimension, giving 1.08 × 1.18.
                 var windowPositions = ComputeWindowPositions(width, windowCount, alignForDoor, 1.7f);
+                windowCount = windowPositions.Length;
                 for (int w = 0; w < windowCount; w++)
                 {
                     cutouts.Add(new CutoutDef
@@ -693,11 +694,17 @@ namespace DraviDor
             {
                 // Split windows: half on left, half on right of center door. Each half spans from
                 // the wall edge to the edge of the door clearance, with equal gaps between windows.
+                // A half takes only as many windows as fit with at least a frame's oversize in
+                // every gap: two at width 8, one at width 6.
                 int leftCount = count / 2;
                 int rightCount = count - leftCount;
 
                 float halfW = wallWidth / 2f;
                 float clear = doorClearance / 2f;
+                int fit = Mathf.FloorToInt((halfW - clear - WindowFrameOversize) / (WindowWidth + WindowFrameOversize));
+                leftCount = Mathf.Min(leftCount, fit);
+                rightCount = Mathf.Min(rightCount, fit);
+                positions = new float[leftCount + rightCount];
                 float leftSpacing = (halfW - clear + WindowWidth) / (leftCount + 1);
                 for (int i = 0; i < leftCount; i++)
                     positions[i] = -halfW - WindowWidth / 2f + leftSpacing * (i + 1);

@@ -545,12 +545,13 @@ namespace DraviDor
                 float axisY = profile[0].y;
                 int inner = 0;
                 // Example: the vase starts (0, −0.5), (0.2, −0.5), so inner = 2. If every point
-                // shares the first height, inner stays 0 and nothing is skipped.
+                // shares the first height, inner stays 0 and nothing is skipped. At least two
+                // points are kept, so a two-point profile keeps both.
                 for (int pi = 1; pi < profLen; pi++)
                 {
                     if (!(Mathf.Abs(profile[pi].y - axisY) < Epsilon))
                     {
-                        inner = pi;
+                        inner = Mathf.Min(pi, profLen - 2);
                         break;
                     }
                 }

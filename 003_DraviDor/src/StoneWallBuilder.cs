@@ -249,7 +249,7 @@ namespace DraviDor
 
                     // Vertical wobble for every stone except bottom-row stones flush
                     // with the left or right edge.
-                    bool leftFlush = currentX <= -halfW + stoneWidth + EPSILON;
+                    bool leftFlush = currentX <= -halfW + EPSILON;
                     // This uses the same threshold as the stretch above, so it is true exactly for
                     // the stone that reaches the right edge.
                     bool rightFlush = currentX + stoneWidth + def.Gap >= halfW - MIN_STONE_WIDTH;

@@ -77,6 +77,9 @@ namespace DraviDor
                 // direction of LookRotation are unchanged.
                 faceUp = -faceUp;
                 faceRight = -faceRight;
+                // Cutouts are given in the unflipped frame, so they turn with it.
+                cutouts = cutouts?.ConvertAll(c => new CutoutDecomposer.CutoutRect
+                    { X = -c.X, Y = -c.Y, Width = c.Width, Height = c.Height, Name = c.Name });
             }
 
             // Local z follows faceNormal and local y follows faceUp, so a cube's scale is width ×
@@ -325,9 +328,10 @@ namespace DraviDor
                 {
                     // The half-width shrinks linearly from halfW at the wall bottom to zero at the
                     // top. Example: width 4, height 2 gives a half-width of 2 at up -1, 1 at up 0
-                    // and 0 at up 1. Rows whose top reaches the chord are skipped.
+                    // and 0 at up 1. Rows reaching above the apex are skipped; a row ending at the
+                    // apex gets no tiles, only its taper pieces.
                     halfWAtRowTop = halfW * Mathf.Max((halfH - rowTop) / wallHeight, 0f);
-                    if (halfWAtRowTop < EPSILON) continue; // tile entirely at or above chord line
+                    if (rowTop > halfH + EPSILON) continue; // row reaches above the apex
                 }
 
                 // Row spans the wall's horizontal width (or narrowed ramp width).

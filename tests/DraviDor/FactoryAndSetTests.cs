@@ -34,6 +34,18 @@ namespace DraviDorTests
             Assert.Null(FactoryRegistry.Get("castle"));
         }
 
+        [Fact]
+        public void HouseWindowsKeepAFrameApartFromEachOtherAndTheDoor()
+        {
+            foreach (var (width, windows) in new[] { (6.0, 4L), (8.0, 8L) })
+            {
+                var bp = FactoryRegistry.Get("house").Generate(new Dictionary<string, object> { ["width"] = width, ["front_windows"] = windows });
+                var cuts = bp.Components.Single(c => c.Name == "front_wall").Cutouts.OrderBy(c => c.X).ToList();
+                for (int i = 1; i < cuts.Count; i++)
+                    Assert.True(cuts[i].X - cuts[i].Width / 2 - (cuts[i - 1].X + cuts[i - 1].Width / 2) > 0.079f, cuts[i].Name);
+            }
+        }
+
         const string Set = @"{""name"":""cottages"",
  ""base"":{""name"":""cottage"",""envelope"":{""size"":[8,3.6,9],""layers"":1},
    ""components"":[{""name"":""front_wall"",""type"":""cube"",""anchor"":""base"",""relation"":""centered-on"",""width"":8,""height"":3,""depth"":0.25,""color"":""cream""},
