@@ -62,6 +62,22 @@ namespace DraviDor
             var uvs = mesh.uv;
             var tris = mesh.triangles;
 
+            // A mesh without stored normals gets recalculated ones, since corner and edge
+            // detection read one normal per vertex.
+            if (norms.Length != verts.Length)
+            {
+                mesh.RecalculateNormals();
+                norms = mesh.normals;
+            }
+
+            // triangles lists the submeshes one after another, so each triangle's submesh is
+            // found from the submesh lengths and kept through the rebuild.
+            int subMeshCount = mesh.subMeshCount;
+            var triSubMesh = new int[tris.Length / 3];
+            for (int s = 0, t = 0; s < subMeshCount; s++)
+                for (int end = t + mesh.GetTriangles(s).Length / 3; t < end; t++)
+                    triSubMesh[t] = s;
+
             // UVs are used only when there is exactly one per vertex. Otherwise every output UV is
             // zero.
             bool hasUVs = uvs != null && uvs.Length == verts.Length;
@@ -101,6 +117,7 @@ namespace DraviDor
                     UV0 = hasUVs ? uvs[a] : Vector2.zero,
                     UV1 = hasUVs ? uvs[b] : Vector2.zero,
                     UV2 = hasUVs ? uvs[c] : Vector2.zero,
+                    SubMesh = triSubMesh[t],
                 });
             }
 
@@ -204,7 +221,8 @@ namespace DraviDor
             var newVerts = new List<Vector3>();
             var newNorms = new List<Vector3>();
             var newUVs = new List<Vector2>();
-            var newTris = new List<int>();
+            var newTris = new List<int>[subMeshCount];
+            for (int s = 0; s < subMeshCount; s++) newTris[s] = new List<int>();
 
             for (int t = 0; t < triangles.Count; t++)
             {
@@ -215,15 +233,21 @@ namespace DraviDor
                 newVerts.Add(tri.V0); newVerts.Add(tri.V1); newVerts.Add(tri.V2);
                 newNorms.Add(tri.N0); newNorms.Add(tri.N1); newNorms.Add(tri.N2);
                 newUVs.Add(tri.UV0); newUVs.Add(tri.UV1); newUVs.Add(tri.UV2);
-                newTris.Add(idx); newTris.Add(idx + 1); newTris.Add(idx + 2);
+                newTris[tri.SubMesh].Add(idx); newTris[tri.SubMesh].Add(idx + 1); newTris[tri.SubMesh].Add(idx + 2);
             }
 
             mesh.Clear();
+            // The 16-bit index format stops at 65535, so a larger flat-shaded result needs 32-bit
+            // indices before its triangles are set.
+            if (newVerts.Count > 65535)
+                mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            mesh.subMeshCount = subMeshCount;
             mesh.SetVertices(newVerts);
             mesh.SetNormals(newNorms);
             // UV channel 0 is always written, with zeros when the source had no matching UVs.
             mesh.SetUVs(0, newUVs);
-            mesh.SetTriangles(newTris, 0);
+            for (int s = 0; s < subMeshCount; s++)
+                mesh.SetTriangles(newTris[s], s);
             mesh.RecalculateBounds();
         }
 
@@ -386,11 +410,18 @@ namespace DraviDor
             var vA1 = segStart + pullback1 * depthStart;
             var vB1 = segEnd + pullback1 * depthEnd;
 
-            // apply the cut to both faces
-            ApplyEdgeChipToFace(triangles, edge, tStart, tEnd, segStart, segEnd, pullback0,
-                depthStart, depthEnd, edge.NormalFace0);
-            ApplyEdgeChipToFace(triangles, edge, tStart, tEnd, segStart, segEnd, pullback1,
-                depthStart, depthEnd, edge.NormalFace1);
+            // apply the cut to both faces; a face that cannot take it would leave the bevel
+            // open, so the edge is then left uncut
+            var uncut = new List<Triangle>(triangles);
+            if (!ApplyEdgeChipToFace(triangles, edge, tStart, tEnd, segStart, segEnd, pullback0,
+                    depthStart, depthEnd, edge.NormalFace0)
+                || !ApplyEdgeChipToFace(triangles, edge, tStart, tEnd, segStart, segEnd, pullback1,
+                    depthStart, depthEnd, edge.NormalFace1))
+            {
+                triangles.Clear();
+                triangles.AddRange(uncut);
+                return;
+            }
 
             // bevel floor between the pulled-back lines on both faces
             var centerNormal = (edge.NormalFace0 + edge.NormalFace1).normalized;
@@ -425,8 +456,9 @@ namespace DraviDor
         /// For each triangle with 2 vertices near the edge line, insert trimmed points
         /// on the edge and pulled-back points at the bevel depth between those 2 vertices,
         /// then fan new triangles from the far vertex.
+        /// Returns false, with the face partly cut, when a triangle on the segment cannot be cut.
         /// </summary>
-        private static void ApplyEdgeChipToFace(List<Triangle> triangles, EdgeInfo edge,
+        private static bool ApplyEdgeChipToFace(List<Triangle> triangles, EdgeInfo edge,
             float tStart, float tEnd, Vector3 segStart, Vector3 segEnd, Vector3 pullback,
             float depthStart, float depthEnd,
             Vector3 faceNormal)
@@ -467,8 +499,8 @@ namespace DraviDor
                 var uvB = GetUV(tri, edgeVertB);
                 var uvFar = GetUV(tri, farVertIdx);
 
-                // skip if far vertex is too close to the edge line (degenerate)
-                if (DistPointToLine(vFar, epA, edge.Direction) < maxDepth * 2f) continue;
+                // a far vertex too close to the edge line (degenerate) leaves no room for the cut
+                bool tooThin = DistPointToLine(vFar, epA, edge.Direction) < maxDepth * 2f;
 
                 // compute t-positions of edge vertices along the edge
                 float tA = ParametricOnEdge(vA, epA, epB);
@@ -480,14 +512,15 @@ namespace DraviDor
                 float trimStart = Mathf.Max(tA, tStart);
                 float trimEnd = Mathf.Min(tB, tEnd);
                 if (trimStart >= trimEnd) continue;  // segment misses this triangle
+                if (tooThin) return false;
 
-                // skip if the triangle is already almost entirely inside the segment (nearly degenerate)
+                // fail if the triangle is already almost entirely inside the segment (nearly degenerate)
                 float origSpan = tB - tA;
                 // A triangle spanning under 1 mm of t along the edge is skipped, which also keeps
                 // the divisions below finite.
                 if (origSpan < QUANTIZE_GRID) continue;
-                // Skips triangles whose edge is more than 95% covered by the segment.
-                if ((trimEnd - trimStart) / origSpan > 0.95f) continue;
+                // Fails on triangles whose edge is more than 95% covered by the segment.
+                if ((trimEnd - trimStart) / origSpan > 0.95f) return false;
 
                 var trimmedStart = Vector3.Lerp(epA, epB, trimStart);
                 var trimmedEnd = Vector3.Lerp(epA, epB, trimEnd);
@@ -547,6 +580,7 @@ namespace DraviDor
                             V0 = vFar, V1 = a, V2 = b,
                             N0 = faceNormal, N1 = faceNormal, N2 = faceNormal,
                             UV0 = uvFar, UV1 = aUV, UV2 = bUV,
+                            SubMesh = tri.SubMesh,
                         });
                     }
                     else
@@ -556,6 +590,7 @@ namespace DraviDor
                             V0 = vFar, V1 = b, V2 = a,
                             N0 = faceNormal, N1 = faceNormal, N2 = faceNormal,
                             UV0 = uvFar, UV1 = bUV, UV2 = aUV,
+                            SubMesh = tri.SubMesh,
                         });
                     }
                 }
@@ -564,6 +599,7 @@ namespace DraviDor
                 // for the rest of the backward loop.
                 triangles.InsertRange(t, shards);
             }
+            return true;
         }
 
         /// <summary>
@@ -759,12 +795,14 @@ namespace DraviDor
                     V0 = cutA, V1 = va, V2 = vb,
                     N0 = n, N1 = n, N2 = n,
                     UV0 = uvCutA, UV1 = uva, UV2 = uvb,
+                    SubMesh = tri.SubMesh,
                 });
                 triangles.Insert(t + 1, new Triangle
                 {
                     V0 = cutA, V1 = vb, V2 = cutB,
                     N0 = n, N1 = n, N2 = n,
                     UV0 = uvCutA, UV1 = uvb, UV2 = uvCutB,
+                    SubMesh = tri.SubMesh,
                 });
 
                 // Neighbouring triangles produce the same cut points on their shared edges, which
@@ -998,6 +1036,7 @@ namespace DraviDor
             public Vector3 V0, V1, V2;
             public Vector3 N0, N1, N2;
             public Vector2 UV0, UV1, UV2;
+            public int SubMesh;            // cut faces added by chips and bevels stay in submesh 0
         }
     }
 }

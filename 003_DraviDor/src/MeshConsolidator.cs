@@ -63,8 +63,8 @@ namespace DraviDor
                     var combinedMesh = CombineChildMeshes(child);
                     if (combinedMesh == null) continue;
 
-                    // Only vertex positions feed the signature, so merged meshes with equal
-                    // positions share one asset even if their UVs or triangles differ.
+                    // Positions, UVs and triangles feed the signature, so merged meshes share one
+                    // asset only when all three match.
                     string signature = GetMeshSignature(combinedMesh);
                     Mesh sharedMesh;
                     if (meshCache.TryGetValue(signature, out var cachedMesh))
@@ -143,18 +143,20 @@ namespace DraviDor
         {
             // Remember which materials children use before destroying them
             Material consolidatedMaterial = null;
-            // This can be root's own renderer. Its material is the only one kept, and
-            // HasUniformMaterial compares colors only.
-            var firstChildRenderer = root.GetComponentInChildren<Renderer>();
-            if (firstChildRenderer != null)
-                consolidatedMaterial = firstChildRenderer.sharedMaterial;
+            // The first renderer that has a material, which can be root's own. Its material is
+            // the only one kept, and HasUniformMaterial compares colors only and skips renderers
+            // without one.
+            foreach (var childRenderer in root.GetComponentsInChildren<Renderer>())
+                if (consolidatedMaterial == null)
+                    consolidatedMaterial = childRenderer.sharedMaterial;
 
             // Destroy all child renderer GameObjects
             for (int i = root.childCount - 1; i >= 0; i--)
             {
                 var child = root.GetChild(i);
-                // Children with no renderer beneath them are kept.
-                if (child.GetComponent<Renderer>() != null || child.GetComponentInChildren<Renderer>() != null)
+                // Children with no renderer beneath them are kept, and so are inactive children,
+                // whose meshes were not merged.
+                if (child.gameObject.activeSelf && (child.GetComponent<Renderer>() != null || child.GetComponentInChildren<Renderer>() != null))
                     Object.DestroyImmediate(child.gameObject);
             }
 
@@ -188,7 +190,8 @@ namespace DraviDor
             {
                 // worldPositionStays is true, so world poses are kept. Flattening means that
                 // destroying one group member cannot take renderers of other groups with it.
-                if (renderers[k].transform.parent != parent)
+                // parent's own renderer comes first and stays where it is.
+                if (renderers[k].transform.parent != parent && renderers[k].transform != parent)
                     renderers[k].transform.SetParent(parent, true);
             }
 
@@ -219,10 +222,12 @@ namespace DraviDor
 
                 // Combine all children in this group
                 var combines = new List<CombineInstance>();
+                var members = new List<Renderer>();
                 for (int k = 0; k < indices.Count; k++)
                 {
                     var gf = renderers[indices[k]].GetComponent<MeshFilter>();
                     if (gf == null || gf.sharedMesh == null) continue;
+                    members.Add(renderers[indices[k]]);
                     combines.Add(new CombineInstance
                     {
                         mesh = gf.sharedMesh,
@@ -257,27 +262,32 @@ namespace DraviDor
                     meshCache[sig] = finalMesh;
                 }
 
-                // REUSE first renderer's GO: strip extra components, keep renderer
-                var keeper = renderers[indices[0]].transform;
+                // REUSE first combined renderer's GO: strip extra components, keep renderer.
+                // The mesh is in parent's space, so a child keeper moves onto parent's pose and
+                // parent itself stays where it is.
+                var keeper = members[0].transform;
                 keeper.GetComponent<MeshFilter>().sharedMesh = finalMesh;
-                keeper.localPosition = Vector3.zero;
-                keeper.localRotation = Quaternion.identity;
-                keeper.localScale = Vector3.one;
+                if (keeper != parent)
+                {
+                    keeper.localPosition = Vector3.zero;
+                    keeper.localRotation = Quaternion.identity;
+                    keeper.localScale = Vector3.one;
+                }
 
                 // Strip local collider (shouldn't have one, but safe)
                 var localCol = keeper.GetComponent<Collider>();
                 if (localCol != null) Object.DestroyImmediate(localCol);
 
-                // Destroy all other group renderers and their GOs
-                for (int k = indices.Count - 1; k >= 1; k--)
-                    Object.DestroyImmediate(renderers[indices[k]].gameObject);
+                // Destroy the other combined renderers and their GOs; members without a mesh stay
+                for (int k = members.Count - 1; k >= 1; k--)
+                    Object.DestroyImmediate(members[k].gameObject);
 
                 result.ConsolidatedMeshCount++;
                 result.TotalVertices += finalMesh.vertexCount;
             }
         }
 
-        /// <summary>FNV-1a hash of mesh vertex positions for deduplication.</summary>
+        /// <summary>FNV-1a hash of mesh vertex positions, UVs and triangles for deduplication.</summary>
         static string GetMeshSignature(Mesh mesh)
         {
             var verts = mesh.vertices;
@@ -300,6 +310,14 @@ namespace DraviDor
                 hash = (hash ^ (uint)vy) * 16777619;
                 hash = (hash ^ (uint)vz) * 16777619;
             }
+            var uvs = mesh.uv;
+            for (int i = 0; i < uvs.Length; i++)
+            {
+                hash = (hash ^ (uint)Mathf.RoundToInt(uvs[i].x * 1000)) * 16777619;
+                hash = (hash ^ (uint)Mathf.RoundToInt(uvs[i].y * 1000)) * 16777619;
+            }
+            foreach (int index in mesh.triangles)
+                hash = (hash ^ (uint)index) * 16777619;
             // Example: "24_1A2B3C4D". The vertex count prefix keeps meshes of different sizes
             // apart even when their hashes collide.
             return string.Format("{0}_{1:X8}", count, hash);

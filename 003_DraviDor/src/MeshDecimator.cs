@@ -52,6 +52,9 @@ namespace DraviDor
             var verts = new List<Vector3>(source.vertices);
             var norms = new List<Vector3>(source.normals);
             var tris = new List<int>(source.triangles);
+            // A mesh without normals gives an empty array; welding reads one per vertex, and the
+            // result gets flat normals anyway.
+            while (norms.Count < verts.Count) norms.Add(Vector3.up);
 
             // Welding must come first: QEM finds open edges by counting faces per index pair, so
             // split seam vertices would make every seam edge look open, and those edges are never
@@ -376,7 +379,8 @@ namespace DraviDor
                     for (int i = 0; i < heap.Count; i++)
                     {
                         Edge e = heap[i];
-                        if (vertDeleted[e.v0] || vertDeleted[e.v1]) continue;
+                        // Edges at remove are moved onto keep below; other deleted ends are dead.
+                        if ((vertDeleted[e.v0] && e.v0 != remove) || (vertDeleted[e.v1] && e.v1 != remove)) continue;
 
                         bool changed = false;
                         if (e.v0 == remove) { e.v0 = keep; changed = true; }

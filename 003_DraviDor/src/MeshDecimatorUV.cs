@@ -418,8 +418,8 @@ namespace DraviDor
                     int a = triIndices[t * 3];
                     int b = triIndices[t * 3 + 1];
                     int c = triIndices[t * 3 + 2];
-                    // Each edge is stored once with v0 as the lower index. Every collapse
-                    // therefore keeps the lower-indexed vertex and removes the higher one.
+                    // Each edge is stored once with v0 as the lower index. Every collapse keeps
+                    // v0 and removes v1.
                     TryAddEdge(edgeSet, allEdges, a, b);
                     TryAddEdge(edgeSet, allEdges, b, c);
                     TryAddEdge(edgeSet, allEdges, c, a);
@@ -502,8 +502,8 @@ namespace DraviDor
                     // Keep inherits remove's planes, so later costs still measure distance to the
                     // surfaces both vertices lay on.
                     quadrics[keepIdx] = Quadric.Add(quadrics[keepIdx], quadrics[removeIdx]);
-                    // From here on, every edge that still names removeIdx is skipped by both edge
-                    // scans.
+                    // The edge scan below moves every edge at removeIdx onto keepIdx; edges at
+                    // vertices deleted earlier are skipped.
                     vertDeleted[removeIdx] = true;
 
                     var removeTris = vertTris[removeIdx];
@@ -543,7 +543,7 @@ namespace DraviDor
                     for (int i = 0; i < allEdges.Count; i++)
                     {
                         var e = allEdges[i];
-                        if (vertDeleted[e.v0] || vertDeleted[e.v1])
+                        if ((vertDeleted[e.v0] && e.v0 != removeIdx) || (vertDeleted[e.v1] && e.v1 != removeIdx))
                             continue;
 
                         bool modified = false;

@@ -66,8 +66,9 @@ namespace DraviDor
                 return result;
             }
 
-            // The finally block destroys the copy even when a step throws, so the temporary
-            // hierarchy never outlives the call.
+            // The finally block destroys the copy and the decimated meshes made for it even when a
+            // step throws, so neither outlives the call.
+            var replacementMap = new Dictionary<int, Mesh>();
             try
             {
                 // Step 1: Material assignment
@@ -92,7 +93,6 @@ namespace DraviDor
                     // DecimateMesh's 4-triangle floor.
                     float decimationRatio = 1.0f - (optimization * 0.7f); // 0.0 → keep 100%, 1.0 → keep 30%
                     var decimatedMeshIds = new HashSet<int>();
-                    var replacementMap = new Dictionary<int, Mesh>();
                     int totalBefore = 0;
                     int totalAfter = 0;
                     int decimatedCount = 0;
@@ -151,6 +151,8 @@ namespace DraviDor
             }
             finally
             {
+                foreach (var decimatedMesh in replacementMap.Values)
+                    Object.DestroyImmediate(decimatedMesh);
                 Object.DestroyImmediate(workRoot);
             }
 

@@ -236,5 +236,99 @@ namespace DraviDorTests
             Object.DestroyImmediate(root);
             Object.DestroyImmediate(empty);
         }
+
+        [Fact]
+        public void ChippingKeepsSubmeshesBigMeshesAndClosedBevels()
+        {
+            // A cube whose last three faces use a second material keeps both submeshes.
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var filter = go.GetComponent<MeshFilter>();
+            var cube = filter.sharedMesh;
+            var twoMaterials = Object.Instantiate(cube);
+            twoMaterials.subMeshCount = 2;
+            twoMaterials.SetTriangles(cube.triangles.Take(18).ToArray(), 0);
+            twoMaterials.SetTriangles(cube.triangles.Skip(18).ToArray(), 1);
+            filter.sharedMesh = twoMaterials;
+            MeshChipper.ApplyToGameObject(go, 8, 1);
+            Assert.Equal(2, filter.sharedMesh.subMeshCount);
+            Assert.True(filter.sharedMesh.GetTriangles(1).Length >= 18);
+
+            // A flat grid of 22,050 triangles comes out with 66,150 vertices, past 16-bit indices.
+            var verts = new List<Vector3>();
+            var tris = new List<int>();
+            for (int z = 0; z <= 105; z++)
+                for (int x = 0; x <= 105; x++) verts.Add(new Vector3(x, 0, z));
+            for (int i = 0; i < 106 * 105; i++)
+                if (i % 106 < 105) tris.AddRange(new[] { i, i + 106, i + 1, i + 1, i + 106, i + 107 });
+            var grid = new Mesh();
+            grid.SetVertices(verts);
+            grid.SetNormals(verts.Select(v => Vector3.up).ToList());
+            grid.SetTriangles(tris, 0);
+            MeshChipper.Apply(grid, 1, 1);
+            Assert.Equal(66150, grid.vertexCount);
+            Assert.Equal(UnityEngine.Rendering.IndexFormat.UInt32, grid.indexFormat);
+
+            // Large bevels on every edge leave no edge used by one triangle only (corners to 1 mm).
+            var bevelled = Object.Instantiate(cube);
+            MeshChipper.Apply(bevelled, 0, 1, 1f, 1f);
+            var keys = bevelled.vertices.Select(v => (Mathf.RoundToInt(v.x * 1000), Mathf.RoundToInt(v.y * 1000), Mathf.RoundToInt(v.z * 1000))).ToArray();
+            var corners = bevelled.triangles;
+            Assert.Equal(0, Enumerable.Range(0, corners.Length)
+                .Select(i => (keys[corners[i]], keys[corners[i - i % 3 + (i + 1) % 3]]))
+                .GroupBy(e => e.Item1.CompareTo(e.Item2) < 0 ? e : (e.Item2, e.Item1))
+                .Count(g => g.Count() == 1));
+            Object.DestroyImmediate(go);
+        }
+
+        [Fact]
+        public void ConsolidatingMixedColoursKeepsTheParentInPlace()
+        {
+            var red = new Material(Shader.Find("Standard")) { color = Color.red };
+            var blue = new Material(Shader.Find("Standard")) { color = Color.blue };
+            GameObject Part(string name, Transform parent, Vector3 local, Material m, bool cube = true)
+            {
+                var go = cube ? GameObject.CreatePrimitive(PrimitiveType.Cube) : new GameObject();
+                if (!cube) go.AddComponent<MeshRenderer>();
+                go.name = name;
+                go.transform.SetParent(parent, false);
+                go.transform.localPosition = local;
+                go.GetComponent<Renderer>().sharedMaterial = m;
+                return go;
+            }
+            var root = new GameObject("cons_root");
+            // A red cube with its own renderer, a red child and two blue children.
+            var hut = Part("hut", root.transform, new Vector3(5, 0, 0), red);
+            Part("hut_red", hut.transform, Vector3.right, red);
+            Part("hut_blue_a", hut.transform, Vector3.up, blue);
+            Part("hut_blue_b", hut.transform, Vector3.up * 2, blue);
+            // The first red renderer of this one has no mesh filter.
+            var shed = new GameObject("shed");
+            shed.transform.SetParent(root.transform, false);
+            Part("shed_lamp", shed.transform, Vector3.zero, red, false);
+            var shedRed = Part("shed_red_a", shed.transform, Vector3.right, red);
+            Part("shed_red_b", shed.transform, Vector3.left, red);
+            Part("shed_blue", shed.transform, Vector3.up, blue);
+
+            MeshConsolidator.Consolidate(root.transform);
+            Assert.Equal(2, root.transform.childCount);
+            Assert.Equal(new Vector3(5, 0, 0), hut.transform.position);
+            Assert.Equal(48, hut.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Assert.Equal(new Vector3(5.5f, 1f, 0f), RenderBounds(hut.transform).center);
+            Assert.Equal(48, shedRed.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Object.DestroyImmediate(root);
+        }
+
+        [Fact]
+        public void DecimatingAPlaneReachesItsTarget()
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Plane);
+            var plane = go.GetComponent<MeshFilter>().sharedMesh;
+            // 200 triangles at a quarter keep 50, and a mesh without normals decimates too.
+            Assert.Equal(50, MeshDecimator.DecimateMesh(plane, 0.25f).triangles.Length / 3);
+            Assert.Equal(50, MeshDecimatorUV.DecimateMesh(plane, 0.25f).triangles.Length / 3);
+            var bare = new Mesh { vertices = plane.vertices, triangles = plane.triangles };
+            Assert.Equal(50, MeshDecimator.DecimateMesh(bare, 0.25f).triangles.Length / 3);
+            Object.DestroyImmediate(go);
+        }
     }
 }
