@@ -44,6 +44,9 @@ public class DragDrop : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDrag
         if (!dragable || eventData.pointerDrag.name.Equals("Scrollbar")) return;
 
         GameObject go = eventData.pointerDrag;
+        // A dragged item that is locked is not dropped anywhere.
+        DragDrop source = go.GetComponent<DragDrop>();
+        if (source != null && !source.dragable) return;
         // Checks run in order: a drop on the alias list adds the dragged object, a drop on an
         // alias item assigns the dragged text to it, and a non-alias drop on the kit list removes
         // the alias.

@@ -285,6 +285,8 @@ public class GameInterface : MonoBehaviour
 
     public void ToggleInterface(bool enable)
     {
+        // A sync cut off by a disconnect closes its progress dialog; Reset below ends the sync.
+        if (!enable && syncState != -1) CloseDialog(progressPanel);
         zipButton.GetComponent<CanvasGroup>().interactable = enable;
         resetButton.GetComponent<CanvasGroup>().interactable = enable;
         emptyText.GetComponent<TMP_Text>().text = enable ? "No games installed." : "Connect to see installed games.";
@@ -955,6 +957,8 @@ public class GameInterface : MonoBehaviour
             var uwr = new UnityWebRequest(BKResources.remixURL+remixName, UnityWebRequest.kHttpVerbGET);
             uwr.downloadHandler = new DownloadHandlerFile(FileBrowser.Result[0]);
             yield return uwr.SendWebRequest();
+            if (uwr.result != UnityWebRequest.Result.Success) Debug.LogError("Download failed: " + remixName + " (" + uwr.responseCode + " " + uwr.error + ")");
+            uwr.Dispose();
         }
     }
 

@@ -297,8 +297,9 @@ public class HomebrewInterface : MonoBehaviour
         {
             interfaceDisabled = true;
             boardRead = false;
-            // The queue and the step in progress are dropped at once. The list is emptied so
-            // nothing from before the disconnect can be synced.
+            // The queue and the step in progress are dropped at once, and a run's progress dialog
+            // closes. The list is emptied so nothing from before the disconnect can be synced.
+            if (Busy) CloseDialog(progressPanel);
             steps.Clear();
             current = null;
             entries.Clear();
@@ -827,9 +828,10 @@ public class HomebrewInterface : MonoBehaviour
         byte[] data = SimpleFileBrowser.FileBrowserHelpers.ReadBytesFromFile(SimpleFileBrowser.FileBrowser.Result[0]);
         // 2x2 is a placeholder. LoadImage resizes the texture to the file.
         Texture2D image = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-        if (!image.LoadImage(data)) yield break;
+        if (!image.LoadImage(data)) { Destroy(image); yield break; }
 
         pictureResult = GrxCodec.Convert(image.GetPixels32(), image.width, image.height, DialogHorizontal(), FitOptions());
+        Destroy(image);
 
         // Kept as its own file, so the entry can point at it.
         pictureImage = Path.Combine(Homebrew.Dir, "picture" + DateTime.Now.Ticks +
@@ -851,6 +853,7 @@ public class HomebrewInterface : MonoBehaviour
         byte[] pixels = GrxCodec.Decode(block, horz, out byte[] backdrop);
         RawImage raw = previewImage.GetComponent<RawImage>();
         raw.color = Color.white;
+        if (raw.texture != null) Destroy(raw.texture);
         raw.texture = GrxCodec.Preview(pixels, backdrop, horz, 3);
 
         addNote.GetComponent<TMP_Text>().text =

@@ -205,6 +205,24 @@ public class GamesTests : App
         Assert.Contains("isHidden", Shown("ProgressPanel"));
     }
 
+    [Fact]
+    public void ABoardLostDuringASyncClosesTheProgress()
+    {
+        Board(Seed(100, 13));
+        Boot();
+        Connect();
+        Do(AddZip("solo/comet.zip"), G + "SyncGames");
+        Until(() => Log.Contains("CMD: save 10"));                            // the board goes mid-upload
+        int port = board.Port;
+        board.Stop();
+        Assert.Contains("ProgressPanel  isHidden", Do("wait 1", "show ProgressPanel"));
+
+        Board(null, port);
+        Connect();
+        Assert.True(Get<CanvasGroup>("InstalledView").interactable);
+        Assert.Equal(new[] { "ORBIT", "COMET" }, Rows("InstalledList"));                // what the board holds
+    }
+
     // --- the app and the inputs
 
     // Starts the app and waits for the fillers; returns what it printed meanwhile.

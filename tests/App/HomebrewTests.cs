@@ -158,6 +158,28 @@ public class HomebrewTests : App
         Assert.Equal(new[] { "ORBIT DELUXE  (ORBIT)|187" }, Rows());
     }
 
+    [Fact]
+    public void ABoardLostDuringASyncClosesTheProgressAndTheBoardIsShownAgain()
+    {
+        Board(100, 186);
+        Start();
+        Do("call ComDropdown.value 1");
+        Open();
+        Do("call HomebrewInterface/ZipButton.onClick", "pick " + Z("orbit_deluxe.zip"), "call " + List + "#0/Toggle.isOn false",
+           "call HomebrewInterface/SyncButton.onClick");
+        Until(() => Log.Contains("CMD: save 187"));                                                  // the board goes mid-upload
+        int port = board.Port;
+        board.Stop();
+        Assert.Contains("ProgressPanel  isHidden", Do("wait 1", "show ProgressPanel"));
+
+        base.Board(null, port);
+        Do("call BKManager.Connect", "call BKManager.PairDevice WifiPanel/OKButton");
+        Until(() => Get<BiosManager>("BiosManager").isBiosReady, Clock);
+        Do("wait 0.3");
+        Assert.Equal(new[] { "HOMEBREW 2|187" }, Rows());                                            // what the board holds
+        Assert.True(Get<CanvasGroup>("HomebrewInterface/HomebrewList").interactable);
+    }
+
     // --- the app, the board, the inputs
 
     // The board on a seeded flash of cabinet HB7.

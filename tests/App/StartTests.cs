@@ -76,5 +76,9 @@ public class StartTests : App
         Assert.Equal("BK1300,BK1200", Texts("AliasList"));
         Do("call BitkitList/Viewport.OnDrop " + second);
         Assert.Equal("BK1200", Texts("AliasList"));
+
+        foreach (DragDrop kit in Items("BitkitList").GetComponentsInChildren<DragDrop>()) kit.dragable = false;   // locked kits
+        Do("call AliasList/Viewport.OnDrop " + second, "call AliasPrefab(Clone).OnDrop " + second, "call BitkitList/Viewport.OnDrop KitPrefab(Clone)");
+        Assert.Equal("BK1200", Texts("AliasList"));
     }
 }
