@@ -42,10 +42,10 @@ namespace DraviDor
                 float chw = co.Width * 0.5f;
                 float chh = co.Height * 0.5f;
                 // Edges beyond the wall are pulled onto its bounds, so no cell lies outside it.
-                AddEdge(xEdges, Clamp(co.X - chw, -hw, hw));
-                AddEdge(xEdges, Clamp(co.X + chw, -hw, hw));
-                AddEdge(yEdges, Clamp(co.Y - chh, -hh, hh));
-                AddEdge(yEdges, Clamp(co.Y + chh, -hh, hh));
+                AddEdge(xEdges, System.Math.Clamp(co.X - chw, -hw, hw));
+                AddEdge(xEdges, System.Math.Clamp(co.X + chw, -hw, hw));
+                AddEdge(yEdges, System.Math.Clamp(co.Y - chh, -hh, hh));
+                AddEdge(yEdges, System.Math.Clamp(co.Y + chh, -hh, hh));
             }
 
             xEdges.Sort();
@@ -133,7 +133,5 @@ namespace DraviDor
         }
 
         private static float Abs(float v) => v < 0 ? -v : v;
-
-        private static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     }
 }
